@@ -18,6 +18,7 @@ using NXOpen.Utilities;
 using LannoLix.Core.Data;
 using LannoLix.Core.Utils;
 using System.Text;
+using Facet = NXOpen.Facet;
 
 public class FrAppState
 {

@@ -8,6 +8,25 @@ namespace LannoLix.Core.Application
 	/// </summary>
 	public class FrOptimizationSetup
 	{
+		/// <summary>
+		/// The values of optimizationType.
+		/// </summary>
+		public enum OptimizationType
+		{
+			MASS_REDUCTION,
+			STRESS_REDUCTION,
+			NATURAL_FREQUENCY_MAXIMIZATION,
+			NATURAL_FREQUENCY_TUNING
+		}
+
+		/// <summary>
+		/// The modal type has no displacement or stress results.
+		/// </summary>
+		public enum FrOptimizationType
+		{
+			DAMPER = 2
+		}
+
 		public int optimizationType = 0;
 		public int resolution = 1;
 		public double minFeatureSize = -1;

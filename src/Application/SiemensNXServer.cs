@@ -1,7 +1,7 @@
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
 using LannoLix.Core.Data.Features;
-using LannoLix.Core.Utilities;
+using LannoLix.Core.Utils;
 using NXOpen;
 using System;
 using System.Collections.Generic;

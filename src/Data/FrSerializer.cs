@@ -2,7 +2,7 @@ extern alias Newtonsoft;
 
 using System;
 using System.Linq;
-using System.Specialized;
+using System.Collections.Specialized;
 using System.Text.RegularExpressions;
 using Newtonsoft::Newtonsoft.Json;
 using Newtonsoft::Newtonsoft.Json.Linq;

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Threading;
+using System.Windows.Forms;
+
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LannoLix.Tests
+{
+    /// <summary>
+    /// Shared steps of the tests: opening a sample part and driving a modal dialog.
+    /// </summary>
+    public static class TestSupport
+    {
+        /// <summary>
+        /// Opens a copy of stubs/parts/NAME in a new temporary folder as the work part.
+        /// </summary>
+        public static NXOpen.Part OpenPart(string name)
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "lannolix-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            string path = Path.Combine(dir, name);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "parts", name), path);
+            return NXOpen.Session.GetSession().Parts.OpenStandInPart(path);
+        }
+
+        /// <summary>
+        /// Runs act on the UI thread of the first form that opens while show runs, the way a user
+        /// works a modal dialog; show returns when the form closes.
+        /// </summary>
+        public static T Drive<T>(Func<T> show, Action<Form> act)
+        {
+            Exception error = null;
+            var driver = new Thread(() =>
+            {
+                try
+                {
+                    Form form = null;
+                    for (int i = 0; i < 600 && form == null; i++)
+                    {
+                        Thread.Sleep(50);
+                        if (Application.OpenForms.Count > 0)
+                            form = Application.OpenForms[Application.OpenForms.Count - 1];
+                    }
+                    if (form == null)
+                        throw new TimeoutException("no dialog opened");
+                    while (!form.IsHandleCreated)
+                        Thread.Sleep(20);
+                    form.Invoke(new Action(() => act(form)));
+                }
+                catch (Exception ex)
+                {
+                    error = ex;
+                }
+            });
+            driver.IsBackground = true;
+            driver.Start();
+            T result = show();
+            driver.Join();
+            if (error != null)
+                throw new Exception("driving the dialog failed", error);
+            return result;
+        }
+
+        /// <summary>
+        /// The named control of a form, searched through its children.
+        /// </summary>
+        public static T Control<T>(Form form, string name) where T : Control
+        {
+            return (T)form.Controls.Find(name, true)[0];
+        }
+    }
+}
