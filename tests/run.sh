@@ -5,18 +5,15 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/LannoLix.Tests -nologo -v q
 bash stubs/solver/install.sh
-if [ -z "${DISPLAY:-}" ]; then
-    Xvfb :97 -screen 0 1280x1024x24 >/dev/null 2>&1 &
-    xvfb=$!
-    trap 'kill $xvfb' EXIT
-    export DISPLAY=:97
-    sleep 2
-fi
 export MONO_IOMAP=all
+run=()
+[ -n "${DISPLAY:-}" ] || run=(xvfb-run -a -s "-screen 0 1280x1024x24")
 results=$(mktemp --suffix=.xml)
-mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
+"${run[@]}" mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe \
     tests/LannoLix.Tests/bin/Debug/net48/LannoLix.Tests.dll -noshadow -xml "$results" "$@" || true
 passed=$(grep -o 'passed="[0-9]*"' "$results" | head -1 | tr -dc 0-9)
 failed=$(grep -o 'failed="[0-9]*"' "$results" | head -1 | tr -dc 0-9)
+errors=$(grep -o 'errors="[0-9]*"' "$results" | head -1 | tr -dc 0-9)
+[ -z "$failed" ] || failed=$((failed + ${errors:-0}))
 echo "${passed:-0} passed, ${failed:-1} failed"
 [ "${failed:-1}" = 0 ] && [ "${passed:-0}" -gt 0 ]
