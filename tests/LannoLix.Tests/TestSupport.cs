@@ -31,11 +31,11 @@ namespace LannoLix.Tests
         public static T Drive<T>(Func<T> show, Action<Form> act)
         {
             Exception error = null;
+            Form form = null;
             var driver = new Thread(() =>
             {
                 try
                 {
-                    Form form = null;
                     for (int i = 0; i < 600 && form == null; i++)
                     {
                         Thread.Sleep(50);
@@ -50,7 +50,10 @@ namespace LannoLix.Tests
                 }
                 catch (Exception ex)
                 {
+                    // A failed step closes the dialog, so show returns and the test reports it.
                     error = ex;
+                    if (form != null)
+                        form.BeginInvoke(new Action(form.Close));
                 }
             });
             driver.IsBackground = true;

@@ -1,0 +1,189 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using LannoLix.Core.Application;
+using LannoLix.Core.Data;
+using LannoLix.Core.Data.Features;
+using LannoLix.UI;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace LannoLix.Tests
+{
+    public class FeatureDialogTests
+    {
+        /// <summary>
+        /// The sample part with its first body as the design space, saved as the body selection
+        /// leaves it, then read back by the callback's own Sync.
+        /// </summary>
+        private static FrAppState Open(out NXOpen.Part part)
+        {
+            part = TestSupport.OpenPart("sample.part.json");
+            var state = new FrAppState();
+            state.Sync(part);
+            state.Application.DesignSpace = new FrDesignSpace { designSpaceName = SiemensNXObjectMapper.SetFrustumFeatureId(part.Bodies.Cast<NXOpen.Body>().First()) };
+            state.Save(part);
+            state = new FrAppState();
+            state.Sync(part);
+            return state;
+        }
+
+        /// <summary>
+        /// A fresh state read back from what Save stored in the part.
+        /// </summary>
+        private static FrApp Reload(NXOpen.Part part)
+        {
+            var state = new FrAppState();
+            state.Sync(part);
+            return state.Application;
+        }
+
+        private static void Click(Form form, string name)
+        {
+            TestSupport.Control<Button>(form, name).PerformClick();
+        }
+
+        [Fact]
+        public void OptimizationFeaturesDialogWritesNodeSettingsAndOrder()
+        {
+            NXOpen.Part part;
+            FrAppState state = Open(out part);
+            var dlg = new UIManageOptimizationFeatures(state.Application, string.Empty, string.Empty, state.ObjectMapper, true, null, null);
+            string moved = null;
+            int rc = TestSupport.Drive(() => dlg.Show(), form =>
+            {
+                var list = TestSupport.Control<ListBox>(form, "featureList");
+                list.SelectedIndex = 1;
+                moved = (string)list.SelectedItem;
+                TestSupport.Control<CheckBox>(form, "inOptimizationCheck").Checked = true;
+                TestSupport.Control<ComboBox>(form, "spaceTypeBox").SelectedItem = "Keep In";
+                TestSupport.Control<TextBox>(form, "offsetBox").Text = "2.5";
+                TestSupport.Control<CheckBox>(form, "autoFallOffCheck").Checked = false;
+                TestSupport.Control<TextBox>(form, "scaleBox").Text = "1.5";
+                Click(form, "upButton");
+                Click(form, "okButton");
+            });
+            dlg.Dispose();
+            state.Save(part);
+
+            Assert.Equal(1, rc);
+            FrFeatureNode node = Reload(part).FeatureHierarchy.featureMap[moved];
+            Assert.Equal(0, node.order);
+            Assert.True(node.bInOptimization);
+            Assert.Equal(FrFeatureProperty.SpaceType.KEEP_IN, node.feature.geometry.spaceType);
+            Assert.Equal(2.5, node.feature.geometry.offsetDistance);
+            Assert.False(node.feature.geometry.falloff.bAuto);
+            Assert.Equal(1.5, node.feature.geometry.falloff.scale);
+        }
+
+        [Fact]
+        public void LoadCaseDialogWritesLoadsThatReachTheSolverJson()
+        {
+            NXOpen.Part part;
+            FrAppState state = Open(out part);
+            FrApp app = state.Application;
+            var dlg = new UIManageLoadCases(app, state.ObjectMapper, string.Empty, string.Empty);
+            string feature = null;
+            int rc = TestSupport.Drive(() => dlg.Show(), form =>
+            {
+                feature = (string)TestSupport.Control<ComboBox>(form, "featureBox").SelectedItem;
+                Click(form, "addButton");
+                TestSupport.Control<TextBox>(form, "loadCaseNameBox").Text = "Lift";
+                TestSupport.Control<ComboBox>(form, "loadTypeBox").SelectedItem = "Bearing Load";
+                TestSupport.Control<TextBox>(form, "magnitudeBox").Text = "100";
+                TestSupport.Control<TextBox>(form, "directionBox").Text = "0, 3, 4";
+                TestSupport.Control<TextBox>(form, "maxAngleBox").Text = "90";
+                TestSupport.Control<ComboBox>(form, "constraintBox").SelectedItem = "Pin";
+                TestSupport.Control<TextBox>(form, "pinAxisBox").Text = "0, 0, 2";
+                TestSupport.Control<TextBox>(form, "pinPointBox").Text = "1, 2, 3";
+                TestSupport.Control<CheckBox>(form, "axialSlideCheck").Checked = true;
+                TestSupport.Control<CheckBox>(form, "displacementCheck").Checked = true;
+                TestSupport.Control<CheckBox>(form, "displacementVectorCheck").Checked = true;
+                TestSupport.Control<TextBox>(form, "displacementVectorBox").Text = "0.1, 0.2, 0.3";
+                Click(form, "okButton");
+            });
+            dlg.Dispose();
+            state.Save(part);
+
+            Assert.Equal(1, rc);
+            FrApp saved = Reload(part);
+            FrFeature f = saved.FeatureHierarchy.featureMap[feature].feature;
+            Assert.Contains("Lift", saved.LoadCases);
+            Assert.Contains("Lift", saved.loadCases);
+            Assert.Equal(saved.LoadCases, f.loadCases.Keys);
+            Assert.Equal(new[] { 0, 0.6, 0.8 }, new[] { f.loadCases["Lift"].force.unitVector.x, f.loadCases["Lift"].force.unitVector.y, f.loadCases["Lift"].force.unitVector.z });
+
+            // The solver spec as SetupOptimizationCB writes it, with the feature taking part.
+            app.FeatureHierarchy.featureMap[feature].bInOptimization = true;
+            string json = Path.Combine(Path.GetDirectoryName(part.FullPath), "model.spec.json");
+            app.serializer.ExportAssemblySolverJson(json, new SiemensNXServer(state.ObjectMapper), app, true);
+            JToken shape = JObject.Parse(File.ReadAllText(json))["bodies"][0]["shapes"]["children"].First(c => (string)c["name"] == feature);
+            JToken lift = shape["loadCases"][app.LoadCases.IndexOf("Lift")];
+            Assert.Equal(new[] { 0.0, 60, 80 }, lift["forceBearing"].ToObject<double[]>());
+            Assert.Equal(Math.PI / 4, (double)lift["maxAngle"], 9);
+            Assert.Equal(new[] { 0.0, 0, 1 }, lift["pinnedAxis"].ToObject<double[]>());
+            Assert.Equal(new[] { 1.0, 2, 3 }, lift["pinnedPointThrough"].ToObject<double[]>());
+            Assert.True((bool)lift["pinnedAxialSlide"]);
+            Assert.Equal(new[] { 0.1, 0.2, 0.3 }, lift["maximumDisplacementVector"].ToObject<double[]>());
+        }
+
+        [Fact]
+        public void LoadCaseWithoutNameIsRefusedAndNothingChanges()
+        {
+            NXOpen.Part part;
+            FrAppState state = Open(out part);
+            FrApp app = state.Application;
+            string[] before = app.LoadCases.ToArray();
+            var dlg = new UIManageLoadCases(app, state.ObjectMapper, string.Empty, string.Empty);
+            var output = new StringWriter();
+            TextWriter stdout = Console.Out;
+            Console.SetOut(output);
+            bool bStayedOpen = false;
+            int rc;
+            try
+            {
+                rc = TestSupport.Drive(() => dlg.Show(), form =>
+                {
+                    Click(form, "addButton");
+                    TestSupport.Control<TextBox>(form, "loadCaseNameBox").Text = " ";
+                    Click(form, "okButton");
+                    bStayedOpen = form.DialogResult == DialogResult.None;
+                    Click(form, "cancelButton");
+                });
+            }
+            finally
+            {
+                Console.SetOut(stdout);
+            }
+            dlg.Dispose();
+            state.Save(part);
+
+            Assert.Equal(2, rc);
+            Assert.True(bStayedOpen);
+            Assert.Contains("Load Cases: A load case needs a name.", output.ToString());
+            Assert.Equal(before, Reload(part).LoadCases);
+            Assert.All(app.FeatureHierarchy.nodeList, n => Assert.Equal(before, n.feature.loadCases.Keys));
+        }
+
+        [Fact]
+        public void LegendShowsResultTypeAndStepsAndClosesOnOk()
+        {
+            var dlg = new UIFEALegend("Maximum Stress", 250);
+            string title = null, top = null, middle = null, bottom = null;
+            int rc = TestSupport.Drive(() => dlg.Show(), form =>
+            {
+                title = form.Text;
+                top = TestSupport.Control<Label>(form, "stepLabel10").Text;
+                middle = TestSupport.Control<Label>(form, "stepLabel5").Text;
+                bottom = TestSupport.Control<Label>(form, "stepLabel0").Text;
+                Click(form, "okButton");
+            });
+            dlg.Dispose();
+
+            Assert.Equal(1, rc);
+            Assert.Equal("Maximum Stress", title);
+            Assert.Equal(new[] { "250", "125", "0" }, new[] { top, middle, bottom });
+        }
+    }
+}

@@ -1,0 +1,187 @@
+using System.Linq;
+using System.Windows.Forms;
+using LannoLix.Core.Application;
+using LannoLix.Core.Data;
+using LannoLix.UI;
+using Xunit;
+
+namespace LannoLix.Tests
+{
+    /// <summary>
+    /// The model setup dialogs on the sample part, created and saved as their callbacks do.
+    /// </summary>
+    public class ModelSetupDialogTests
+    {
+        private NXOpen.Part part = TestSupport.OpenPart("sample.part.json");
+        private FrAppState state = new FrAppState();
+
+        /// <summary>
+        /// The state a fresh FrAppState reads back from the part.
+        /// </summary>
+        private FrApp Stored()
+        {
+            var back = new FrAppState();
+            back.Sync(part);
+            return back.Application;
+        }
+
+        /// <summary>
+        /// The first body is the design space, saved as the body selection leaves it; then the
+        /// callback's own Sync.
+        /// </summary>
+        private void Designed()
+        {
+            state.Sync(part);
+            state.Application.DesignSpace = new FrDesignSpace { designSpaceName = SiemensNXObjectMapper.SetFrustumFeatureId(part.Bodies.Cast<NXOpen.Body>().First()) };
+            state.Save(part);
+            state.Sync(part);
+        }
+
+        private static void Set(Form f, string name, string text)
+        {
+            TestSupport.Control<Control>(f, name).Text = text;
+        }
+
+        private static void Click(Form f, string name)
+        {
+            TestSupport.Control<Button>(f, name).PerformClick();
+        }
+
+        [Fact]
+        public void SelectDesignSpaceStoresBodiesAndConnections()
+        {
+            // The copied face lies on the block; the cylinder stands apart from both.
+            string[] ids = part.Bodies.Cast<NXOpen.Body>().Select(SiemensNXObjectMapper.GetFrustumFeatureId).ToArray();
+            int block = System.Array.IndexOf(ids, "BLOCK(1)"), cylinder = System.Array.IndexOf(ids, "CYLINDER(2)"), face = System.Array.IndexOf(ids, "COPY_FACE(10)");
+            state.Sync(part);
+            var dlg = new UISelectDesignSpace(state);
+            Assert.Equal(1, TestSupport.Drive(() => dlg.Show(), f =>
+            {
+                TestSupport.Control<ComboBox>(f, "bodyBox" + block).SelectedIndex = 1;
+                TestSupport.Control<ComboBox>(f, "bodyBox" + cylinder).SelectedIndex = 1;
+                TestSupport.Control<ComboBox>(f, "bodyBox" + face).SelectedIndex = 2;
+                Click(f, "okButton");
+            }));
+            dlg.Dispose();
+            FrApp app = state.Application;
+            foreach (FrDesignSpace ds in app.Bodies)
+            {
+                app.CurrentBody = ds.designSpaceName;
+                state.ClearDesignSpaceColor();
+            }
+            foreach (FrDesignSpace ds in app.Bodies.Where(b => !b.bSceneryBody))
+            {
+                app.CurrentBody = ds.designSpaceName;
+                state.SetDesignSpaceColor(false);
+                state.ObjectMapper.Synchronize(app, part);
+            }
+            state.Save(part);
+
+            FrApp stored = Stored();
+            Assert.Equal(new[] { false, false, true }, new[] { "BLOCK(1)", "CYLINDER(2)", "COPY_FACE(10)" }.Select(id => stored.bodies[id].bSceneryBody));
+            Assert.Equal(3, stored.bodies.Count);
+            Assert.Equal(new[] { "BLOCK(1):COPY_FACE(10)" }, stored.connectionList);
+            Assert.Contains("BLOCK(1):COPY_FACE(10)", stored.bodyFeatures["BLOCK(1)"].featureMap.Keys);
+        }
+
+        [Fact]
+        public void ManufacturingConstraintsStoresFiltersInOrder()
+        {
+            Designed();
+            var dlg = new UIManufacturingConstraints(state.Application, string.Empty, string.Empty);
+            TestSupport.Drive(() => dlg.Show(), f =>
+            {
+                TestSupport.Control<CheckBox>(f, "extrudeBox").Checked = true;
+                Set(f, "extrudeVectorBox", "0, 0, 2");
+                TestSupport.Control<CheckBox>(f, "selfSupportBox").Checked = true;
+                Set(f, "buildDirectionBox", "0, 1, 0");
+                TestSupport.Control<CheckBox>(f, "draftBox").Checked = true;
+                TestSupport.Control<ComboBox>(f, "draftTypeBox").SelectedItem = "Surface";
+                TestSupport.Control<ComboBox>(f, "draftFaceBox").SelectedIndex = 1;
+                Set(f, "draftAngleBox", "3");
+                Set(f, "draftDirectionBox", "0, 0, -1");
+                TestSupport.Control<ListBox>(f, "filterList").SelectedItem = "Draft";
+                Click(f, "upButton");
+                Click(f, "okButton");
+            });
+            dlg.Dispose();
+            state.Save(part);
+
+            FrManufacturingConstraints mc = Stored().ManufacturingConstraints;
+            Assert.Equal(new[] { "Extrude Along a Vector", "Draft", "Self-Supporting" }, mc.filterSequence);
+            Assert.Equal(1.0, mc.extrudeVector.z);
+            Assert.IsAssignableFrom<NXOpen.DatumAxis>(SiemensNXObjectMapper.FindDatum(mc.extrudeVectorName));
+            Assert.Equal(45.0, mc.minOverhangAngle);
+            Assert.Equal("Surface", mc.draftType);
+            Assert.NotNull(SiemensNXObjectMapper.FindFace(mc.draftFaceFeatureName));
+            Assert.Equal(-1.0, mc.draftDrawDirection.z);
+        }
+
+        [Fact]
+        public void PartSymmetryAddsPlaneAndFilter()
+        {
+            Designed();
+            var dlg = new UIPartSymmetry(state.Application);
+            TestSupport.Drive(() => dlg.Show(), f =>
+            {
+                Set(f, "normalBox", "0, 3, 0");
+                Set(f, "pointBox", "1, 2.5, 3");
+                Click(f, "okButton");
+            });
+            dlg.Dispose();
+            state.Save(part);
+
+            FrApp stored = Stored();
+            FrSymmetry sym = stored.DesignSpace.symmetry.Single();
+            Assert.Equal(new[] { 0.0, 1.0, 0.0, 2.5 }, new[] { sym.normal.x, sym.normal.y, sym.normal.z, sym.origin.y });
+            Assert.Equal(1.0, ((NXOpen.DatumPlane)SiemensNXObjectMapper.FindDatum(sym.symmetryName)).Normal.Y, 12);
+            Assert.Equal("Planar Symmetry:1", stored.ManufacturingConstraints.filterSequence.Last());
+        }
+
+        [Fact]
+        public void GlobalLoadsStoresAccelerationAndTemperature()
+        {
+            Designed();
+            var dlg = new UIManageGlobalLoads(state.Application);
+            TestSupport.Drive(() => dlg.Show(), f =>
+            {
+                TestSupport.Control<CheckBox>(f, "accelerationBox").Checked = true;
+                Set(f, "magnitudeBox", "9.81");
+                Set(f, "directionBox", "0, 0, -4");
+                TestSupport.Control<CheckBox>(f, "globalTempBox").Checked = true;
+                Set(f, "temperatureBox", "120.5");
+                Click(f, "okButton");
+            });
+            dlg.Dispose();
+            state.Save(part);
+
+            FrApp stored = Stored();
+            Assert.True(stored.bUseAcceleration && stored.bUseGlobalTemp);
+            Assert.Equal(new[] { 9.81, 0.0, 0.0, -1.0, 120.5 }, new[] { stored.acceleration.magnitude, stored.acceleration.unitVector.x, stored.acceleration.unitVector.y, stored.acceleration.unitVector.z, stored.temperature });
+            Assert.IsAssignableFrom<NXOpen.DatumAxis>(SiemensNXObjectMapper.FindDatum(stored.acceleration.name));
+        }
+
+        [Fact]
+        public void GlobalLoadsRefusesZeroDirection()
+        {
+            Designed();
+            int datums = part.Datums.Cast<object>().Count();
+            var dlg = new UIManageGlobalLoads(state.Application);
+            DialogResult afterOk = DialogResult.OK;
+            Assert.Equal(2, TestSupport.Drive(() => dlg.Show(), f =>
+            {
+                TestSupport.Control<CheckBox>(f, "accelerationBox").Checked = true;
+                Set(f, "magnitudeBox", "9.81");
+                Set(f, "directionBox", "0, 0, 0");
+                Click(f, "okButton");
+                afterOk = f.DialogResult;
+                Click(f, "cancelButton");
+            }));
+            dlg.Dispose();
+            Assert.Equal(DialogResult.None, afterOk);
+            Assert.False(state.Application.bUseAcceleration);
+            Assert.Null(state.Application.acceleration.unitVector);
+            Assert.Equal(datums, part.Datums.Cast<object>().Count());
+        }
+    }
+}
