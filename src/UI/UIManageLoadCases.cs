@@ -1,12 +1,12 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
 using LannoLix.Core.Data.Features;
 using Newtonsoft.Json;
+using static LannoLix.UI.UIManufacturingConstraints;
 
 namespace LannoLix.UI
 {
@@ -75,39 +75,39 @@ namespace LannoLix.UI
             // Connections and the empty placeholder carry no loads.
             loadable = edits.Where(e => e.node.feature.eType != FrFeature.FeatureType.eCONNECTION && e.node.feature.eType != FrFeature.FeatureType.eEMPTY).ToList();
 
-            form = new Form() { Text = TITLE, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen };
-            var t = new TableLayoutPanel() { AutoSize = true, ColumnCount = 2, Padding = new Padding(8) };
-            featureBox = Row(t, "Feature", new ComboBox() { Name = "featureBox", DropDownStyle = ComboBoxStyle.DropDownList });
-            featureBox.Items.AddRange(loadable.Select(e => e.node.name).ToArray());
-            loadCaseList = Row(t, "Load cases", new ListBox() { Name = "loadCaseList", Height = 80 });
-            loadCaseList.Items.AddRange(names.ToArray());
-            var buttons = Row(t, "", new FlowLayoutPanel() { AutoSize = true });
-            var addButton = new Button() { Name = "addButton", Text = "Add" };
-            var removeButton = new Button() { Name = "removeButton", Text = "Remove" };
-            buttons.Controls.AddRange(new Control[] { addButton, removeButton });
-            loadCaseNameBox = Row(t, "Load case name", new TextBox() { Name = "loadCaseNameBox" });
-            loadTypeBox = Row(t, "Load type", new ComboBox() { Name = "loadTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
-            loadTypeBox.Items.AddRange(LOAD_TYPES);
-            magnitudeBox = Row(t, "Magnitude", new TextBox() { Name = "magnitudeBox" });
-            directionBox = Row(t, "Direction (x, y, z)", new TextBox() { Name = "directionBox" });
-            maxAngleBox = Row(t, "Max angle (deg)", new TextBox() { Name = "maxAngleBox" });
-            constraintBox = Row(t, "Constraint", new ComboBox() { Name = "constraintBox", DropDownStyle = ComboBoxStyle.DropDownList });
-            constraintBox.Items.AddRange(CONSTRAINTS);
-            pinAxisBox = Row(t, "Pin axis (x, y, z)", new TextBox() { Name = "pinAxisBox" });
-            pinPointBox = Row(t, "Pin point (x, y, z)", new TextBox() { Name = "pinPointBox" });
-            axialSlideCheck = Row(t, "Axial slide", new CheckBox() { Name = "axialSlideCheck", AutoSize = true });
-            linearSlideBox = Row(t, "Slide direction (x, y, z)", new TextBox() { Name = "linearSlideBox" });
-            planarSlideBox = Row(t, "Slide plane normal (x, y, z)", new TextBox() { Name = "planarSlideBox" });
-            displacementCheck = Row(t, "Displacement criteria", new CheckBox() { Name = "displacementCheck", AutoSize = true });
-            displacementVectorCheck = Row(t, "Criteria as vector", new CheckBox() { Name = "displacementVectorCheck", AutoSize = true });
-            displacementBox = Row(t, "Max displacement", new TextBox() { Name = "displacementBox" });
-            displacementVectorBox = Row(t, "Max displacement (x, y, z)", new TextBox() { Name = "displacementVectorBox" });
-            var okButton = new Button() { Name = "okButton", Text = "OK" };
-            var cancelButton = new Button() { Name = "cancelButton", Text = "Cancel", DialogResult = DialogResult.Cancel };
-            Row(t, "", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { okButton, cancelButton });
-            form.AcceptButton = okButton;
-            form.CancelButton = cancelButton;
-            form.Controls.Add(t);
+            form = Build(TITLE, t =>
+            {
+                featureBox = Row(t, "Feature", new ComboBox() { Name = "featureBox", DropDownStyle = ComboBoxStyle.DropDownList });
+                featureBox.Items.AddRange(loadable.Select(e => e.node.name).ToArray());
+                loadCaseList = Row(t, "Load cases", new ListBox() { Name = "loadCaseList", Height = 80 });
+                loadCaseList.Items.AddRange(names.ToArray());
+                var addButton = new Button() { Name = "addButton", Text = "Add" };
+                var removeButton = new Button() { Name = "removeButton", Text = "Remove" };
+                Row(t, "", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { addButton, removeButton });
+                addButton.Click += (s, a) => Add();
+                removeButton.Click += (s, a) => Remove();
+                loadCaseNameBox = Row(t, "Load case name", new TextBox() { Name = "loadCaseNameBox" });
+                loadTypeBox = Row(t, "Load type", new ComboBox() { Name = "loadTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
+                loadTypeBox.Items.AddRange(LOAD_TYPES);
+                magnitudeBox = Row(t, "Magnitude", new TextBox() { Name = "magnitudeBox" });
+                directionBox = Row(t, "Direction (x, y, z)", new TextBox() { Name = "directionBox" });
+                maxAngleBox = Row(t, "Max angle (deg)", new TextBox() { Name = "maxAngleBox" });
+                constraintBox = Row(t, "Constraint", new ComboBox() { Name = "constraintBox", DropDownStyle = ComboBoxStyle.DropDownList });
+                constraintBox.Items.AddRange(CONSTRAINTS);
+                pinAxisBox = Row(t, "Pin axis (x, y, z)", new TextBox() { Name = "pinAxisBox" });
+                pinPointBox = Row(t, "Pin point (x, y, z)", new TextBox() { Name = "pinPointBox" });
+                axialSlideCheck = Row(t, "Axial slide", new CheckBox() { Name = "axialSlideCheck", AutoSize = true });
+                linearSlideBox = Row(t, "Slide direction (x, y, z)", new TextBox() { Name = "linearSlideBox" });
+                planarSlideBox = Row(t, "Slide plane normal (x, y, z)", new TextBox() { Name = "planarSlideBox" });
+                displacementCheck = Row(t, "Displacement criteria", new CheckBox() { Name = "displacementCheck", AutoSize = true });
+                displacementVectorCheck = Row(t, "Criteria as vector", new CheckBox() { Name = "displacementVectorCheck", AutoSize = true });
+                displacementBox = Row(t, "Max displacement", new TextBox() { Name = "displacementBox" });
+                displacementVectorBox = Row(t, "Max displacement (x, y, z)", new TextBox() { Name = "displacementVectorBox" });
+                foreach (Control c in t.Controls)
+                {
+                    c.Width = c is Label ? c.Width : 240;
+                }
+            }, (s, a) => Ok());
 
             foreach (TextBox b in new[] { loadCaseNameBox, magnitudeBox, directionBox, maxAngleBox, pinAxisBox, pinPointBox, linearSlideBox, planarSlideBox, displacementBox, displacementVectorBox })
             {
@@ -121,9 +121,6 @@ namespace LannoLix.UI
             constraintBox.SelectedIndexChanged += Changed;
             featureBox.SelectedIndexChanged += (s, a) => Select();
             loadCaseList.SelectedIndexChanged += (s, a) => Select();
-            addButton.Click += (s, a) => Add();
-            removeButton.Click += (s, a) => Remove();
-            okButton.Click += (s, a) => Ok();
 
             bLoading = true;
             featureBox.SelectedIndex = loadable.Count > 0 ? Math.Max(0, featureBox.Items.IndexOf(featureName)) : -1;
@@ -135,15 +132,6 @@ namespace LannoLix.UI
         private static T Copy<T>(T o)
         {
             return JsonConvert.DeserializeObject<T>(JsonConvert.SerializeObject(o));
-        }
-
-        private static T Row<T>(TableLayoutPanel t, string label, T c) where T : Control
-        {
-            t.Controls.Add(new Label() { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
-            t.Controls.Add(c);
-            c.Width = 240;
-            c.Tag = label;
-            return c;
         }
 
         private void Changed(object sender, EventArgs a)
@@ -205,53 +193,6 @@ namespace LannoLix.UI
             bLoading = false;
         }
 
-        private static string Text(double v)
-        {
-            return v.ToString(CultureInfo.InvariantCulture);
-        }
-
-        private static string Text(FrVector v)
-        {
-            return v == null ? "" : FormattableString.Invariant($"{v.x}, {v.y}, {v.z}");
-        }
-
-        private static bool Refuse(string message)
-        {
-            NXOpen.UI.GetUI().NXMessageBox.Show(TITLE, NXOpen.NXMessageBox.DialogType.Error, message);
-            return false;
-        }
-
-        private static bool Number(TextBox box, out double v)
-        {
-            return double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out v) || Refuse("Invalid " + box.Tag + ": '" + box.Text + "'.");
-        }
-
-        /// <summary>
-        /// Reads "x, y, z" from an enabled box (a disabled one gives null); bUnit scales it to a
-        /// unit vector and refuses a zero one.
-        /// </summary>
-        private static bool Vector(TextBox box, bool bUnit, out FrVector v)
-        {
-            v = null;
-            if (!box.Enabled)
-            {
-                return true;
-            }
-            string[] p = box.Text.Split(',');
-            double[] d = new double[3];
-            if (p.Length != 3 || !p.Select((s, i) => double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out d[i])).All(b => b))
-            {
-                return Refuse("Invalid " + box.Tag + ": '" + box.Text + "'.");
-            }
-            double len = bUnit ? Math.Sqrt(d[0] * d[0] + d[1] * d[1] + d[2] * d[2]) : 1;
-            if (len == 0)
-            {
-                return Refuse(box.Tag + " cannot be a zero vector.");
-            }
-            v = new FrVector(d[0] / len, d[1] / len, d[2] / len);
-            return true;
-        }
-
         /// <summary>
         /// Checks the shown fields and writes them into the dialog's copies; false (after telling
         /// the user) when one is empty or invalid.
@@ -263,21 +204,34 @@ namespace LannoLix.UI
                 return true;
             }
             string name = loadCaseNameBox.Text.Trim();
-            double magnitude = 0, angle = 0, disp = 0;
+            double magnitude, angle, disp;
             FrVector dir, axis, point, linear, planar, dispVector;
             if (curCase != null && name.Length == 0)
             {
-                return Refuse("A load case needs a name.");
+                return Refuse(TITLE, "A load case needs a name.");
             }
             if (curCase != null && name != curCase.name && names.Contains(name))
             {
-                return Refuse("Load case '" + name + "' already exists.");
+                return Refuse(TITLE, "Load case '" + name + "' already exists.");
             }
-            if (magnitudeBox.Enabled && !Number(magnitudeBox, out magnitude) || maxAngleBox.Enabled && !Number(maxAngleBox, out angle) || displacementBox.Enabled && !Number(displacementBox, out disp)
-                || !Vector(directionBox, true, out dir) || !Vector(pinAxisBox, true, out axis) || !Vector(pinPointBox, false, out point)
-                || !Vector(linearSlideBox, true, out linear) || !Vector(planarSlideBox, true, out planar) || !Vector(displacementVectorBox, false, out dispVector))
+            // A disabled box gives no value.
+            Func<TextBox, double> number = b => b.Enabled ? Number(b) : 0;
+            Func<TextBox, bool, FrVector> vector = (b, bUnit) => b.Enabled ? Vector(b, bUnit) : null;
+            try
             {
-                return false;
+                magnitude = number(magnitudeBox);
+                angle = number(maxAngleBox);
+                disp = number(displacementBox);
+                dir = vector(directionBox, true);
+                axis = vector(pinAxisBox, true);
+                point = vector(pinPointBox, false);
+                linear = vector(linearSlideBox, true);
+                planar = vector(planarSlideBox, true);
+                dispVector = vector(displacementVectorBox, false);
+            }
+            catch (FormatException ex)
+            {
+                return Refuse(TITLE, ex.Message);
             }
             if (curCase != null && name != curCase.name)
             {

@@ -1,11 +1,11 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
 using LannoLix.Core.Data.Features;
+using static LannoLix.UI.UIManufacturingConstraints;
 
 namespace LannoLix.UI
 {
@@ -75,56 +75,34 @@ namespace LannoLix.UI
             // Candidates: the body's model objects, the picked ones and the regions already set.
             List<string> candidates = objectMapper.Components.Values.Cast<NXOpen.NXObject>().Select(o => SiemensNXObjectMapper.GetFrustumFeatureId(o)).Concat(picked).Concat(edits.SelectMany(e => e.regions ?? new List<string>())).Distinct().ToList();
 
-            form = new Form() { Text = TITLE, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen };
-            var t = new TableLayoutPanel() { AutoSize = true, ColumnCount = 2, Padding = new Padding(8) };
-            featureList = Row(t, "Features", new ListBox() { Name = "featureList", Height = 100 });
-            featureList.Items.AddRange(edits.Select(e => e.node.name).ToArray());
-            var upButton = new Button() { Name = "upButton", Text = "Up" };
-            var downButton = new Button() { Name = "downButton", Text = "Down" };
-            Row(t, "Order", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { upButton, downButton });
-            inOptimizationCheck = Row(t, "In optimization", new CheckBox() { Name = "inOptimizationCheck", AutoSize = true });
-            spaceTypeBox = Row(t, "Space type", new ComboBox() { Name = "spaceTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
-            spaceTypeBox.Items.AddRange(SPACE_TYPES);
-            offsetBox = Row(t, "Offset distance", new TextBox() { Name = "offsetBox" });
-            autoFallOffCheck = Row(t, "Automatic fall-off", new CheckBox() { Name = "autoFallOffCheck", AutoSize = true });
-            profileBox = Row(t, "Fall-off profile", new TextBox() { Name = "profileBox" });
-            scaleBox = Row(t, "Fall-off scale", new TextBox() { Name = "scaleBox" });
-            regionList = Row(t, "Interface regions", new CheckedListBox() { Name = "regionList", Height = 100, CheckOnClick = true });
-            regionList.Items.AddRange(candidates.ToArray());
-            var okButton = new Button() { Name = "okButton", Text = "OK" };
-            var cancelButton = new Button() { Name = "cancelButton", Text = "Cancel", DialogResult = DialogResult.Cancel };
-            Row(t, "", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { okButton, cancelButton });
-            form.AcceptButton = okButton;
-            form.CancelButton = cancelButton;
-            form.Controls.Add(t);
-
+            form = Build(TITLE, t =>
+            {
+                featureList = Row(t, "Features", new ListBox() { Name = "featureList", Height = 100 });
+                featureList.Items.AddRange(edits.Select(e => e.node.name).ToArray());
+                var upButton = new Button() { Name = "upButton", Text = "Up" };
+                var downButton = new Button() { Name = "downButton", Text = "Down" };
+                Row(t, "Order", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { upButton, downButton });
+                upButton.Click += (s, a) => Move(-1);
+                downButton.Click += (s, a) => Move(1);
+                inOptimizationCheck = Row(t, "In optimization", new CheckBox() { Name = "inOptimizationCheck", AutoSize = true });
+                spaceTypeBox = Row(t, "Space type", new ComboBox() { Name = "spaceTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
+                spaceTypeBox.Items.AddRange(SPACE_TYPES);
+                offsetBox = Row(t, "Offset distance", new TextBox() { Name = "offsetBox" });
+                autoFallOffCheck = Row(t, "Automatic fall-off", new CheckBox() { Name = "autoFallOffCheck", AutoSize = true });
+                profileBox = Row(t, "Fall-off profile", new TextBox() { Name = "profileBox" });
+                scaleBox = Row(t, "Fall-off scale", new TextBox() { Name = "scaleBox" });
+                regionList = Row(t, "Interface regions", new CheckedListBox() { Name = "regionList", Height = 100, CheckOnClick = true });
+                regionList.Items.AddRange(candidates.ToArray());
+                foreach (Control c in t.Controls)
+                {
+                    c.Width = c is Label ? c.Width : 240;
+                }
+            }, (s, a) => Ok());
             featureList.SelectedIndexChanged += (s, a) => Select();
             autoFallOffCheck.CheckedChanged += (s, a) => scaleBox.Enabled = !autoFallOffCheck.Checked;
-            upButton.Click += (s, a) => Move(-1);
-            downButton.Click += (s, a) => Move(1);
-            okButton.Click += (s, a) => Ok();
 
             featureList.SelectedIndex = edits.Count > 0 ? first : -1;
             regionList.SelectedItem = regionName;
-        }
-
-        private static T Row<T>(TableLayoutPanel t, string label, T c) where T : Control
-        {
-            t.Controls.Add(new Label() { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
-            t.Controls.Add(c);
-            c.Width = 240;
-            c.Tag = label;
-            return c;
-        }
-
-        private static bool Number(TextBox box, out double v)
-        {
-            if (double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out v))
-            {
-                return true;
-            }
-            NXOpen.UI.GetUI().NXMessageBox.Show(TITLE, NXOpen.NXMessageBox.DialogType.Error, "Invalid " + box.Tag + ": '" + box.Text + "'.");
-            return false;
         }
 
         /// <summary>
@@ -133,19 +111,23 @@ namespace LannoLix.UI
         /// </summary>
         private bool Commit()
         {
-            double offset, scale = 0;
+            double offset, scale;
             if (cur == null)
             {
                 return true;
             }
-            if (!Number(offsetBox, out offset) || scaleBox.Enabled && !Number(scaleBox, out scale))
+            try
             {
-                return false;
+                offset = Number(offsetBox);
+                scale = scaleBox.Enabled ? Number(scaleBox) : 0;
+            }
+            catch (FormatException ex)
+            {
+                return Refuse(TITLE, ex.Message);
             }
             if (profileBox.Text.Trim().Length == 0)
             {
-                NXOpen.UI.GetUI().NXMessageBox.Show(TITLE, NXOpen.NXMessageBox.DialogType.Error, "The fall-off needs a profile.");
-                return false;
+                return Refuse(TITLE, "The fall-off needs a profile.");
             }
             cur.bInOptimization = inOptimizationCheck.Checked;
             cur.spaceType = (FrFeatureProperty.SpaceType)spaceTypeBox.SelectedIndex;
@@ -180,10 +162,10 @@ namespace LannoLix.UI
                 cur = edits[featureList.SelectedIndex];
                 inOptimizationCheck.Checked = cur.bInOptimization;
                 spaceTypeBox.SelectedIndex = (int)cur.spaceType;
-                offsetBox.Text = cur.offsetDistance.ToString(CultureInfo.InvariantCulture);
+                offsetBox.Text = Text(cur.offsetDistance);
                 autoFallOffCheck.Checked = cur.bAuto;
                 profileBox.Text = cur.profile;
-                scaleBox.Text = cur.scale.ToString(CultureInfo.InvariantCulture);
+                scaleBox.Text = Text(cur.scale);
                 scaleBox.Enabled = !cur.bAuto;
                 regionList.Enabled = cur.regions != null;
                 for (int i = 0; i < regionList.Items.Count; i++)

@@ -223,14 +223,27 @@ namespace LannoLix.UI
 
         internal static TextBox NumberBox(string name, double value)
         {
-            return new TextBox { Name = name, Width = 200, Text = value.ToString(CultureInfo.InvariantCulture) };
+            return new TextBox { Name = name, Width = 200, Text = Text(value) };
         }
 
         internal static TextBox VectorBox(string name, FrVector v)
         {
-            return new TextBox { Name = name, Width = 200, Text = v == null ? string.Empty : string.Join(", ", new[] { v.x, v.y, v.z }.Select(d => d.ToString(CultureInfo.InvariantCulture))) };
+            return new TextBox { Name = name, Width = 200, Text = Text(v) };
         }
 
+        internal static string Text(double d)
+        {
+            return d.ToString(CultureInfo.InvariantCulture);
+        }
+
+        internal static string Text(FrVector v)
+        {
+            return v == null ? string.Empty : string.Join(", ", new[] { v.x, v.y, v.z }.Select(Text));
+        }
+
+        /// <summary>
+        /// The refusal of box.
+        /// </summary>
         internal static FormatException Invalid(Control box)
         {
             return new FormatException(box.AccessibleName + " is not valid.");
@@ -283,9 +296,13 @@ namespace LannoLix.UI
             return SiemensNXObjectMapper.SetFrustumFeatureId(session.Parts.Work.Datums.CreateFixedDatumAxis(start, new Point3d(start.X + dir.x, start.Y + dir.y, start.Z + dir.z)));
         }
 
-        internal static void Refuse(string title, string message)
+        /// <summary>
+        /// Reports message; false, for the callers that return the refusal.
+        /// </summary>
+        internal static bool Refuse(string title, string message)
         {
             NXOpen.UI.GetUI().NXMessageBox.Show(title, NXMessageBox.DialogType.Error, message);
+            return false;
         }
     }
 }
