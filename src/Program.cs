@@ -920,6 +920,8 @@ public class Program
             theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Select_Optimization_Bodies", new MenuBar.MenuBarManager.ActionCallback(DesignSpaceCB));
 
             theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Manage_Design_Constraints", new MenuBar.MenuBarManager.ActionCallback(ManufacturingConstraintsCB));
+            theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Part_Symmetry", new MenuBar.MenuBarManager.ActionCallback(PartSymmetryCB));
+            theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Manage_Optimization_Features", new MenuBar.MenuBarManager.ActionCallback(ManageOptimizationFeaturesCB));
             theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Apply_Load_Cases", new MenuBar.MenuBarManager.ActionCallback(ManageLoadCasesCB));
             theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Apply_Acceleration", new MenuBar.MenuBarManager.ActionCallback(ManageGlobalLoadsCB));
             theUI.MenuBarManager.AddMenuAction("FRUSTUM_MVP_APP_ACTION_Setup_Optimization", new MenuBar.MenuBarManager.ActionCallback(SetupOptimizationCB));
