@@ -124,6 +124,7 @@ namespace LannoLix.Tests
             JToken loaded = body["shapes"]["children"].First(c => (string)c["name"] == "SIMPLE HOLE(4)");
             Assert.Equal(new[] { 0.0, 0, -100 }, loaded["loadCases"][0]["force"].ToObject<double[]>());
             Assert.Equal(0.25 * 25.4, (double)loaded["diameter"], 9);
+            Assert.Equal(new[] { "arc", "auto" }, loaded["blending"].ToObject<string[]>());
 
             JToken connection = spec["connections"].Single();
             Assert.Equal("BLOCK(1):BLOCK(2)", (string)connection["name"]);

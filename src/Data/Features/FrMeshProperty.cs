@@ -49,11 +49,11 @@ namespace LannoLix.Core.Data.Features {
 
 			if (falloff.bAuto)
 			{
-				dict.Add("blending", new Tuple<string, string>(falloff.profile, "auto"));
+				dict.Add("blending", new MapPair<string, string>(falloff.profile, "auto"));
 			}
 			else
 			{
-				dict.Add("blending", new Tuple<string, double>(falloff.profile, FrMath.RoundSignificant(units == Units.INCHES ? falloff.scale * 25.4 : falloff.scale, 12)));
+				dict.Add("blending", new MapPair<string, double>(falloff.profile, FrMath.RoundSignificant(units == Units.INCHES ? falloff.scale * 25.4 : falloff.scale, 12)));
 			}
 
 			return dict;
