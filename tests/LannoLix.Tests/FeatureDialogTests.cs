@@ -5,40 +5,16 @@ using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
 using LannoLix.Core.Data.Features;
-using LannoLix.UI;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LannoLix.Tests
 {
+    /// <summary>
+    /// The feature and load case dialogs on the sample part, each through the callback its menu action calls.
+    /// </summary>
     public class FeatureDialogTests
     {
-        /// <summary>
-        /// The sample part with its first body as the design space, saved as the body selection
-        /// leaves it, then read back by the callback's own Sync.
-        /// </summary>
-        private static FrAppState Open(out NXOpen.Part part)
-        {
-            part = TestSupport.OpenPart("sample.part.json");
-            var state = new FrAppState();
-            state.Sync(part);
-            state.Application.DesignSpace = new FrDesignSpace { designSpaceName = SiemensNXObjectMapper.SetFrustumFeatureId(part.Bodies.Cast<NXOpen.Body>().First()) };
-            state.Save(part);
-            state = new FrAppState();
-            state.Sync(part);
-            return state;
-        }
-
-        /// <summary>
-        /// A fresh state read back from what Save stored in the part.
-        /// </summary>
-        private static FrApp Reload(NXOpen.Part part)
-        {
-            var state = new FrAppState();
-            state.Sync(part);
-            return state.Application;
-        }
-
         private static void Click(Form form, string name)
         {
             TestSupport.Control<Button>(form, name).PerformClick();
@@ -47,11 +23,9 @@ namespace LannoLix.Tests
         [Fact]
         public void OptimizationFeaturesDialogWritesNodeSettingsAndOrder()
         {
-            NXOpen.Part part;
-            FrAppState state = Open(out part);
-            var dlg = new UIManageOptimizationFeatures(state.Application, string.Empty, string.Empty, state.ObjectMapper, true, null, null);
+            NXOpen.Part part = TestSupport.OpenDesigned();
             string moved = null;
-            int rc = TestSupport.Drive(() => dlg.Show(), form =>
+            TestSupport.Drive(() => TestSupport.Run("Manage_Optimization_Features"), form =>
             {
                 var list = TestSupport.Control<ListBox>(form, "featureList");
                 list.SelectedIndex = 1;
@@ -64,11 +38,8 @@ namespace LannoLix.Tests
                 Click(form, "upButton");
                 Click(form, "okButton");
             });
-            dlg.Dispose();
-            state.Save(part);
 
-            Assert.Equal(1, rc);
-            FrFeatureNode node = Reload(part).FeatureHierarchy.featureMap[moved];
+            FrFeatureNode node = TestSupport.Stored(part).FeatureHierarchy.featureMap[moved];
             Assert.Equal(0, node.order);
             Assert.True(node.bInOptimization);
             Assert.Equal(FrFeatureProperty.SpaceType.KEEP_IN, node.feature.geometry.spaceType);
@@ -80,12 +51,9 @@ namespace LannoLix.Tests
         [Fact]
         public void LoadCaseDialogWritesLoadsThatReachTheSolverJson()
         {
-            NXOpen.Part part;
-            FrAppState state = Open(out part);
-            FrApp app = state.Application;
-            var dlg = new UIManageLoadCases(app, state.ObjectMapper, string.Empty, string.Empty);
+            NXOpen.Part part = TestSupport.OpenDesigned();
             string feature = null;
-            int rc = TestSupport.Drive(() => dlg.Show(), form =>
+            TestSupport.Drive(() => TestSupport.Run("Apply_Load_Cases"), form =>
             {
                 feature = (string)TestSupport.Control<ComboBox>(form, "featureBox").SelectedItem;
                 Click(form, "addButton");
@@ -103,11 +71,8 @@ namespace LannoLix.Tests
                 TestSupport.Control<TextBox>(form, "displacementVectorBox").Text = "0.1, 0.2, 0.3";
                 Click(form, "okButton");
             });
-            dlg.Dispose();
-            state.Save(part);
 
-            Assert.Equal(1, rc);
-            FrApp saved = Reload(part);
+            FrApp saved = TestSupport.Stored(part);
             FrFeature f = saved.FeatureHierarchy.featureMap[feature].feature;
             Assert.Contains("Lift", saved.LoadCases);
             Assert.Contains("Lift", saved.loadCases);
@@ -115,6 +80,8 @@ namespace LannoLix.Tests
             Assert.Equal(new[] { 0, 0.6, 0.8 }, new[] { f.loadCases["Lift"].force.unitVector.x, f.loadCases["Lift"].force.unitVector.y, f.loadCases["Lift"].force.unitVector.z });
 
             // The solver spec as SetupOptimizationCB writes it, with the feature taking part.
+            FrAppState state = Program.FrustumApp;
+            FrApp app = state.Application;
             app.FeatureHierarchy.featureMap[feature].bInOptimization = true;
             string json = Path.Combine(Path.GetDirectoryName(part.FullPath), "model.spec.json");
             app.serializer.ExportAssemblySolverJson(json, new SiemensNXServer(state.ObjectMapper), app, true);
@@ -131,59 +98,23 @@ namespace LannoLix.Tests
         [Fact]
         public void LoadCaseWithoutNameIsRefusedAndNothingChanges()
         {
-            NXOpen.Part part;
-            FrAppState state = Open(out part);
-            FrApp app = state.Application;
-            string[] before = app.LoadCases.ToArray();
-            var dlg = new UIManageLoadCases(app, state.ObjectMapper, string.Empty, string.Empty);
-            var output = new StringWriter();
-            TextWriter stdout = Console.Out;
-            Console.SetOut(output);
+            NXOpen.Part part = TestSupport.OpenDesigned();
+            FrApp before = TestSupport.Stored(part);
             bool bStayedOpen = false;
-            int rc;
-            try
+            string printed = TestSupport.Drive(() => TestSupport.Run("Apply_Load_Cases"), form =>
             {
-                rc = TestSupport.Drive(() => dlg.Show(), form =>
-                {
-                    Click(form, "addButton");
-                    TestSupport.Control<TextBox>(form, "loadCaseNameBox").Text = " ";
-                    Click(form, "okButton");
-                    bStayedOpen = form.DialogResult == DialogResult.None;
-                    Click(form, "cancelButton");
-                });
-            }
-            finally
-            {
-                Console.SetOut(stdout);
-            }
-            dlg.Dispose();
-            state.Save(part);
-
-            Assert.Equal(2, rc);
-            Assert.True(bStayedOpen);
-            Assert.Contains("Load Cases: A load case needs a name.", output.ToString());
-            Assert.Equal(before, Reload(part).LoadCases);
-            Assert.All(app.FeatureHierarchy.nodeList, n => Assert.Equal(before, n.feature.loadCases.Keys));
-        }
-
-        [Fact]
-        public void LegendShowsResultTypeAndStepsAndClosesOnOk()
-        {
-            var dlg = new UIFEALegend("Maximum Stress", 250);
-            string title = null, top = null, middle = null, bottom = null;
-            int rc = TestSupport.Drive(() => dlg.Show(), form =>
-            {
-                title = form.Text;
-                top = TestSupport.Control<Label>(form, "stepLabel10").Text;
-                middle = TestSupport.Control<Label>(form, "stepLabel5").Text;
-                bottom = TestSupport.Control<Label>(form, "stepLabel0").Text;
+                Click(form, "addButton");
+                TestSupport.Control<TextBox>(form, "loadCaseNameBox").Text = " ";
                 Click(form, "okButton");
+                bStayedOpen = form.DialogResult == DialogResult.None;
+                Click(form, "cancelButton");
             });
-            dlg.Dispose();
 
-            Assert.Equal(1, rc);
-            Assert.Equal("Maximum Stress", title);
-            Assert.Equal(new[] { "250", "125", "0" }, new[] { top, middle, bottom });
+            Assert.True(bStayedOpen);
+            Assert.Contains("Load Cases: A load case needs a name.", printed);
+            FrApp after = TestSupport.Stored(part);
+            Assert.Equal(before.LoadCases, after.LoadCases);
+            Assert.All(after.FeatureHierarchy.nodeList, n => Assert.Equal(before.LoadCases, n.feature.loadCases.Keys));
         }
     }
 }

@@ -2,41 +2,15 @@ using System.Linq;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
-using LannoLix.UI;
 using Xunit;
 
 namespace LannoLix.Tests
 {
     /// <summary>
-    /// The model setup dialogs on the sample part, created and saved as their callbacks do.
+    /// The model setup dialogs on the sample part, each through the callback its menu action calls.
     /// </summary>
     public class ModelSetupDialogTests
     {
-        private NXOpen.Part part = TestSupport.OpenPart("sample.part.json");
-        private FrAppState state = new FrAppState();
-
-        /// <summary>
-        /// The state a fresh FrAppState reads back from the part.
-        /// </summary>
-        private FrApp Stored()
-        {
-            var back = new FrAppState();
-            back.Sync(part);
-            return back.Application;
-        }
-
-        /// <summary>
-        /// The first body is the design space, saved as the body selection leaves it; then the
-        /// callback's own Sync.
-        /// </summary>
-        private void Designed()
-        {
-            state.Sync(part);
-            state.Application.DesignSpace = new FrDesignSpace { designSpaceName = SiemensNXObjectMapper.SetFrustumFeatureId(part.Bodies.Cast<NXOpen.Body>().First()) };
-            state.Save(part);
-            state.Sync(part);
-        }
-
         private static void Set(Form f, string name, string text)
         {
             TestSupport.Control<Control>(f, name).Text = text;
@@ -51,33 +25,17 @@ namespace LannoLix.Tests
         public void SelectDesignSpaceStoresBodiesAndConnections()
         {
             // The copied face lies on the block; the cylinder stands apart from both.
+            NXOpen.Part part = TestSupport.OpenPart("sample.part.json");
             string[] ids = part.Bodies.Cast<NXOpen.Body>().Select(SiemensNXObjectMapper.GetFrustumFeatureId).ToArray();
-            int block = System.Array.IndexOf(ids, "BLOCK(1)"), cylinder = System.Array.IndexOf(ids, "CYLINDER(2)"), face = System.Array.IndexOf(ids, "COPY_FACE(10)");
-            state.Sync(part);
-            var dlg = new UISelectDesignSpace(state);
-            Assert.Equal(1, TestSupport.Drive(() => dlg.Show(), f =>
+            TestSupport.Drive(() => TestSupport.Run("Select_Optimization_Bodies"), f =>
             {
-                TestSupport.Control<ComboBox>(f, "bodyBox" + block).SelectedIndex = 1;
-                TestSupport.Control<ComboBox>(f, "bodyBox" + cylinder).SelectedIndex = 1;
-                TestSupport.Control<ComboBox>(f, "bodyBox" + face).SelectedIndex = 2;
+                TestSupport.Control<ComboBox>(f, "bodyBox" + System.Array.IndexOf(ids, "BLOCK(1)")).SelectedIndex = 1;
+                TestSupport.Control<ComboBox>(f, "bodyBox" + System.Array.IndexOf(ids, "CYLINDER(2)")).SelectedIndex = 1;
+                TestSupport.Control<ComboBox>(f, "bodyBox" + System.Array.IndexOf(ids, "COPY_FACE(10)")).SelectedIndex = 2;
                 Click(f, "okButton");
-            }));
-            dlg.Dispose();
-            FrApp app = state.Application;
-            foreach (FrDesignSpace ds in app.Bodies)
-            {
-                app.CurrentBody = ds.designSpaceName;
-                state.ClearDesignSpaceColor();
-            }
-            foreach (FrDesignSpace ds in app.Bodies.Where(b => !b.bSceneryBody))
-            {
-                app.CurrentBody = ds.designSpaceName;
-                state.SetDesignSpaceColor(false);
-                state.ObjectMapper.Synchronize(app, part);
-            }
-            state.Save(part);
+            });
 
-            FrApp stored = Stored();
+            FrApp stored = TestSupport.Stored(part);
             Assert.Equal(new[] { false, false, true }, new[] { "BLOCK(1)", "CYLINDER(2)", "COPY_FACE(10)" }.Select(id => stored.bodies[id].bSceneryBody));
             Assert.Equal(3, stored.bodies.Count);
             Assert.Equal(new[] { "BLOCK(1):COPY_FACE(10)" }, stored.connectionList);
@@ -87,9 +45,8 @@ namespace LannoLix.Tests
         [Fact]
         public void ManufacturingConstraintsStoresFiltersInOrder()
         {
-            Designed();
-            var dlg = new UIManufacturingConstraints(state.Application, string.Empty, string.Empty);
-            TestSupport.Drive(() => dlg.Show(), f =>
+            NXOpen.Part part = TestSupport.OpenDesigned();
+            TestSupport.Drive(() => TestSupport.Run("Manage_Design_Constraints"), f =>
             {
                 TestSupport.Control<CheckBox>(f, "extrudeBox").Checked = true;
                 Set(f, "extrudeVectorBox", "0, 0, 2");
@@ -104,10 +61,8 @@ namespace LannoLix.Tests
                 Click(f, "upButton");
                 Click(f, "okButton");
             });
-            dlg.Dispose();
-            state.Save(part);
 
-            FrManufacturingConstraints mc = Stored().ManufacturingConstraints;
+            FrManufacturingConstraints mc = TestSupport.Stored(part).ManufacturingConstraints;
             Assert.Equal(new[] { "Extrude Along a Vector", "Draft", "Self-Supporting" }, mc.filterSequence);
             Assert.Equal(1.0, mc.extrudeVector.z);
             Assert.IsAssignableFrom<NXOpen.DatumAxis>(SiemensNXObjectMapper.FindDatum(mc.extrudeVectorName));
@@ -120,18 +75,15 @@ namespace LannoLix.Tests
         [Fact]
         public void PartSymmetryAddsPlaneAndFilter()
         {
-            Designed();
-            var dlg = new UIPartSymmetry(state.Application);
-            TestSupport.Drive(() => dlg.Show(), f =>
+            NXOpen.Part part = TestSupport.OpenDesigned();
+            TestSupport.Drive(() => TestSupport.Run("Part_Symmetry"), f =>
             {
                 Set(f, "normalBox", "0, 3, 0");
                 Set(f, "pointBox", "1, 2.5, 3");
                 Click(f, "okButton");
             });
-            dlg.Dispose();
-            state.Save(part);
 
-            FrApp stored = Stored();
+            FrApp stored = TestSupport.Stored(part);
             FrSymmetry sym = stored.DesignSpace.symmetry.Single();
             Assert.Equal(new[] { 0.0, 1.0, 0.0, 2.5 }, new[] { sym.normal.x, sym.normal.y, sym.normal.z, sym.origin.y });
             Assert.Equal(1.0, ((NXOpen.DatumPlane)SiemensNXObjectMapper.FindDatum(sym.symmetryName)).Normal.Y, 12);
@@ -141,9 +93,8 @@ namespace LannoLix.Tests
         [Fact]
         public void GlobalLoadsStoresAccelerationAndTemperature()
         {
-            Designed();
-            var dlg = new UIManageGlobalLoads(state.Application);
-            TestSupport.Drive(() => dlg.Show(), f =>
+            NXOpen.Part part = TestSupport.OpenDesigned();
+            TestSupport.Drive(() => TestSupport.Run("Apply_Acceleration"), f =>
             {
                 TestSupport.Control<CheckBox>(f, "accelerationBox").Checked = true;
                 Set(f, "magnitudeBox", "9.81");
@@ -152,10 +103,8 @@ namespace LannoLix.Tests
                 Set(f, "temperatureBox", "120.5");
                 Click(f, "okButton");
             });
-            dlg.Dispose();
-            state.Save(part);
 
-            FrApp stored = Stored();
+            FrApp stored = TestSupport.Stored(part);
             Assert.True(stored.bUseAcceleration && stored.bUseGlobalTemp);
             Assert.Equal(new[] { 9.81, 0.0, 0.0, -1.0, 120.5 }, new[] { stored.acceleration.magnitude, stored.acceleration.unitVector.x, stored.acceleration.unitVector.y, stored.acceleration.unitVector.z, stored.temperature });
             Assert.IsAssignableFrom<NXOpen.DatumAxis>(SiemensNXObjectMapper.FindDatum(stored.acceleration.name));
@@ -164,11 +113,10 @@ namespace LannoLix.Tests
         [Fact]
         public void GlobalLoadsRefusesZeroDirection()
         {
-            Designed();
+            NXOpen.Part part = TestSupport.OpenDesigned();
             int datums = part.Datums.Cast<object>().Count();
-            var dlg = new UIManageGlobalLoads(state.Application);
             DialogResult afterOk = DialogResult.OK;
-            Assert.Equal(2, TestSupport.Drive(() => dlg.Show(), f =>
+            string printed = TestSupport.Drive(() => TestSupport.Run("Apply_Acceleration"), f =>
             {
                 TestSupport.Control<CheckBox>(f, "accelerationBox").Checked = true;
                 Set(f, "magnitudeBox", "9.81");
@@ -176,11 +124,13 @@ namespace LannoLix.Tests
                 Click(f, "okButton");
                 afterOk = f.DialogResult;
                 Click(f, "cancelButton");
-            }));
-            dlg.Dispose();
+            });
+
             Assert.Equal(DialogResult.None, afterOk);
-            Assert.False(state.Application.bUseAcceleration);
-            Assert.Null(state.Application.acceleration.unitVector);
+            Assert.Contains("Acceleration: Direction cannot be a zero direction.", printed);
+            FrApp stored = TestSupport.Stored(part);
+            Assert.False(stored.bUseAcceleration);
+            Assert.Null(stored.acceleration.unitVector);
             Assert.Equal(datums, part.Datums.Cast<object>().Count());
         }
     }

@@ -2,27 +2,39 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
-using LannoLix.Core.Data.Features;
 using LannoLix.UI;
 using Xunit;
 
 namespace LannoLix.Tests
 {
     /// <summary>
-    /// Setup Optimization after the licence check: export, info job, the dialog's run and the result bodies.
+    /// Setup Optimization: the licence refusal through its callback; behind the licence the export, info
+    /// job, the dialog's run and the result bodies, then the result commands through their callbacks.
     /// </summary>
     public class SetupOptimizationTests
     {
         [Fact]
-        public void RunMakesResultBodiesFromTheInput()
+        public void SetupWithoutLicenceChangesNothing()
+        {
+            NXOpen.Part part = TestSupport.OpenDesigned();
+            string stored = Program.FrustumApp.LoadFrustumAsUDO();
+            Assert.Equal("TopOpt License Check: Unable to validate TopOpt License", TestSupport.Run("Setup_Optimization").Trim());
+            Assert.False(Directory.Exists(Path.Combine(Path.GetDirectoryName(part.FullPath), "FrTemp")));
+            Assert.Empty(part.FacetedBodies.ToArray());
+            Assert.Equal(stored, Program.FrustumApp.LoadFrustumAsUDO());
+        }
+
+        [Fact]
+        public void RunMakesResultBodiesThatTheResultCommandsShow()
         {
             NXOpen.Part part;
-            FrAppState state;
             FrJob job;
-            UISetupOptimization dlg = Prepare(out part, out state, out job);
+            UISetupOptimization dlg = Prepare(out part, out job);
+            FrAppState state = Program.FrustumApp;
             int rc = TestSupport.Drive(() => dlg.Show(), form =>
             {
                 TestSupport.Control<TextBox>(form, "massReductionBox").Text = "0.5";
@@ -48,60 +60,77 @@ namespace LannoLix.Tests
             double f = 0.5, V = ext[0] * ext[1] * ext[2], L = ext.Max();
             double F = app.FeatureHierarchy.nodeList.SelectMany(n => n.feature.loadCases.Values).Max(lc => lc.force.magnitude);
             double stress = F * L / V / Math.Pow(f, 2.0 / 3);
-            string name = ds.designSpaceName;
-            NXOpen.Facet.FacetedBody[] bodies = part.FacetedBodies.ToArray();
-            NXOpen.Facet.FacetedBody topo = bodies.Single(b => b.Name == "TO_" + name);
-            Assert.Contains(bodies, b => b.Name == "TO_DISP_" + name);
-            Assert.Contains(bodies, b => b.Name == "TO_STRESS_" + name);
+            double displacement = stress / ds.material.MODULUS_OF_ELASTICITY * L * Math.Pow(f, 1.0 / 3);
+            string[] names = new[] { "TO_", "TO_DISP_", "TO_STRESS_" }.Select(n => n + ds.designSpaceName).ToArray();
+            NXOpen.Facet.FacetedBody topo = part.FacetedBodies.ToArray().Single(b => b.Name == names[0]);
             AssertNear(V * f, topo, "Volume");
             AssertNear(ds.material.MASS_DENSITY * V * f * 1e-9, topo, "Mass");
             AssertNear(stress, topo, "Max Stress");
-            AssertNear(stress / ds.material.MODULUS_OF_ELASTICITY * L * Math.Pow(f, 1.0 / 3) * 1000, topo, "Max Displacement");
+            AssertNear(displacement * 1000, topo, "Max Displacement");
+
+            // Each result command shows its own body, the others blanked, and its legend up to the maximum.
+            Assert.Equal("Maximum Displacement: " + displacement.ToString("G4", CultureInfo.InvariantCulture), Legend("Optimization_DM"));
+            Assert.Equal(new[] { names[1] }, Shown(part));
+            Assert.Equal("Maximum Stress: " + stress.ToString("G4", CultureInfo.InvariantCulture), Legend("Optimization_SM"));
+            Assert.Equal(new[] { names[2] }, Shown(part));
+            Assert.Equal("Maximum Stress: " + stress.ToString("G4", CultureInfo.InvariantCulture), Legend("Optimization_Legend"));
+
+            // The results survive saving: the reopened part rebuilds the state, and the result command shows them.
+            string copy = Path.Combine(Path.GetDirectoryName(part.FullPath), "reopened.part.json");
+            part.SaveStandInPart(copy);
+            part = NXOpen.Session.GetSession().Parts.OpenStandInPart(copy);
+            TestSupport.Run("Optimization_Result");
+            Assert.Equal(new[] { names[0] }, Shown(part));
+            Assert.Equal(names, part.FacetedBodies.ToArray().Select(b => b.Name).OrderBy(n => n.Length));
+            AssertNear(stress, part.FacetedBodies.ToArray().Single(b => b.Name == names[0]), "Max Stress");
+            Assert.Equal(stress, TestSupport.Stored(part).result.stressUpper, 6);
         }
 
         [Fact]
-        public void CancelRunsNothing()
+        public void HelpFileBesideTheAddInNamesEveryMenuButton()
         {
-            NXOpen.Part part;
-            FrAppState state;
-            FrJob job;
-            UISetupOptimization dlg = Prepare(out part, out state, out job);
-            int rc = TestSupport.Drive(() => dlg.Show(), form => TestSupport.Control<Button>(form, "cancelButton").PerformClick());
-            dlg.Dispose();
-            Assert.Equal(2, rc);
-            Assert.False(state.Application.bRunOptimization);
-            Assert.Null(state.Application.result);
+            string dir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
+            string help = File.ReadAllText(Path.Combine(dir, "Frustum TopOpt NX Help.pdf"));
+            MatchCollection labels = Regex.Matches(File.ReadAllText(Path.Combine(dir, "startup", "lannolix.men")), @"^\s*BUTTON \S+\s+LABEL (.+?)(\.\.\.)?\r?$", RegexOptions.Multiline);
+            Assert.Equal(12, labels.Count);
+            Assert.All(labels.Cast<Match>(), m => Assert.Contains("(" + m.Groups[1].Value + ":", help));
         }
 
-        // The sample part's block as design body with a 500 N load on its first feature, saved; then
-        // SetupOptimizationCB's steps after the licence check, up to the dialog it opens.
-        private static UISetupOptimization Prepare(out NXOpen.Part part, out FrAppState state, out FrJob job)
+        // Runs a result command that opens the legend; its title and top step, then OK.
+        private static string Legend(string action)
         {
-            part = TestSupport.OpenPart("sample.part.json");
-            state = new FrAppState();
-            state.Sync(part);
-            state.Application.DesignSpace = new FrDesignSpace { designSpaceName = SiemensNXObjectMapper.SetFrustumFeatureId(part.Bodies.Cast<NXOpen.Body>().First()) };
-            state.Save(part);
-            state.Sync(part);
-            FrFeatureNode loaded = state.Application.FeatureHierarchy.nodeList.First();
+            string shown = null;
+            TestSupport.Drive(() => TestSupport.Run(action), form =>
+            {
+                shown = form.Text + ": " + TestSupport.Control<Label>(form, "stepLabel10").Text;
+                TestSupport.Control<Button>(form, "okButton").PerformClick();
+            });
+            return shown;
+        }
+
+        private static string[] Shown(NXOpen.Part part)
+        {
+            return part.FacetedBodies.ToArray().Where(b => !b.IsBlanked).Select(b => b.Name).ToArray();
+        }
+
+        // The block made the design body through its callback with a 500 N load on its first feature;
+        // then SetupOptimizationCB's steps after the licence check, up to the dialog it opens.
+        private static UISetupOptimization Prepare(out NXOpen.Part part, out FrJob job)
+        {
+            part = TestSupport.OpenDesigned();
+            FrAppState state = Program.FrustumApp;
+            FrApp app = state.Application;
+            FrFeatureNode loaded = app.FeatureHierarchy.nodeList.First();
             loaded.bInOptimization = true;
             loaded.feature.loadCases.Add("Lift", new FrLoadCase { name = "Lift", force = new FrForce { magnitude = 500, unitVector = new FrVector(0, 0, -1) } });
-            state.Application.LoadCases.Add("Lift");
-            state.Save(part);
+            app.LoadCases.Add("Lift");
 
-            state = new FrAppState();
             state.Sync(part);
-            FrApp app = state.Application;
             foreach (FrDesignSpace body in app.Bodies.Where(b => !b.bSceneryBody))
             {
                 app.CurrentBody = body.designSpaceName;
                 state.SetDesignSpaceColor(false);
                 state.ObjectMapper.Synchronize(app, part);
-                if (app.LoadCases.Count > 0)
-                    continue;
-                foreach (FrFeatureNode node in app.FeatureHierarchy.nodeList.Where(n => !n.feature.loadCases.ContainsKey("Load Case 1")))
-                    node.feature.loadCases.Add("Load Case 1", new FrLoadCase { name = "Load Case 1" });
-                app.LoadCases.Add("Load Case 1");
             }
             var server = new SiemensNXServer(state.ObjectMapper);
             job = state.Job(new FileInfo(part.FullPath).DirectoryName + "\\FrTemp\\");

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Windows.Forms;
+using LannoLix.Core.Application;
 
 [assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
 
@@ -22,6 +23,58 @@ namespace LannoLix.Tests
             string path = Path.Combine(dir, name);
             File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "parts", name), path);
             return NXOpen.Session.GetSession().Parts.OpenStandInPart(path);
+        }
+
+        /// <summary>
+        /// Opens the sample part and makes its block the design body through the body dialog's callback.
+        /// </summary>
+        public static NXOpen.Part OpenDesigned()
+        {
+            NXOpen.Part part = OpenPart("sample.part.json");
+            Drive(() => Run("Select_Optimization_Bodies"), form =>
+            {
+                Control<ComboBox>(form, "bodyBox0").SelectedIndex = 1;
+                Control<Button>(form, "okButton").PerformClick();
+            });
+            return part;
+        }
+
+        /// <summary>
+        /// The state a fresh FrAppState reads back from the part.
+        /// </summary>
+        public static FrApp Stored(NXOpen.Part part)
+        {
+            var state = new FrAppState();
+            state.Sync(part);
+            return state.Application;
+        }
+
+        private static bool bStarted;
+
+        /// <summary>
+        /// Runs the callback that the menu action FRUSTUM_MVP_APP_ACTION_name is bound to, after
+        /// Program.Startup as the CAD session calls it; returns what it printed (the stand-in's
+        /// message box prints "title: message").
+        /// </summary>
+        public static string Run(string name)
+        {
+            if (!bStarted)
+            {
+                Program.Startup();
+                bStarted = true;
+            }
+            TextWriter console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(TextWriter.Synchronized(output));
+            try
+            {
+                NXOpen.UI.GetUI().MenuBarManager.Actions["FRUSTUM_MVP_APP_ACTION_" + name](new NXOpen.MenuBar.MenuButtonEvent());
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+            return output.ToString();
         }
 
         /// <summary>
