@@ -50,7 +50,8 @@ namespace LannoLix.Tests
             state.Save(part);
 
             // The solver stand-in keeps the body scaled to the fraction; its stress is the largest load
-            // over the mean cross-section V/L, grown by f^(-2/3), and its displacement stress/E*L*f^(1/3).
+            // over the mean cross-section V/L, grown by f^(-2/3), in Pa, and its displacement
+            // stress/E*L*f^(1/3), in m.
             FrApp app = state.Application;
             FrDesignSpace ds = app.Bodies.First(b => !b.bSceneryBody);
             app.CurrentBody = ds.designSpaceName;
@@ -59,8 +60,8 @@ namespace LannoLix.Tests
             double[] ext = { box[3] - box[0], box[4] - box[1], box[5] - box[2] };
             double f = 0.5, V = ext[0] * ext[1] * ext[2], L = ext.Max();
             double F = app.FeatureHierarchy.nodeList.SelectMany(n => n.feature.loadCases.Values).Max(lc => lc.force.magnitude);
-            double stress = F * L / V / Math.Pow(f, 2.0 / 3);
-            double displacement = stress / ds.material.MODULUS_OF_ELASTICITY * L * Math.Pow(f, 1.0 / 3);
+            double stress = F * L / V * 1e6 / Math.Pow(f, 2.0 / 3);
+            double displacement = stress / ds.material.MODULUS_OF_ELASTICITY * L * 1e-3 * Math.Pow(f, 1.0 / 3);
             string[] names = new[] { "TO_", "TO_DISP_", "TO_STRESS_" }.Select(n => n + ds.designSpaceName).ToArray();
             NXOpen.Facet.FacetedBody topo = part.FacetedBodies.ToArray().Single(b => b.Name == names[0]);
             AssertNear(V * f, topo, "Volume");
@@ -83,7 +84,7 @@ namespace LannoLix.Tests
             Assert.Equal(new[] { names[0] }, Shown(part));
             Assert.Equal(names, part.FacetedBodies.ToArray().Select(b => b.Name).OrderBy(n => n.Length));
             AssertNear(stress, part.FacetedBodies.ToArray().Single(b => b.Name == names[0]), "Max Stress");
-            Assert.Equal(stress, TestSupport.Stored(part).result.stressUpper, 6);
+            Assert.Equal(1, TestSupport.Stored(part).result.stressUpper / stress, 6);
         }
 
         [Fact]

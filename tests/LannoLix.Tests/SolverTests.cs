@@ -22,7 +22,7 @@ namespace LannoLix.Tests
             FrSerializer serializer = new FrSerializer(null);
             serializer.ExportLoggerConfigs(job);
             serializer.ExportRecipeJson(job.INPUT_RECIPE_FILE, FrTopologySolver.RECIPE_TEMPLATE, 7001);
-            File.WriteAllText(job.INPUT_JSON_FILE, "{\"fileVersion\": \"" + FrTopologySolver.FILE_VERSION + "\", \"material\": {\"density\": 7850, \"youngsModulus\": 200000, \"yieldStress\": 250}, " +
+            File.WriteAllText(job.INPUT_JSON_FILE, "{\"fileVersion\": \"" + FrTopologySolver.FILE_VERSION + "\", \"material\": {\"density\": 7850, \"youngsModulus\": 2e11, \"yieldStress\": 2.5e8}, " +
                 "\"optimalityCriteria\": {\"type\": \"desiredVolume\", \"volumeFraction\": 0.6}, \"shapes\": {\"type\": \"group\", \"children\": [" +
                 "{\"type\": \"mesh\", \"meshPath\": \"model-0.stl\"}, {\"name\": \"load\", \"loadCases\": [{\"force\": [0, 0, -500]}]}]}}");
             if (bMesh)

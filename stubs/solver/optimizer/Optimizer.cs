@@ -74,20 +74,22 @@ static class Optimizer
                 if (crit == null)
                     continue;
                 double E = Value(mat.Element("youngsModulus")), L = ext[i].Max(), A = vol[i] / L;
-                // The largest load case as one force over the mean cross-section A: forces, moments
-                // over the length, pressure on A and enforced displacements through the stiffness E*A/L.
+                // The largest load case as one force (N) over the mean cross-section A (mm2): forces,
+                // moments over the length, pressure (Pa) on A and enforced displacements through the
+                // stiffness E*A/L; the material is in SI units, the geometry in mm.
                 double F = bodies[i].Element("shapes").Element("children").Elements().SelectMany(c => (c.Element("loadCases")?.Elements() ?? Enumerable.Empty<XElement>()).Select((lc, k) => new
                 {
                     k,
-                    f = Norm(lc.Element("force")) + Norm(lc.Element("forceBearing")) + Norm(lc.Element("moment")) / L + ((double?)lc.Element("pressure") ?? 0) * A + Norm(lc.Element("displacement")) * E * A / L
+                    f = Norm(lc.Element("force")) + Norm(lc.Element("forceBearing")) + Norm(lc.Element("moment")) / L + ((double?)lc.Element("pressure") ?? 0) * A * 1e-6 + Norm(lc.Element("displacement")) * E * A / L * 1e-6
                 })).GroupBy(x => x.k, x => x.f).Select(g => g.Sum()).DefaultIfEmpty(0).Max();
-                double s0 = F / A;
+                double s0 = F / A * 1e6;
                 double f = (double?)crit.Element("volumeFraction") ?? (double?)crit.Element("fraction") ?? (crit.Element("limitValue") != null ? Math.Pow((double)crit.Element("limitValue") * s0 / Value(mat.Element("yieldStress")), 1.5) : 1);
                 if (f < fMin[i])
                     Console.WriteLine("Warning: volume fraction " + Num(f) + " of body " + i + " is below its minimum " + Num(fMin[i]) + ", which is kept");
                 keep[i] = f = Math.Min(1, Math.Max(f, fMin[i]));
-                // Kept body scaled by cbrt(f): the cross-section shrinks by f^(2/3), the length by f^(1/3).
-                double stress = s0 / Math.Pow(f, 2.0 / 3), disp = stress / E * L * Math.Pow(f, 1.0 / 3);
+                // Kept body scaled by cbrt(f): the cross-section shrinks by f^(2/3), the length by f^(1/3);
+                // stress in Pa, displacement in m.
+                double stress = s0 / Math.Pow(f, 2.0 / 3), disp = stress / E * L * 1e-3 * Math.Pow(f, 1.0 / 3);
                 solution.Add(i + "\t" + Num(f) + "\t" + Num(disp) + "\t" + Num(stress) + "\t" + mesh[i]);
                 results.Add(new KeyValuePair<string, string>(Path.Combine(output, name + "-body" + i + "-results.json"), "{\"maximum\": {\"displacementUpper\": " + disp.ToString(FLOAT) + ", \"stressUpper\": " + stress.ToString(FLOAT) + "}}"));
                 mass += Value(mat.Element("density")) * vol[i] * f * 1e-9;
