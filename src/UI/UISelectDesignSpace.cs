@@ -32,8 +32,28 @@ namespace LannoLix.UI
         {
             this.appState = appState;
             Part part = Session.GetSession().Parts.Work;
-            foreach (Body b in part.Bodies)
-                bodies.Add(b);
+            if (SiemensNXObjectMapper.IsAssembly())
+            {
+                // An assembly's solid bodies are the occurrences in its components, walked as the
+                // mapper walks them.
+                Tag tag = Tag.Null;
+                UFSession uf = UFSession.GetUFSession();
+                while (true)
+                {
+                    uf.Obj.CycleTypedObjsInPart(Session.GetSession().Parts.Display.Tag, UFConstants.UF_solid_type, ref tag);
+                    if (tag == Tag.Null)
+                        break;
+                    int type, subtype;
+                    uf.Obj.AskTypeAndSubtype(tag, out type, out subtype);
+                    if (subtype == 0)
+                        bodies.Add((NXObject)NXOpen.Utilities.NXObjectManager.Get(tag));
+                }
+            }
+            else
+            {
+                foreach (Body b in part.Bodies)
+                    bodies.Add(b);
+            }
             foreach (FacetedBody b in part.FacetedBodies)
                 bodies.Add(b);
             form = Build("Select Optimization Bodies", t =>

@@ -43,6 +43,23 @@ namespace LannoLix.Tests
         }
 
         [Fact]
+        public void SelectDesignSpaceConnectsTouchingComponentBodies()
+        {
+            NXOpen.Part part = TestSupport.OpenPart("assembly.part.json");
+            TestSupport.Drive(() => TestSupport.Run("Select_Optimization_Bodies"), f =>
+            {
+                TestSupport.Control<ComboBox>(f, "bodyBox0").SelectedIndex = 1;
+                TestSupport.Control<ComboBox>(f, "bodyBox1").SelectedIndex = 1;
+                Click(f, "okButton");
+            });
+
+            FrApp stored = TestSupport.Stored(part);
+            Assert.Equal(new[] { "BLOCK(1):BLOCK(2)" }, stored.connectionList);
+            Assert.All(stored.bodies.Values, ds => Assert.True(ds.isComponent));
+            Assert.Contains("BLOCK(1):BLOCK(2)", stored.bodyFeatures["BLOCK(2)"].featureMap.Keys);
+        }
+
+        [Fact]
         public void ManufacturingConstraintsStoresFiltersInOrder()
         {
             NXOpen.Part part = TestSupport.OpenDesigned();
