@@ -27,8 +27,8 @@ namespace NXOpen
 
     public class NXException : Exception
     {
-        internal NXException(string message) : base(message) { ErrorCode = 1; }
-        public int ErrorCode { get; }
+        internal NXException(string message) : base(message) { }
+        public int ErrorCode => 1;
     }
 
     public static class Update
@@ -36,7 +36,7 @@ namespace NXOpen
         public enum Option { Now }
     }
 
-    public enum Sense { Forward, Reverse }
+    public enum Sense { Forward }
 
     /// <summary>
     /// Any object of the session; it gets a unique tag when made.
@@ -65,12 +65,12 @@ namespace NXOpen
         internal readonly List<AttributeInformation> attributes = new List<AttributeInformation>();
         internal int number;
 
-        internal virtual string Kind => GetType().Name.ToUpperInvariant();
+        internal virtual string Kind => null;
         public virtual string JournalIdentifier => Kind + "(" + number + ")";
         public string Name { get; internal set; } = string.Empty;
         public NXObject Prototype { get; internal set; }
         public bool IsOccurrence => Prototype != null;
-        public Assemblies.Component OwningComponent { get; internal set; }
+        internal Assemblies.Component component;
 
         /// <summary>
         /// Triangles (nine coordinates each) of the object's geometry at the given chord tolerance, or null.

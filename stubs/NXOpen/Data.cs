@@ -22,11 +22,11 @@ namespace NXOpen
     {
         static readonly string[] table =
         {
-            "MilliMeter,Length,1e-3,mm", "Inch,Length,0.0254,in", "CubicMilliMeter,Volume,1e-9,mm", "CubicInch,Volume,1.6387064e-5,in",
-            "Kilogram,Mass,1,mm", "PoundMass,Mass,0.45359237,in", "KilogramPerCubicMeter,Mass Density,1,",
+            "MilliMeter,Length,1e-3,mm", "Inch,Length,0.0254,in", "CubicMilliMeter,Volume,1e-9,", "CubicInch,Volume,1.6387064e-5,",
+            "Kilogram,Mass,1,", "PoundMass,Mass,0.45359237,", "KilogramPerCubicMeter,Mass Density,1,",
             "KilogramPerCubicMilliMeter,Mass Density,1e9,mm", "PoundMassPerCubicInch,Mass Density,27679.9047102,in",
             "Pascals,Pressure,1,", "MilliNewtonPerSquareMilliMeter,Pressure,1e3,mm", "PoundForcePerSquareInch,Pressure,6894.75729317,in",
-            "Hertz,Frequency,1,mm in"
+            "Hertz,Frequency,1,"
         };
 
         readonly List<Tuple<Unit, string>> units = new List<Tuple<Unit, string>>();
@@ -39,16 +39,11 @@ namespace NXOpen
                 units.Add(Tuple.Create(new Unit { Name = r[0], measure = r[1], toSI = double.Parse(r[2], CultureInfo.InvariantCulture) }, r[3]));
         }
 
-        public Unit FindObject(string name) => units.FirstOrDefault(u => u.Item1.Name == name)?.Item1 ?? throw new NXException("No unit " + name);
+        public Unit FindObject(string name) => units.First(u => u.Item1.Name == name).Item1;
 
-        public Unit GetBase(string measure) => units.FirstOrDefault(u => u.Item1.measure == measure && u.Item2.Split(' ').Contains(system))?.Item1 ?? throw new NXException("No measure " + measure);
+        public Unit GetBase(string measure) => units.First(u => u.Item1.measure == measure && u.Item2 == system).Item1;
 
-        public double Convert(Unit from, Unit to, double value)
-        {
-            if (from.measure != to.measure)
-                throw new NXException("Units " + from.Name + " and " + to.Name + " measure different things");
-            return value * from.toSI / to.toSI;
-        }
+        public double Convert(Unit from, Unit to, double value) => value * from.toSI / to.toSI;
     }
 
     public class PhysicalMaterial : NXObject
@@ -64,7 +59,7 @@ namespace NXOpen
         readonly JObject json;
         internal PropertyTable(JObject j) { json = j; }
 
-        public double GetDoublePropertyValue(string name) => (double?)json["properties"]?[name] ?? throw new NXException("No material property " + name);
+        public double GetDoublePropertyValue(string name) => (double)json["properties"][name];
 
         public Fields.ScalarFieldWrapper GetScalarFieldWrapperPropertyValue(string name) => new Fields.ScalarFieldWrapper(json["tables"]?[name]);
     }
@@ -111,13 +106,12 @@ namespace NXOpen.Fields
 
         internal FieldTable(JToken t)
         {
-            var temps = t["temperature"].ToObject<double[]>();
-            temperature = new FieldVariable(temps, t["min"] == null ? temps.First() : (double?)t["min"], t["max"] == null ? temps.Last() : (double?)t["max"]);
-            value = new FieldVariable(t["values"].ToObject<double[]>(), null, null);
+            temperature = new FieldVariable(t["temperature"].ToObject<double[]>());
+            value = new FieldVariable(t["values"].ToObject<double[]>());
         }
 
         public FieldEvaluator GetFieldEvaluator() => new FieldEvaluator(temperature, value);
-        public double[] GetData(FieldVariable variable) => (double[])variable.data.Clone();
+        public double[] GetData(FieldVariable variable) => variable.data;
     }
 
     public class FieldEvaluator
@@ -128,25 +122,23 @@ namespace NXOpen.Fields
         public FieldVariable[] GetIndependentVariables() => new[] { independent };
     }
 
+    /// <summary>
+    /// A tabulated variable, bounded by its first and last value.
+    /// </summary>
     public class FieldVariable
     {
         public class Bounds
         {
-            public bool IsMinimumDefined { get; internal set; }
-            public bool IsMaximumDefined { get; internal set; }
-            public double MinimumValue { get; internal set; }
-            public double MaximumValue { get; internal set; }
+            internal double[] data;
+            public bool IsMinimumDefined => true;
+            public bool IsMaximumDefined => true;
+            public double MinimumValue => data.First();
+            public double MaximumValue => data.Last();
         }
 
         internal readonly double[] data;
-
-        internal FieldVariable(double[] d, double? min, double? max)
-        {
-            data = d;
-            VariableBounds = new Bounds { IsMinimumDefined = min.HasValue, MinimumValue = min ?? 0, IsMaximumDefined = max.HasValue, MaximumValue = max ?? 0 };
-        }
-
-        public Bounds VariableBounds { get; }
+        internal FieldVariable(double[] d) { data = d; }
+        public Bounds VariableBounds => new Bounds { data = data };
     }
 }
 
@@ -159,18 +151,15 @@ namespace NXOpen.UserDefinedObjects
 
     public class UserDefinedClassManager
     {
-        readonly Dictionary<string, UserDefinedClass> classes = new Dictionary<string, UserDefinedClass>();
-
-        public UserDefinedClass CreateUserDefinedObjectClass(string className, string friendlyName) =>
-            classes.TryGetValue(className, out var c) ? c : classes[className] = new UserDefinedClass { name = className };
+        public UserDefinedClass CreateUserDefinedObjectClass(string className, string friendlyName) => new UserDefinedClass { name = className };
     }
 
     public class UserDefinedObject : NXObject
     {
         internal string className;
-        internal string[] strings = new string[0];
-        public void SetStrings(string[] strings) { this.strings = (string[])strings.Clone(); }
-        public string[] GetStrings() => (string[])strings.Clone();
+        internal string[] strings;
+        public void SetStrings(string[] strings) { this.strings = strings; }
+        public string[] GetStrings() => strings;
     }
 
     public class UserDefinedObjectManager

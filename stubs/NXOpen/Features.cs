@@ -14,15 +14,13 @@ namespace NXOpen
 
     public class Expression
     {
-        string rhs;
         internal Expression(double value, Unit units = null) { Value = value; Units = units; }
         public double Value { get; private set; }
         public Unit Units { get; }
 
         public string RightHandSide
         {
-            get { return rhs ?? Value.ToString(System.Globalization.CultureInfo.InvariantCulture); }
-            set { rhs = value; Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); }
+            set { Value = double.Parse(value, System.Globalization.CultureInfo.InvariantCulture); }
         }
     }
 
@@ -50,7 +48,7 @@ namespace NXOpen.Features
         public bool Suppressed => (bool?)spec["suppressed"] ?? false;
         public string FeatureType => Kind;
         public Point3d Location => V3.Of(spec["location"] ?? spec["origin"] ?? spec["center"], new V3());
-        public virtual string GetFeatureName() => Name != string.Empty ? Name : JournalIdentifier;
+        public virtual string GetFeatureName() => JournalIdentifier;
 
         internal virtual IEnumerable<Func<double, double[]>> FaceMeshes() => Enumerable.Empty<Func<double, double[]>>();
         internal virtual IEnumerable<Tuple<V3, V3>> EdgeEnds() => Enumerable.Empty<Tuple<V3, V3>>();
@@ -97,7 +95,7 @@ namespace NXOpen.Features
         /// <summary>
         /// Corner i: bit 0 along the length, bit 1 along the width, bit 2 along the height.
         /// </summary>
-        V3 C(int i) => V3.Of(spec["origin"], new V3()) + ((i & 1) * Size(0)) * X + (((i >> 1) & 1) * Size(1)) * Y + ((i >> 2) * Size(2)) * Z;
+        V3 C(int i) => Location + ((i & 1) * Size(0)) * X + (((i >> 1) & 1) * Size(1)) * Y + ((i >> 2) * Size(2)) * Z;
 
         internal override IEnumerable<Func<double, double[]>> FaceMeshes() => quads.Select(q => (Func<double, double[]>)(tol => Tess.Quad(C(q[0]), C(q[1]), C(q[2]), C(q[3]))));
 
@@ -320,8 +318,8 @@ namespace NXOpen.Features
 
         public NXObject Commit()
         {
-            foreach (var f in SelectFeature.items.Where(f => f.body != null))
-                f.body.Color = SpecifyColor == OperationType.ByObject && Color != null ? Color.index : f.body.baseColor;
+            foreach (var f in SelectFeature.items)
+                f.body.Color = SpecifyColor == OperationType.ByObject ? Color.index : f.body.baseColor;
             return null;
         }
     }

@@ -21,7 +21,6 @@ namespace NXOpen
         public static implicit operator Point3d(V3 v) => new Point3d(v.X, v.Y, v.Z);
         public static implicit operator Vector3d(V3 v) => new Vector3d(v.X, v.Y, v.Z);
         public static implicit operator V3(Point3d p) => new V3(p.X, p.Y, p.Z);
-        public static implicit operator V3(Vector3d v) => new V3(v.X, v.Y, v.Z);
         public static V3 Of(JToken t, V3 dflt) => t == null ? dflt : new V3((double)t[0], (double)t[1], (double)t[2]);
         public JArray Json() => new JArray(X, Y, Z);
     }
@@ -142,7 +141,7 @@ namespace NXOpen
             using (var w = new BinaryWriter(File.Create(path)))
             {
                 var h = new byte[80];
-                System.Text.Encoding.ASCII.GetBytes(header ?? string.Empty, 0, Math.Min(80, (header ?? string.Empty).Length), h, 0);
+                System.Text.Encoding.ASCII.GetBytes(header, 0, Math.Min(80, header.Length), h, 0);
                 w.Write(h);
                 w.Write((uint)(t.Count / 9));
                 for (int i = 0; i + 9 <= t.Count; i += 9)
@@ -204,7 +203,7 @@ namespace NXOpen
         internal List<Features.Feature> features = new List<Features.Feature>();
         internal bool sheet;
         internal int baseColor = 87;
-        public override string JournalIdentifier => IsOccurrence ? "COMPONENT " + OwningComponent.Name + " 1 " + Prototype.JournalIdentifier : features[0].JournalIdentifier;
+        public override string JournalIdentifier => IsOccurrence ? "COMPONENT " + component.Name + " 1 " + Prototype.JournalIdentifier : features[0].JournalIdentifier;
         public bool IsSheetBody => sheet;
         public bool IsSolidBody => !sheet;
         public Features.Feature[] GetFeatures() => features.ToArray();

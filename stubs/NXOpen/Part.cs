@@ -6,9 +6,8 @@
 //   "units": "mm" | "inch",
 //   "materials": [ { "name": "Steel", "type": "Isotropic" | "Orthotropic",
 //       "properties": { "MassDensity": 7.85e-6, "YoungsModulus": 2.0e8, "PoissonsRatio": 0.29, "Yield": 2.5e5, ... },
-//       "tables": { "YoungsModulus": { "temperature": [20, 200], "values": [2.0e8, 1.85e8], "min": 20, "max": 200 } } } ],
-//       (a table's temperature bounds default to its first and last temperature; null leaves a bound undefined)
-//   "features": [ in model order; "id" is the number in the journal identifier (default: the next free one)
+//       "tables": { "YoungsModulus": { "temperature": [20, 200], "values": [2.0e8, 1.85e8] } } } ],
+//   "features": [ in model order; "id" is the number in the journal identifier
 //     { "type": "BLOCK", "origin": [x, y, z], "size": [length, width, height], "xDirection": [..], "yDirection": [..] },
 //     { "type": "CYLINDER", "origin": [..], "direction": [..], "diameter": d, "height": h },
 //     { "type": "SPHERE", "center": [..], "diameter": d },
@@ -116,31 +115,22 @@ namespace NXOpen
         }
 
         /// <summary>
-        /// Removes an object; a body goes with its features, a feature that made a body with the body,
-        /// a hole with its package.
+        /// Removes an object; a body goes with its features, a feature that made a body with the body.
         /// </summary>
         internal void Delete(TaggedObject o)
         {
             var gone = new List<TaggedObject> { o };
-            if (o is Feature f && f.body != null && f.body.features[0] == f)
+            if (o is Feature f && f.body.features[0] == f)
                 o = f.body;
             if (o is Body b)
             {
                 gone.Add(b);
                 gone.AddRange(b.features);
-                gone.AddRange(occurrences.Where(x => x.Prototype == b));
-            }
-            else if (o is BodyFeature bf && (bf.package ?? bf as HolePackage) != null)
-            {
-                var hp = bf.package ?? (HolePackage)bf;
-                gone.AddRange(Features.items.Where(x => x == hp || (x as BodyFeature)?.package == hp));
             }
             foreach (var g in gone)
             {
                 Bodies.items.Remove(g as Body);
-                occurrences.Remove(g as Body);
                 Features.items.Remove(g as Feature);
-                (g as Feature)?.body?.features.Remove((Feature)g);
                 FacetedBodies.items.Remove(g as FacetedBody);
                 Datums.items.Remove(g as NXObject);
                 Utilities.NXObjectManager.Remove(g);
@@ -160,7 +150,7 @@ namespace NXOpen
             MaterialManager.PhysicalMaterials.items.AddRange(materials.Select(m => new PhysicalMaterial { json = (JObject)m, Name = (string)m["name"] }));
             foreach (JObject e in j["features"] ?? new JArray())
             {
-                var f = AddFeature(e, (int?)e["id"] ?? next);
+                var f = AddFeature(e, (int)e["id"]);
                 Apply(f, e);
                 Apply(f is HolePackage ? Features.items.Last() : (NXObject)f.body, e[f is HolePackage ? "hole" : "body"]);
                 foreach (JProperty p in e["faceStates"] ?? new JObject())
@@ -168,7 +158,7 @@ namespace NXOpen
             }
             foreach (var e in j["facetedBodies"] ?? new JArray())
             {
-                var fb = new FacetedBody { triangles = e["triangles"].ToObject<double[]>(), number = (int?)e["id"] ?? next };
+                var fb = new FacetedBody { triangles = e["triangles"].ToObject<double[]>(), number = (int)e["id"] };
                 next = Math.Max(next, fb.number + 1);
                 FacetedBodies.items.Add(fb);
                 Apply(fb, e);
@@ -176,9 +166,9 @@ namespace NXOpen
             foreach (var e in j["datums"] ?? new JArray())
             {
                 var m = e["orientation"]?.ToObject<double[]>();
-                var d = (string)e["type"] == "DATUM_AXIS" ? (NXObject)new DatumAxis { Origin = V3.Of(e["origin"], new V3()), Direction = V3.Of(e["direction"], new V3()) } :
-                    new DatumPlane { Origin = V3.Of(e["origin"], new V3()), Orientation = new Matrix3x3 { Xx = m[0], Xy = m[1], Xz = m[2], Yx = m[3], Yy = m[4], Yz = m[5], Zx = m[6], Zy = m[7], Zz = m[8] } };
-                d.number = (int?)e["id"] ?? next;
+                var d = (string)e["type"] == "DATUM_AXIS" ? (NXObject)new DatumAxis { origin = V3.Of(e["origin"], new V3()), direction = V3.Of(e["direction"], new V3()) } :
+                    new DatumPlane { origin = V3.Of(e["origin"], new V3()), Orientation = new Matrix3x3 { Xx = m[0], Xy = m[1], Xz = m[2], Yx = m[3], Yy = m[4], Yz = m[5], Zx = m[6], Zy = m[7], Zz = m[8] } };
+                d.number = (int)e["id"];
                 next = Math.Max(next, d.number + 1);
                 Datums.items.Add(d);
                 Apply(d, e);
@@ -187,12 +177,12 @@ namespace NXOpen
                 UserDefinedObjectManager.udos.Add(new UserDefinedObjects.UserDefinedObject { className = (string)e["class"], strings = e["strings"].ToObject<string[]>() });
             foreach (var e in j["components"] ?? new JArray())
             {
-                ComponentAssembly.RootComponent = ComponentAssembly.RootComponent ?? new Assemblies.Component { Name = Path.GetFileName(path) };
+                ComponentAssembly.RootComponent = ComponentAssembly.RootComponent ?? new Assemblies.Component();
                 var c = new Assemblies.Component { Name = (string)e["name"] };
                 foreach (var id in e["bodies"])
                 {
                     var proto = Bodies.FindObject((string)id);
-                    occurrences.Add(new Body { Prototype = proto, OwningComponent = c, features = proto.features, sheet = proto.sheet, Color = proto.Color, baseColor = proto.baseColor });
+                    occurrences.Add(new Body { Prototype = proto, component = c, features = proto.features, sheet = proto.sheet, Color = proto.Color, baseColor = proto.baseColor });
                 }
             }
         }
@@ -271,12 +261,12 @@ namespace NXOpen
                 ["features"] = features,
                 ["facetedBodies"] = new JArray(FacetedBodies.items.Select(b => State(b, new JObject { ["id"] = b.number, ["triangles"] = new JArray(b.triangles) }))),
                 ["datums"] = new JArray(Datums.items.Select(d => State(d, d is DatumAxis a ?
-                    new JObject { ["type"] = "DATUM_AXIS", ["id"] = d.number, ["origin"] = ((V3)a.Origin).Json(), ["direction"] = ((V3)a.Direction).Json() } :
-                    new JObject { ["type"] = "DATUM_PLANE", ["id"] = d.number, ["origin"] = ((V3)((DatumPlane)d).Origin).Json(), ["orientation"] = Elements(((DatumPlane)d).Orientation) }))),
+                    new JObject { ["type"] = "DATUM_AXIS", ["id"] = d.number, ["origin"] = a.origin.Json(), ["direction"] = a.direction.Json() } :
+                    new JObject { ["type"] = "DATUM_PLANE", ["id"] = d.number, ["origin"] = ((DatumPlane)d).origin.Json(), ["orientation"] = Elements(((DatumPlane)d).Orientation) }))),
                 ["udos"] = new JArray(UserDefinedObjectManager.udos.Select(u => new JObject { ["class"] = u.className, ["strings"] = new JArray(u.strings) })),
             };
             if (ComponentAssembly.RootComponent != null)
-                j["components"] = new JArray(occurrences.GroupBy(o => o.OwningComponent).Select(g => new JObject { ["name"] = g.Key.Name, ["bodies"] = new JArray(g.Select(o => o.Prototype.JournalIdentifier)) }));
+                j["components"] = new JArray(occurrences.GroupBy(o => o.component).Select(g => new JObject { ["name"] = g.Key.Name, ["bodies"] = new JArray(g.Select(o => o.Prototype.JournalIdentifier)) }));
             File.WriteAllText(path ?? FullPath, j.ToString(Formatting.Indented));
         }
 
@@ -303,16 +293,15 @@ namespace NXOpen
 
     public class DatumAxis : DisplayableObject
     {
+        internal V3 origin, direction;
         internal override string Kind => "DATUM_AXIS";
-        public Point3d Origin { get; internal set; }
-        public Vector3d Direction { get; internal set; }
     }
 
     public class DatumPlane : DisplayableObject
     {
+        internal V3 origin;
         internal Matrix3x3 Orientation;
         internal override string Kind => "DATUM_PLANE";
-        public Point3d Origin { get; internal set; }
         public Vector3d Normal => new Vector3d(Orientation.Zx, Orientation.Zy, Orientation.Zz);
     }
 
@@ -322,23 +311,22 @@ namespace NXOpen
 
         public DatumAxis CreateFixedDatumAxis(Point3d start, Point3d end)
         {
-            var a = new DatumAxis { Origin = start, Direction = ((V3)end - start).Unit(), number = part.NextNumber() };
+            var a = new DatumAxis { origin = start, direction = ((V3)end - start).Unit(), number = part.NextNumber() };
             items.Add(a);
             return a;
         }
 
         public DatumPlane CreateFixedDatumPlane(Point3d origin, Matrix3x3 orientation)
         {
-            var p = new DatumPlane { Origin = origin, Orientation = orientation, number = part.NextNumber() };
+            var p = new DatumPlane { origin = origin, Orientation = orientation, number = part.NextNumber() };
             items.Add(p);
             return p;
         }
     }
 
-    public class NXMatrix : NXObject
+    public class NXMatrix
     {
-        internal static Matrix3x3 Identity => new Matrix3x3 { Xx = 1, Yy = 1, Zz = 1 };
-        public Matrix3x3 Element { get; internal set; } = Identity;
+        public Matrix3x3 Element { get; internal set; } = new Matrix3x3 { Xx = 1, Yy = 1, Zz = 1 };
     }
 
     public class NXMatrixCollection
@@ -363,24 +351,14 @@ namespace NXOpen
         }
     }
 
-    public class NXColor : NXObject
+    public class NXColor
     {
         internal int index;
     }
 
-    /// <summary>
-    /// The palette: colours 1 to 216.
-    /// </summary>
     public class ColorCollection
     {
-        readonly Dictionary<int, NXColor> colors = new Dictionary<int, NXColor>();
-
-        public NXColor Find(int index)
-        {
-            if (index < 1 || index > 216)
-                throw new NXException("No colour " + index);
-            return colors.TryGetValue(index, out var c) ? c : colors[index] = new NXColor { index = index };
-        }
+        public NXColor Find(int index) => new NXColor { index = index };
     }
 
     public class View
@@ -415,16 +393,16 @@ namespace NXOpen
 
     public class ScRuleFactory
     {
-        public FaceDumbRule CreateRuleFaceDumb(Face[] faces) => new FaceDumbRule { faces = (Face[])faces.Clone() };
+        public FaceDumbRule CreateRuleFaceDumb(Face[] faces) => new FaceDumbRule { faces = faces };
     }
 
     public class ScCollector
     {
-        internal SelectionIntentRule[] rules = new SelectionIntentRule[0];
-        public void ReplaceRules(SelectionIntentRule[] rules, bool createRulesWoUpdate) { this.rules = (SelectionIntentRule[])rules.Clone(); }
+        internal SelectionIntentRule[] rules;
+        public void ReplaceRules(SelectionIntentRule[] rules, bool createRulesWoUpdate) { this.rules = rules; }
     }
 
-    public class SmartObject : DisplayableObject
+    public class SmartObject : NXObject
     {
         public enum UpdateOption { WithinModeling }
     }
@@ -460,34 +438,18 @@ namespace NXOpen
         public void DeletePoint(Point point) { Utilities.NXObjectManager.Remove(point); }
     }
 
-    public class Direction : SmartObject
-    {
-        public Vector3d Vector { get; internal set; }
-    }
+    public class Direction : SmartObject { }
 
-    /// <summary>
-    /// The face normal at the point's triangle.
-    /// </summary>
     public class DirectionCollection
     {
-        public Direction CreateDirection(Face face, Point point, Sense sense, SmartObject.UpdateOption option)
-        {
-            var t = face.Mesh(0.01);
-            V3 a = new V3(t[0], t[1], t[2]);
-            var n = (new V3(t[3], t[4], t[5]) - a).Cross(new V3(t[6], t[7], t[8]) - a).Unit();
-            return new Direction { Vector = sense == Sense.Forward ? n : -1 * n };
-        }
+        public Direction CreateDirection(Face face, Point point, Sense sense, SmartObject.UpdateOption option) => new Direction();
     }
 
-    public class Axis : SmartObject
-    {
-        public Point Point { get; internal set; }
-        public Direction Direction { get; internal set; }
-    }
+    public class Axis : SmartObject { }
 
     public class AxisCollection
     {
-        public Axis CreateAxis(Point point, Direction direction, SmartObject.UpdateOption option) => new Axis { Point = point, Direction = direction };
+        public Axis CreateAxis(Point point, Direction direction, SmartObject.UpdateOption option) => new Axis();
     }
 
     public class ExpressionCollection
@@ -497,7 +459,7 @@ namespace NXOpen
 
     public class ObjectGeneralPropertiesBuilder : Builder
     {
-        internal ObjectGeneralPropertiesBuilder(NXObject[] objects) { SelectedObjects = (NXObject[])objects.Clone(); }
+        internal ObjectGeneralPropertiesBuilder(NXObject[] objects) { SelectedObjects = objects; }
         public NXObject[] SelectedObjects { get; }
         public string Name { get; set; }
 
@@ -514,7 +476,7 @@ namespace NXOpen
         public ObjectGeneralPropertiesBuilder CreateObjectGeneralPropertiesBuilder(NXObject[] objects) => new ObjectGeneralPropertiesBuilder(objects);
     }
 
-    public class Group : DisplayableObject
+    public class Group : NXObject
     {
         internal List<NXObject> members = new List<NXObject>();
     }
@@ -525,7 +487,7 @@ namespace NXOpen
     }
 
     /// <summary>
-    /// Action 3 dissolves the group, keeping its members.
+    /// Dissolves the group (action 3), keeping its members.
     /// </summary>
     public class GroupBuilder : Builder
     {
@@ -535,8 +497,7 @@ namespace NXOpen
 
         public NXObject Commit()
         {
-            if (ActionType == 3 && GroupInAction.Value != null)
-                Utilities.NXObjectManager.Remove(GroupInAction.Value);
+            Utilities.NXObjectManager.Remove(GroupInAction.Value);
             return null;
         }
     }
@@ -550,17 +511,17 @@ namespace NXOpen
 
     /// <summary>
     /// Imports a file (binary STL, in millimetres) as one faceted body, placed by the destination
-    /// point and matrix, optionally inside a new named group.
+    /// point and matrix, inside a new named group.
     /// </summary>
     public class PartImporter : Builder
     {
         public enum LayerOptionType { Work }
         public enum DestinationCoordinateSystemSpecificationType { Work }
         readonly Part part;
-        NXObject[] committed = new NXObject[0];
+        NXObject[] committed;
         internal PartImporter(Part p) { part = p; }
         public string FileName { get; set; }
-        public double Scale { get; set; } = 1;
+        public double Scale { get; set; }
         public bool CreateNamedGroup { get; set; }
         public bool ImportViews { get; set; }
         public bool ImportCamObjects { get; set; }
@@ -572,7 +533,7 @@ namespace NXOpen
         public NXObject Commit()
         {
             var t = Stl.Read(FileName, Scale * (part.PartUnits == BasePart.Units.Inches ? 1 / 25.4 : 1));
-            var m = DestinationCoordinateSystem?.Element ?? NXMatrix.Identity;
+            var m = DestinationCoordinateSystem.Element;
             V3 o = DestinationPoint, x = new V3(m.Xx, m.Xy, m.Xz), y = new V3(m.Yx, m.Yy, m.Yz), z = new V3(m.Zx, m.Zy, m.Zz);
             for (int i = 0; i < t.Length; i += 3)
             {
@@ -581,11 +542,11 @@ namespace NXOpen
             }
             var body = new FacetedBody { triangles = t, number = part.NextNumber() };
             part.FacetedBodies.items.Add(body);
-            committed = CreateNamedGroup ? new NXObject[] { new Group { Name = Path.GetFileNameWithoutExtension(FileName), members = { body } }, body } : new NXObject[] { body };
+            committed = new NXObject[] { new Group { Name = Path.GetFileNameWithoutExtension(FileName), members = { body } }, body };
             return committed[0];
         }
 
-        public NXObject[] GetCommittedObjects() => (NXObject[])committed.Clone();
+        public NXObject[] GetCommittedObjects() => committed;
     }
 }
 
@@ -598,13 +559,13 @@ namespace NXOpen.Facet
     }
 
     /// <summary>
-    /// Reads a binary STL file into one faceted body in the part's units.
+    /// Reads a binary STL file in millimetres into one faceted body in the part's units.
     /// </summary>
     public class STLImportBuilder : Builder
     {
         public enum FacetBodyTypes { Single }
         public enum AngularToleranceTypes { FaceAngleTolerance }
-        public enum STLFileUnitsTypes { Millimeters, Inches }
+        public enum STLFileUnitsTypes { Millimeters }
         readonly Part part;
         internal STLImportBuilder(Part p) { part = p; }
         public FacetBodyTypes FacetBodyType { get; set; }
@@ -614,8 +575,7 @@ namespace NXOpen.Facet
 
         public NXObject Commit()
         {
-            double mm = STLFileUnits == STLFileUnitsTypes.Inches ? 25.4 : 1;
-            var body = new FacetedBody { triangles = Stl.Read(File, part.PartUnits == BasePart.Units.Inches ? mm / 25.4 : mm), number = part.NextNumber() };
+            var body = new FacetedBody { triangles = Stl.Read(File, part.PartUnits == BasePart.Units.Inches ? 1 / 25.4 : 1), number = part.NextNumber() };
             part.FacetedBodies.items.Add(body);
             return body;
         }

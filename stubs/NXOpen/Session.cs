@@ -1,5 +1,5 @@
 // Stand-in for the CAD system's API: the session and UI singletons, message box on the console,
-// licences (always refused), undo marks, deletion, display changes, STL export and the menu registry.
+// licences (always refused), deletion, display changes, STL export and the menu registry.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,14 +8,12 @@ namespace NXOpen
 {
     public class Session
     {
-        public struct UndoMarkId { internal int id; }
+        public struct UndoMarkId { }
         public enum MarkVisibility { Invisible, Visible }
         public enum LibraryUnloadOption { AtTermination }
         public class LicenseReservationToken { }
 
         static Session session;
-        readonly Dictionary<int, string> marks = new Dictionary<int, string>();
-        int lastMark;
 
         public static Session GetSession() => session ?? (session = new Session());
 
@@ -28,14 +26,13 @@ namespace NXOpen
         public LicenseManager LicenseManager { get; } = new LicenseManager();
         public LogFile LogFile { get; } = new LogFile();
 
-        public UndoMarkId SetUndoMark(MarkVisibility visibility, string name)
-        {
-            marks[++lastMark] = name;
-            return new UndoMarkId { id = lastMark };
-        }
+        /// <summary>
+        /// The stand-in keeps no undo history.
+        /// </summary>
+        public UndoMarkId SetUndoMark(MarkVisibility visibility, string name) => new UndoMarkId();
 
-        public void SetUndoMarkName(UndoMarkId mark, string name) { marks[mark.id] = name; }
-        public void DeleteUndoMark(UndoMarkId mark, string name) { marks.Remove(mark.id); }
+        public void SetUndoMarkName(UndoMarkId mark, string name) { }
+        public void DeleteUndoMark(UndoMarkId mark, string name) { }
 
         /// <summary>
         /// Exports here leave no faceted faces or edges behind, so there is nothing to release.
@@ -85,7 +82,7 @@ namespace NXOpen
     {
         static readonly Dictionary<string, string> options = new Dictionary<string, string> { ["NX_MaterialPartAttributeTitleAlias"] = "Material" };
 
-        public string GetUtf8stringValue(string name) => options.TryGetValue(name, out var v) ? v : throw new NXException("No option " + name);
+        public string GetUtf8stringValue(string name) => options[name];
     }
 
     /// <summary>
@@ -120,7 +117,7 @@ namespace NXOpen
 
         public void BlankObjects(DisplayableObject[] objects)
         {
-            foreach (var o in objects.Where(x => x != null))
+            foreach (var o in objects)
                 o.IsBlanked = true;
         }
 
@@ -134,13 +131,13 @@ namespace NXOpen
     /// <summary>
     /// Sets the colour and translucency given on the objects it is applied to.
     /// </summary>
-    public class DisplayModification : IDisposable
+    public class DisplayModification
     {
         int? color, translucency;
         public bool ApplyToAllFaces { get; set; }
         public bool ApplyToOwningParts { get; set; }
-        public int NewColor { get { return color ?? 0; } set { color = value; } }
-        public int NewTranslucency { get { return translucency ?? 0; } set { translucency = value; } }
+        public int NewColor { set { color = value; } }
+        public int NewTranslucency { set { translucency = value; } }
 
         public void Apply(DisplayableObject[] objects)
         {
@@ -177,7 +174,7 @@ namespace NXOpen
 
         public NXObject Commit()
         {
-            Stl.Write(OutputFile, "STL export", ExportSelectionBlock.items.SelectMany(o => o.Mesh(0.08) ?? new double[0]).ToList());
+            Stl.Write(OutputFile, "STL export", ExportSelectionBlock.items.SelectMany(o => o.Mesh(0.08)).ToList());
             return null;
         }
     }
@@ -198,7 +195,6 @@ namespace NXOpen.MenuBar
         public delegate int ExitMenuApplication();
         public delegate CallbackStatus ActionCallback(MenuButtonEvent buttonEvent);
 
-        public string ApplicationName { get; private set; }
         public InitializeMenuApplication InitializeApplication { get; private set; }
         public EnterMenuApplication EnterApplication { get; private set; }
         public ExitMenuApplication ExitApplication { get; private set; }
@@ -206,7 +202,6 @@ namespace NXOpen.MenuBar
 
         public void RegisterApplication(string name, InitializeMenuApplication initialize, EnterMenuApplication enter, ExitMenuApplication exit, bool supportsUndo, bool supportsOpenPart, bool supportsNewPart)
         {
-            ApplicationName = name;
             InitializeApplication = initialize;
             EnterApplication = enter;
             ExitApplication = exit;

@@ -32,32 +32,29 @@ namespace NXOpen.UF
         /// </summary>
         public void AskBoundingBox(Tag obj, double[] boundingBox)
         {
-            var m = ((NXObject)NXObjectManager.Get(obj)).Mesh(0.01) ?? throw new NXException("Object has no geometry");
-            Array.Copy(Tess.Box(m), boundingBox, 6);
+            Array.Copy(Tess.Box(((NXObject)NXObjectManager.Get(obj)).Mesh(0.01)), boundingBox, 6);
         }
     }
 
     /// <summary>
-    /// Binary STL files: triangles are gathered under a handle and written on closing.
+    /// Binary STL files in the part's units: triangles are gathered under a handle and written on closing.
     /// </summary>
     public class UFStd
     {
         public struct StlError { }
 
-        readonly Dictionary<IntPtr, Tuple<string, string, List<double>, double>> files = new Dictionary<IntPtr, Tuple<string, string, List<double>, double>>();
+        readonly Dictionary<IntPtr, Tuple<string, string, List<double>>> files = new Dictionary<IntPtr, Tuple<string, string, List<double>>>();
         int last;
 
         public void OpenBinaryStlFile(string fileName, bool convertToMillimeters, string header, out IntPtr fileHandle)
         {
             fileHandle = new IntPtr(++last);
-            bool inch = Session.GetSession().Parts.Work.PartUnits == BasePart.Units.Inches;
-            files[fileHandle] = Tuple.Create(fileName, header, new List<double>(), convertToMillimeters && inch ? 25.4 : 1);
+            files[fileHandle] = Tuple.Create(fileName, header, new List<double>());
         }
 
         void Put(IntPtr file, Tag body, double tolerance)
         {
-            var f = files[file];
-            f.Item3.AddRange(((NXObject)NXObjectManager.Get(body)).Mesh(tolerance).Select(x => x * f.Item4));
+            files[file].Item3.AddRange(((NXObject)NXObjectManager.Get(body)).Mesh(tolerance));
         }
 
         public void PutSolidInStlFile(IntPtr file, Tag csys, Tag body, double minEdgeLength, double maxEdgeLength, double facetTolerance, out int numTriangles, out StlError[] errors)
@@ -93,19 +90,18 @@ namespace NXOpen.UF
         public void AskTypeAndSubtype(Tag obj, out int type, out int subtype)
         {
             var o = NXObjectManager.Get(obj);
-            type = o is Body || o is Face || o is Edge ? UFConstants.UF_solid_type : o is Features.Feature ? 205 : o is FacetedBody ? 139 : 0;
-            subtype = o is Face ? 2 : o is Edge ? 3 : 0;
+            type = o is Body ? UFConstants.UF_solid_type : o is Features.Feature ? 205 : 0;
+            subtype = 0;
         }
 
         /// <summary>
-        /// Walks the part's objects of a type; solids are its own bodies and the occurrences in its components.
+        /// Walks the part's solids: its own bodies and the occurrences in its components.
         /// </summary>
         public void CycleTypedObjsInPart(Tag part, int type, ref Tag obj)
         {
             var p = (Part)NXObjectManager.Get(part);
             var protos = p.occurrences.Select(o => o.Prototype).ToList();
-            var all = p.Bodies.Where(b => !protos.Contains(b)).Concat(p.occurrences).Cast<NXObject>().Concat(p.Features).Concat(p.FacetedBodies)
-                .Where(o => { AskTypeAndSubtype(o.Tag, out int t, out int s); return t == type; }).Select(o => o.Tag).ToList();
+            var all = p.Bodies.Where(b => !protos.Contains(b)).Concat(p.occurrences).Select(o => o.Tag).ToList();
             int i = all.IndexOf(obj);
             obj = i + 1 < all.Count ? all[i + 1] : Tag.Null;
         }
