@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
+using static LannoLix.UI.UIManufacturingConstraints;
 
 namespace LannoLix.UI
 {
@@ -20,7 +21,6 @@ namespace LannoLix.UI
         private FrJob job;
         private Dictionary<int, Dictionary<string, double>> info;
         private Form form;
-        private TableLayoutPanel table;
         private ComboBox typeBox;
         private TextBox massReductionBox;
         private TextBox safetyFactorBox;
@@ -42,42 +42,37 @@ namespace LannoLix.UI
             FrOptimizationSetup os = app.OptimizationSetup;
             info = os.preprocess(job);
 
-            form = new Form { Text = TITLE, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen };
-            table = new TableLayoutPanel { ColumnCount = 2, AutoSize = true, Padding = new Padding(8) };
-            form.Controls.Add(table);
+            form = Build(TITLE, t =>
+            {
+                typeBox = Row(t, "Optimization type", new ComboBox { Name = "optimizationTypeBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 });
+                typeBox.Items.AddRange(Enum.GetNames(typeof(FrOptimizationSetup.OptimizationType)));
+                typeBox.SelectedIndex = os.optimizationType;
+                massReductionBox = Row(t, "Mass reduction (volume fraction kept)", NumberBox("massReductionBox", os.massReduction));
+                safetyFactorBox = Row(t, "Material safety factor", NumberBox("materialSafetyFactorBox", os.materialSafetyFactor));
+                modalFrequencyBox = Row(t, "Modal frequency (Hz)", NumberBox("modalFrequencyBox", os.minModalFrequency));
+                resolutionBox = Row(t, "Resolution", NumberBox("resolutionBox", os.resolution));
+                runTimeBox = Row(t, "Approximate run time (min)", NumberBox("approxRunTimeBox", os.approxRunTime));
+                featureSizeBox = Row(t, "Minimum feature size", NumberBox("minFeatureSizeBox", os.minFeatureSize));
 
-            typeBox = new ComboBox { Name = "optimizationTypeBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 260 };
-            typeBox.Items.AddRange(Enum.GetNames(typeof(FrOptimizationSetup.OptimizationType)));
-            typeBox.SelectedIndex = os.optimizationType;
-            AddRow("Optimization type", typeBox);
-            massReductionBox = AddBox("Mass reduction (volume fraction kept)", "massReductionBox", os.massReduction);
-            safetyFactorBox = AddBox("Material safety factor", "materialSafetyFactorBox", os.materialSafetyFactor);
-            modalFrequencyBox = AddBox("Modal frequency (Hz)", "modalFrequencyBox", os.minModalFrequency);
-            resolutionBox = AddBox("Resolution", "resolutionBox", os.resolution);
-            runTimeBox = AddBox("Approximate run time (min)", "approxRunTimeBox", os.approxRunTime);
-            featureSizeBox = AddBox("Minimum feature size", "minFeatureSizeBox", os.minFeatureSize);
+                // The info job's figures, per body index and for all bodies (GLOBAL_INFO).
+                foreach (KeyValuePair<int, Dictionary<string, double>> body in info)
+                {
+                    string who = body.Key == FrSerializer.GLOBAL_INFO ? "All bodies" : "Body " + body.Key;
+                    foreach (KeyValuePair<string, double> figure in body.Value)
+                    {
+                        if (figure.Key == "designSpaceVolumeMm3")
+                            Row(t, who + ": design space volume (mm³)", new Label { Text = Text(figure.Value), AutoSize = true });
+                        else if (figure.Key == "minimumVolumeFraction")
+                            Row(t, who + ": minimum volume fraction", new Label { Text = Text(figure.Value), AutoSize = true });
+                    }
+                }
+            }, Run);
+            // The accept button runs the job.
+            Button runButton = (Button)form.AcceptButton;
+            runButton.Name = "runButton";
+            runButton.Text = "Run";
             typeBox.SelectedIndexChanged += (s, e) => ShowTypeFields();
             ShowTypeFields();
-
-            // The info job's figures, per body index and for all bodies (GLOBAL_INFO).
-            foreach (KeyValuePair<int, Dictionary<string, double>> body in info)
-            {
-                string who = body.Key == FrSerializer.GLOBAL_INFO ? "All bodies" : "Body " + body.Key;
-                foreach (KeyValuePair<string, double> figure in body.Value)
-                {
-                    if (figure.Key == "designSpaceVolumeMm3")
-                        AddRow(who + ": design space volume (mm³)", new Label { Text = figure.Value.ToString(CultureInfo.InvariantCulture), AutoSize = true });
-                    else if (figure.Key == "minimumVolumeFraction")
-                        AddRow(who + ": minimum volume fraction", new Label { Text = figure.Value.ToString(CultureInfo.InvariantCulture), AutoSize = true });
-                }
-            }
-
-            Button runButton = new Button { Name = "runButton", Text = "Run" };
-            Button cancelButton = new Button { Name = "cancelButton", Text = "Cancel", DialogResult = DialogResult.Cancel };
-            runButton.Click += Run;
-            form.AcceptButton = runButton;
-            form.CancelButton = cancelButton;
-            AddRow(runButton, cancelButton);
         }
 
         /// <summary>
@@ -96,24 +91,6 @@ namespace LannoLix.UI
             form.Dispose();
         }
 
-        private void AddRow(Control left, Control right)
-        {
-            table.Controls.Add(left);
-            table.Controls.Add(right);
-        }
-
-        private void AddRow(string label, Control control)
-        {
-            AddRow(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left }, control);
-        }
-
-        private TextBox AddBox(string label, string name, double value)
-        {
-            TextBox box = new TextBox { Name = name, Width = 260, Text = value.ToString(CultureInfo.InvariantCulture) };
-            AddRow(label, box);
-            return box;
-        }
-
         // Mass reduction serves the types that write a volume fraction, the safety factor the
         // stress type and the frequency the tuning type.
         private void ShowTypeFields()
@@ -124,20 +101,23 @@ namespace LannoLix.UI
             modalFrequencyBox.Enabled = type == (int)FrOptimizationSetup.OptimizationType.NATURAL_FREQUENCY_TUNING;
         }
 
-        private static bool Parse(TextBox box, out double value)
-        {
-            return double.TryParse(box.Text, NumberStyles.Float, CultureInfo.InvariantCulture, out value);
-        }
-
         private void Run(object sender, EventArgs e)
         {
             double massReduction, safetyFactor, modalFrequency, runTime, featureSize;
             int resolution;
-            if (!Parse(massReductionBox, out massReduction) || !Parse(safetyFactorBox, out safetyFactor) || !Parse(modalFrequencyBox, out modalFrequency)
-                || !Parse(runTimeBox, out runTime) || !Parse(featureSizeBox, out featureSize)
-                || !int.TryParse(resolutionBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out resolution))
+            try
             {
-                NXOpen.UI.GetUI().NXMessageBox.Show(TITLE, NXOpen.NXMessageBox.DialogType.Error, "Please enter valid numbers.");
+                massReduction = Number(massReductionBox);
+                safetyFactor = Number(safetyFactorBox);
+                modalFrequency = Number(modalFrequencyBox);
+                runTime = Number(runTimeBox);
+                featureSize = Number(featureSizeBox);
+                if (!int.TryParse(resolutionBox.Text, NumberStyles.Integer, CultureInfo.InvariantCulture, out resolution))
+                    throw Invalid(resolutionBox);
+            }
+            catch (FormatException ex)
+            {
+                Refuse(TITLE, ex.Message);
                 return;
             }
             FrOptimizationSetup os = app.OptimizationSetup;
