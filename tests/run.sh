@@ -4,6 +4,7 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build tests/LannoLix.Tests -nologo -v q
+dotnet build stubs/NXHost -nologo -v q
 bash stubs/solver/install.sh
 export MONO_IOMAP=all
 run=()
