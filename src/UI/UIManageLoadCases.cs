@@ -12,7 +12,8 @@ namespace LannoLix.UI
 {
     /// <summary>
     /// Edits the current body's load cases (add, rename, remove) and, for a chosen feature and
-    /// load case, the load, the feature's constraint and its displacement criteria.
+    /// load case, the load, the feature's constraint and its displacement criteria; the Body row
+    /// picks another body.
     /// </summary>
     public class UIManageLoadCases
     {
@@ -59,28 +60,11 @@ namespace LannoLix.UI
         public UIManageLoadCases(FrApp app, SiemensNXObjectMapper objectMapper, string featureName, string loadCaseName)
         {
             this.app = app;
-            names = new List<string>(app.LoadCases);
-            origin = new List<string>(names);
-            edits = new List<Edit>();
-            foreach (FrFeatureNode node in app.FeatureHierarchy.nodeList)
-            {
-                FrFeature f = node.feature;
-                var e = new Edit() { node = node, eConstraintType = f.eConstraintType, constraint = Copy(f.constraint), bEnableDisplacementCriteria = f.bEnableDisplacementCriteria, bEnableDisplacementVector = f.bEnableDisplacementVector, displacementCriteria = f.displacementCriteria, displacementVector = Copy(f.displacementVector) };
-                foreach (string n in names)
-                {
-                    e.loadCases[n] = f.loadCases.ContainsKey(n) ? Copy(f.loadCases[n]) : new FrLoadCase() { name = n };
-                }
-                edits.Add(e);
-            }
-            // Connections and the empty placeholder carry no loads.
-            loadable = edits.Where(e => e.node.feature.eType != FrFeature.FeatureType.eCONNECTION && e.node.feature.eType != FrFeature.FeatureType.eEMPTY).ToList();
-
             form = Build(TITLE, t =>
             {
+                BodyRow(t, app, Apply, () => Load(string.Empty, string.Empty));
                 featureBox = Row(t, "Feature", new ComboBox() { Name = "featureBox", DropDownStyle = ComboBoxStyle.DropDownList });
-                featureBox.Items.AddRange(loadable.Select(e => e.node.name).ToArray());
                 loadCaseList = Row(t, "Load cases", new ListBox() { Name = "loadCaseList", Height = 80 });
-                loadCaseList.Items.AddRange(names.ToArray());
                 var addButton = new Button() { Name = "addButton", Text = "Add" };
                 var removeButton = new Button() { Name = "removeButton", Text = "Remove" };
                 Row(t, "", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { addButton, removeButton });
@@ -107,7 +91,13 @@ namespace LannoLix.UI
                 {
                     c.Width = c is Label ? c.Width : 240;
                 }
-            }, (s, a) => Ok());
+            }, (s, a) =>
+            {
+                if (Apply())
+                {
+                    form.DialogResult = DialogResult.OK;
+                }
+            });
 
             foreach (TextBox b in new[] { loadCaseNameBox, magnitudeBox, directionBox, maxAngleBox, pinAxisBox, pinPointBox, linearSlideBox, planarSlideBox, displacementBox, displacementVectorBox })
             {
@@ -122,9 +112,41 @@ namespace LannoLix.UI
             featureBox.SelectedIndexChanged += (s, a) => Select();
             loadCaseList.SelectedIndexChanged += (s, a) => Select();
 
+            Load(featureName, loadCaseName);
+        }
+
+        /// <summary>
+        /// Copies the load data of app's current body and shows it; featureName and loadCaseName
+        /// preselect a feature node and a load case (empty: the first).
+        /// </summary>
+        private void Load(string featureName, string loadCaseName)
+        {
+            names = new List<string>(app.LoadCases);
+            origin = new List<string>(names);
+            edits = new List<Edit>();
+            foreach (FrFeatureNode node in app.FeatureHierarchy.nodeList)
+            {
+                FrFeature f = node.feature;
+                var e = new Edit() { node = node, eConstraintType = f.eConstraintType, constraint = Copy(f.constraint), bEnableDisplacementCriteria = f.bEnableDisplacementCriteria, bEnableDisplacementVector = f.bEnableDisplacementVector, displacementCriteria = f.displacementCriteria, displacementVector = Copy(f.displacementVector) };
+                foreach (string n in names)
+                {
+                    e.loadCases[n] = f.loadCases.ContainsKey(n) ? Copy(f.loadCases[n]) : new FrLoadCase() { name = n };
+                }
+                edits.Add(e);
+            }
+            // Connections and the empty placeholder carry no loads.
+            loadable = edits.Where(e => e.node.feature.eType != FrFeature.FeatureType.eCONNECTION && e.node.feature.eType != FrFeature.FeatureType.eEMPTY).ToList();
+
+            cur = null;
+            curCase = null;
             bLoading = true;
+            featureBox.Items.Clear();
+            featureBox.Items.AddRange(loadable.Select(e => e.node.name).ToArray());
+            loadCaseList.Items.Clear();
+            loadCaseList.Items.AddRange(names.ToArray());
             featureBox.SelectedIndex = loadable.Count > 0 ? Math.Max(0, featureBox.Items.IndexOf(featureName)) : -1;
             loadCaseList.SelectedIndex = names.Count > 0 ? Math.Max(0, names.IndexOf(loadCaseName)) : -1;
+            bEdited = false;
             bLoading = false;
             Select();
         }
@@ -222,7 +244,8 @@ namespace LannoLix.UI
                 magnitude = number(magnitudeBox);
                 angle = number(maxAngleBox);
                 disp = number(displacementBox);
-                dir = vector(directionBox, true);
+                // An empty direction is none: the force has no direction.
+                dir = directionBox.Text.Trim().Length == 0 ? null : vector(directionBox, true);
                 axis = vector(pinAxisBox, true);
                 point = vector(pinPointBox, false);
                 linear = vector(linearSlideBox, true);
@@ -317,13 +340,14 @@ namespace LannoLix.UI
 
         /// <summary>
         /// Writes the load cases into the body's and the global lists and every feature of the
-        /// body, in the dialog's order.
+        /// body, in the dialog's order; false (after telling the user) when a shown field is
+        /// refused.
         /// </summary>
-        private void Ok()
+        private bool Apply()
         {
             if (!Commit())
             {
-                return;
+                return false;
             }
             List<string> old = new List<string>(app.LoadCases);
             // The body's list may be app.loadCases itself, so it is refilled, not replaced.
@@ -354,7 +378,7 @@ namespace LannoLix.UI
                 f.displacementVector = e.displacementVector;
                 f.loadCases = names.ToDictionary(n => n, n => e.loadCases[n]);
             }
-            form.DialogResult = DialogResult.OK;
+            return true;
         }
 
         /// <summary>

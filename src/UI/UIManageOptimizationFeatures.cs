@@ -12,7 +12,7 @@ namespace LannoLix.UI
     /// <summary>
     /// Edits the current body's feature nodes: whether each takes part in the optimization, its
     /// space type, offset, fall-off and order, and for a connection the model bodies or features
-    /// that become its interface regions.
+    /// that become its interface regions; the Body row picks another body.
     /// </summary>
     public class UIManageOptimizationFeatures
     {
@@ -55,6 +55,46 @@ namespace LannoLix.UI
         public UIManageOptimizationFeatures(FrApp app, string featureName, string regionName, SiemensNXObjectMapper objectMapper, bool bAllFeatures, NXOpen.Body[] regionBodies, NXOpen.Features.Feature[] regionFeatures)
         {
             this.app = app;
+            form = Build(TITLE, t =>
+            {
+                BodyRow(t, app, Apply, () => Load(string.Empty, string.Empty, objectMapper, true, null, null));
+                featureList = Row(t, "Features", new ListBox() { Name = "featureList", Height = 100 });
+                var upButton = new Button() { Name = "upButton", Text = "Up" };
+                var downButton = new Button() { Name = "downButton", Text = "Down" };
+                Row(t, "Order", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { upButton, downButton });
+                upButton.Click += (s, a) => Move(-1);
+                downButton.Click += (s, a) => Move(1);
+                inOptimizationCheck = Row(t, "In optimization", new CheckBox() { Name = "inOptimizationCheck", AutoSize = true });
+                spaceTypeBox = Row(t, "Space type", new ComboBox() { Name = "spaceTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
+                spaceTypeBox.Items.AddRange(SPACE_TYPES);
+                offsetBox = Row(t, "Offset distance", new TextBox() { Name = "offsetBox" });
+                autoFallOffCheck = Row(t, "Automatic fall-off", new CheckBox() { Name = "autoFallOffCheck", AutoSize = true });
+                profileBox = Row(t, "Fall-off profile", new TextBox() { Name = "profileBox" });
+                scaleBox = Row(t, "Fall-off scale", new TextBox() { Name = "scaleBox" });
+                regionList = Row(t, "Interface regions", new CheckedListBox() { Name = "regionList", Height = 100, CheckOnClick = true });
+                foreach (Control c in t.Controls)
+                {
+                    c.Width = c is Label ? c.Width : 240;
+                }
+            }, (s, a) =>
+            {
+                if (Apply())
+                {
+                    form.DialogResult = DialogResult.OK;
+                }
+            });
+            featureList.SelectedIndexChanged += (s, a) => Select();
+            autoFallOffCheck.CheckedChanged += (s, a) => scaleBox.Enabled = !autoFallOffCheck.Checked;
+
+            Load(featureName, regionName, objectMapper, bAllFeatures, regionBodies, regionFeatures);
+        }
+
+        /// <summary>
+        /// Copies the settings of app's current body's nodes and shows them; the arguments are the
+        /// constructor's.
+        /// </summary>
+        private void Load(string featureName, string regionName, SiemensNXObjectMapper objectMapper, bool bAllFeatures, NXOpen.Body[] regionBodies, NXOpen.Features.Feature[] regionFeatures)
+        {
             edits = app.FeatureHierarchy.nodeList.Where(n => n.feature.eType != FrFeature.FeatureType.eEMPTY && (bAllFeatures || n.name == featureName)).Select(n => new Edit()
             {
                 node = n,
@@ -75,32 +115,13 @@ namespace LannoLix.UI
             // Candidates: the body's model objects, the picked ones and the regions already set.
             List<string> candidates = objectMapper.Components.Values.Cast<NXOpen.NXObject>().Select(o => SiemensNXObjectMapper.GetFrustumFeatureId(o)).Concat(picked).Concat(edits.SelectMany(e => e.regions ?? new List<string>())).Distinct().ToList();
 
-            form = Build(TITLE, t =>
-            {
-                featureList = Row(t, "Features", new ListBox() { Name = "featureList", Height = 100 });
-                featureList.Items.AddRange(edits.Select(e => e.node.name).ToArray());
-                var upButton = new Button() { Name = "upButton", Text = "Up" };
-                var downButton = new Button() { Name = "downButton", Text = "Down" };
-                Row(t, "Order", new FlowLayoutPanel() { AutoSize = true }).Controls.AddRange(new Control[] { upButton, downButton });
-                upButton.Click += (s, a) => Move(-1);
-                downButton.Click += (s, a) => Move(1);
-                inOptimizationCheck = Row(t, "In optimization", new CheckBox() { Name = "inOptimizationCheck", AutoSize = true });
-                spaceTypeBox = Row(t, "Space type", new ComboBox() { Name = "spaceTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
-                spaceTypeBox.Items.AddRange(SPACE_TYPES);
-                offsetBox = Row(t, "Offset distance", new TextBox() { Name = "offsetBox" });
-                autoFallOffCheck = Row(t, "Automatic fall-off", new CheckBox() { Name = "autoFallOffCheck", AutoSize = true });
-                profileBox = Row(t, "Fall-off profile", new TextBox() { Name = "profileBox" });
-                scaleBox = Row(t, "Fall-off scale", new TextBox() { Name = "scaleBox" });
-                regionList = Row(t, "Interface regions", new CheckedListBox() { Name = "regionList", Height = 100, CheckOnClick = true });
-                regionList.Items.AddRange(candidates.ToArray());
-                foreach (Control c in t.Controls)
-                {
-                    c.Width = c is Label ? c.Width : 240;
-                }
-            }, (s, a) => Ok());
-            featureList.SelectedIndexChanged += (s, a) => Select();
-            autoFallOffCheck.CheckedChanged += (s, a) => scaleBox.Enabled = !autoFallOffCheck.Checked;
-
+            cur = null;
+            bLoading = true;
+            featureList.Items.Clear();
+            featureList.Items.AddRange(edits.Select(e => e.node.name).ToArray());
+            regionList.Items.Clear();
+            regionList.Items.AddRange(candidates.ToArray());
+            bLoading = false;
             featureList.SelectedIndex = edits.Count > 0 ? first : -1;
             regionList.SelectedItem = regionName;
         }
@@ -197,13 +218,14 @@ namespace LannoLix.UI
         }
 
         /// <summary>
-        /// Writes every node's copy back, the connections' interface regions and the new order.
+        /// Writes every node's copy back, the connections' interface regions and the new order;
+        /// false (after telling the user) when a shown field is refused.
         /// </summary>
-        private void Ok()
+        private bool Apply()
         {
             if (!Commit())
             {
-                return;
+                return false;
             }
             List<FrFeatureNode> nodes = app.FeatureHierarchy.nodeList;
             foreach (Edit e in edits)
@@ -238,7 +260,7 @@ namespace LannoLix.UI
             {
                 nodes[i].order = i;
             }
-            form.DialogResult = DialogResult.OK;
+            return true;
         }
 
         /// <summary>

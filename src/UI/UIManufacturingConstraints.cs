@@ -10,8 +10,8 @@ using NXOpen;
 namespace LannoLix.UI
 {
     /// <summary>
-    /// Edits the manufacturing constraints of the current body: the filters, their settings and
-    /// the order in which the solver applies them. Also holds the small helpers the other dialogs
+    /// Edits the manufacturing constraints of the current body (or of another body picked in its
+    /// Body row): the filters, their settings and the order in which the solver applies them. Also holds the small helpers the other dialogs
     /// share.
     /// </summary>
     public class UIManufacturingConstraints
@@ -31,8 +31,6 @@ namespace LannoLix.UI
         /// </summary>
         public UIManufacturingConstraints(FrApp app, string selectedFilter, string draftFace)
         {
-            mc = app.ManufacturingConstraints;
-            FrRotationalSymmetry rs = mc.rotationalSymmetry;
             foreach (Body b in Session.GetSession().Parts.Work.Bodies)
             {
                 draftFaces.Add(b);
@@ -41,35 +39,33 @@ namespace LannoLix.UI
             var filters = new Dictionary<string, CheckBox>();
             form = Build(title, t =>
             {
-                filters["Extrude Along a Vector"] = extrudeBox = Row(t, "Extrude along a vector", new CheckBox { Name = "extrudeBox", Checked = mc.bExtrude });
-                extrudeVectorBox = Row(t, "Extrude direction", VectorBox("extrudeVectorBox", mc.extrudeVector));
-                filters["Overhang Prevention"] = overhangBox = Row(t, "Overhang prevention", new CheckBox { Name = "overhangBox", Checked = mc.bOverhang });
-                overhangNormalBox = Row(t, "Overhang normal", VectorBox("overhangNormalBox", mc.overhangNormal));
-                overhangPositionBox = Row(t, "Overhang position", VectorBox("overhangPositionBox", mc.overhangPosition));
-                filters["Self-Supporting"] = selfSupportBox = Row(t, "Self-supporting", new CheckBox { Name = "selfSupportBox", Checked = mc.minOverhangAngle >= 0.0 });
-                buildDirectionBox = Row(t, "Build direction", VectorBox("buildDirectionBox", mc.buildDirection));
-                overhangAngleBox = Row(t, "Minimum overhang angle", NumberBox("overhangAngleBox", mc.minOverhangAngle >= 0.0 ? mc.minOverhangAngle : 45.0));
-                filters["Void Fill"] = excludeVoidsBox = Row(t, "Exclude voids", new CheckBox { Name = "excludeVoidsBox", Checked = mc.bExcludeVoids });
-                voidFillBox = Row(t, "Fill voids", new CheckBox { Name = "voidFillBox", Checked = mc.bEnableVoidFill });
-                filters["Material Spreading"] = materialSpreadingBox = Row(t, "Material spreading", new CheckBox { Name = "materialSpreadingBox", Checked = mc.materialSpreading >= 0.0 });
-                spreadingPercentBox = Row(t, "Spreading (%)", NumberBox("spreadingPercentBox", mc.materialSpreading >= 0.0 ? mc.materialSpreading : 50.0));
-                filters["Rotational Symmetry"] = rotationalBox = Row(t, "Rotational symmetry", new CheckBox { Name = "rotationalBox", Checked = rs.symmetryName != string.Empty });
-                rotationAxisBox = Row(t, "Rotation axis", VectorBox("rotationAxisBox", rs.axis));
-                rotationOriginBox = Row(t, "Axis point", VectorBox("rotationOriginBox", rs.origin));
-                instancesBox = Row(t, "Instances", NumberBox("instancesBox", rs.instances));
-                globalPatternBox = Row(t, "Global pattern", new CheckBox { Name = "globalPatternBox", Checked = rs.bNeedsGlobalPattern });
-                filters["Draft"] = draftBox = Row(t, "Draft", new CheckBox { Name = "draftBox", Checked = mc.bEnableDraftFilter });
+                BodyRow(t, app, Apply, () => Load(string.Empty));
+                filters["Extrude Along a Vector"] = extrudeBox = Row(t, "Extrude along a vector", new CheckBox { Name = "extrudeBox" });
+                extrudeVectorBox = Row(t, "Extrude direction", new TextBox { Name = "extrudeVectorBox", Width = 200 });
+                filters["Overhang Prevention"] = overhangBox = Row(t, "Overhang prevention", new CheckBox { Name = "overhangBox" });
+                overhangNormalBox = Row(t, "Overhang normal", new TextBox { Name = "overhangNormalBox", Width = 200 });
+                overhangPositionBox = Row(t, "Overhang position", new TextBox { Name = "overhangPositionBox", Width = 200 });
+                filters["Self-Supporting"] = selfSupportBox = Row(t, "Self-supporting", new CheckBox { Name = "selfSupportBox" });
+                buildDirectionBox = Row(t, "Build direction", new TextBox { Name = "buildDirectionBox", Width = 200 });
+                overhangAngleBox = Row(t, "Minimum overhang angle", new TextBox { Name = "overhangAngleBox", Width = 200 });
+                filters["Void Fill"] = excludeVoidsBox = Row(t, "Exclude voids", new CheckBox { Name = "excludeVoidsBox" });
+                voidFillBox = Row(t, "Fill voids", new CheckBox { Name = "voidFillBox" });
+                filters["Material Spreading"] = materialSpreadingBox = Row(t, "Material spreading", new CheckBox { Name = "materialSpreadingBox" });
+                spreadingPercentBox = Row(t, "Spreading (%)", new TextBox { Name = "spreadingPercentBox", Width = 200 });
+                filters["Rotational Symmetry"] = rotationalBox = Row(t, "Rotational symmetry", new CheckBox { Name = "rotationalBox" });
+                rotationAxisBox = Row(t, "Rotation axis", new TextBox { Name = "rotationAxisBox", Width = 200 });
+                rotationOriginBox = Row(t, "Axis point", new TextBox { Name = "rotationOriginBox", Width = 200 });
+                instancesBox = Row(t, "Instances", new TextBox { Name = "instancesBox", Width = 200 });
+                globalPatternBox = Row(t, "Global pattern", new CheckBox { Name = "globalPatternBox" });
+                filters["Draft"] = draftBox = Row(t, "Draft", new CheckBox { Name = "draftBox" });
                 draftTypeBox = Row(t, "Draft type", new ComboBox { Name = "draftTypeBox", DropDownStyle = ComboBoxStyle.DropDownList });
                 draftTypeBox.Items.AddRange(new object[] { "Auto", "Plane", "Surface" });
-                draftTypeBox.SelectedItem = mc.draftType;
-                draftAngleBox = Row(t, "Draft angle", NumberBox("draftAngleBox", mc.draftAngle));
-                draftDirectionBox = Row(t, "Draw direction", VectorBox("draftDirectionBox", mc.draftDrawDirection));
-                draftPointBox = Row(t, "Parting plane through", VectorBox("draftPointBox", mc.draftPartingPlaneThrough));
+                draftAngleBox = Row(t, "Draft angle", new TextBox { Name = "draftAngleBox", Width = 200 });
+                draftDirectionBox = Row(t, "Draw direction", new TextBox { Name = "draftDirectionBox", Width = 200 });
+                draftPointBox = Row(t, "Parting plane through", new TextBox { Name = "draftPointBox", Width = 200 });
                 draftFaceBox = Row(t, "Parting surface", new ComboBox { Name = "draftFaceBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 });
                 draftFaceBox.Items.AddRange(draftFaces.Select(o => (object)SiemensNXObjectMapper.GetFrustumFeatureId(o)).ToArray());
-                draftFaceBox.SelectedItem = mc.draftFaceFeatureName != string.Empty ? mc.draftFaceFeatureName : draftFace;
                 filterList = Row(t, "Filter order", new ListBox { Name = "filterList", Width = 200 });
-                filterList.Items.AddRange(mc.filterSequence.Where(f => !filters.ContainsKey(f) || filters[f].Checked).Concat(filters.Keys.Where(f => filters[f].Checked && !mc.filterSequence.Contains(f))).ToArray());
                 var moves = Row(t, string.Empty, new FlowLayoutPanel { AutoSize = true });
                 foreach (int step in new[] { -1, 1 })
                 {
@@ -77,7 +73,11 @@ namespace LannoLix.UI
                     move.Click += (s, e) => Move(step);
                     moves.Controls.Add(move);
                 }
-            }, Ok);
+            }, (s, e) =>
+            {
+                if (Apply())
+                    form.DialogResult = DialogResult.OK;
+            });
             foreach (var f in filters)
             {
                 f.Value.CheckedChanged += (s, e) =>
@@ -88,7 +88,40 @@ namespace LannoLix.UI
                         filterList.Items.Remove(f.Key);
                 };
             }
-            filterList.SelectedItem = selectedFilter;
+            Load(selectedFilter);
+
+            // Shows the current body's constraints; the checked filters fill the filter order anew.
+            void Load(string selected)
+            {
+                mc = app.ManufacturingConstraints;
+                FrRotationalSymmetry rs = mc.rotationalSymmetry;
+                extrudeBox.Checked = mc.bExtrude;
+                extrudeVectorBox.Text = Text(mc.extrudeVector);
+                overhangBox.Checked = mc.bOverhang;
+                overhangNormalBox.Text = Text(mc.overhangNormal);
+                overhangPositionBox.Text = Text(mc.overhangPosition);
+                selfSupportBox.Checked = mc.minOverhangAngle >= 0.0;
+                buildDirectionBox.Text = Text(mc.buildDirection);
+                overhangAngleBox.Text = Text(mc.minOverhangAngle >= 0.0 ? mc.minOverhangAngle : 45.0);
+                excludeVoidsBox.Checked = mc.bExcludeVoids;
+                voidFillBox.Checked = mc.bEnableVoidFill;
+                materialSpreadingBox.Checked = mc.materialSpreading >= 0.0;
+                spreadingPercentBox.Text = Text(mc.materialSpreading >= 0.0 ? mc.materialSpreading : 50.0);
+                rotationalBox.Checked = rs.symmetryName != string.Empty;
+                rotationAxisBox.Text = Text(rs.axis);
+                rotationOriginBox.Text = Text(rs.origin);
+                instancesBox.Text = Text(rs.instances);
+                globalPatternBox.Checked = rs.bNeedsGlobalPattern;
+                draftBox.Checked = mc.bEnableDraftFilter;
+                draftTypeBox.SelectedItem = mc.draftType;
+                draftAngleBox.Text = Text(mc.draftAngle);
+                draftDirectionBox.Text = Text(mc.draftDrawDirection);
+                draftPointBox.Text = Text(mc.draftPartingPlaneThrough);
+                draftFaceBox.SelectedIndex = draftFaceBox.Items.IndexOf(mc.draftFaceFeatureName != string.Empty ? mc.draftFaceFeatureName : draftFace);
+                filterList.Items.Clear();
+                filterList.Items.AddRange(mc.filterSequence.Where(f => !filters.ContainsKey(f) || filters[f].Checked).Concat(filters.Keys.Where(f => filters[f].Checked && !mc.filterSequence.Contains(f))).ToArray());
+                filterList.SelectedItem = selected;
+            }
         }
 
         /// <summary>
@@ -118,7 +151,11 @@ namespace LannoLix.UI
             filterList.SelectedIndex = i + step;
         }
 
-        private void Ok(object sender, EventArgs e)
+        /// <summary>
+        /// Writes the shown values into the current body's constraints; false (after telling the
+        /// user) when one is invalid.
+        /// </summary>
+        private bool Apply()
         {
             FrVector extrude, overhangNormal, overhangPosition = null, build = null, axis, axisPoint = null, drawDir = null, partingPoint = null;
             double angle = mc.minOverhangAngle, spreading = mc.materialSpreading, draftAngle = mc.draftAngle;
@@ -155,8 +192,7 @@ namespace LannoLix.UI
             }
             catch (FormatException ex)
             {
-                Refuse(title, ex.Message);
-                return;
+                return Refuse(title, ex.Message);
             }
 
             mc.bExtrude = extrudeBox.Checked;
@@ -189,7 +225,7 @@ namespace LannoLix.UI
                     mc.draftFaceFeatureName = SiemensNXObjectMapper.SetFrustumFeatureId(draftFaces[draftFaceBox.SelectedIndex]);
             }
             mc.filterSequence = filterList.Items.Cast<string>().ToList();
-            form.DialogResult = DialogResult.OK;
+            return true;
         }
 
         /// <summary>
@@ -208,6 +244,30 @@ namespace LannoLix.UI
             var form = new Form { Text = title, AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink, FormBorderStyle = FormBorderStyle.FixedDialog, MaximizeBox = false, MinimizeBox = false, StartPosition = FormStartPosition.CenterScreen, AcceptButton = okButton, CancelButton = cancelButton };
             form.Controls.Add(table);
             return form;
+        }
+
+        /// <summary>
+        /// Adds the "Body" row, on app's current body, to table. Picking another body first applies
+        /// the values shown (apply refuses bad input, and the shown body stays), then makes the
+        /// picked body app's current body and shows its values.
+        /// </summary>
+        internal static void BodyRow(TableLayoutPanel table, FrApp app, Func<bool> apply, Action show)
+        {
+            var box = Row(table, "Body", new ComboBox { Name = "bodyBox", DropDownStyle = ComboBoxStyle.DropDownList, Width = 200 });
+            box.Items.AddRange(app.Bodies.Select(b => (object)b.designSpaceName).ToArray());
+            box.SelectedItem = app.CurrentBody;
+            box.SelectedIndexChanged += (s, e) =>
+            {
+                if ((string)box.SelectedItem == app.CurrentBody)
+                    return;
+                if (!apply())
+                {
+                    box.SelectedItem = app.CurrentBody;
+                    return;
+                }
+                app.CurrentBody = (string)box.SelectedItem;
+                show();
+            };
         }
 
         /// <summary>

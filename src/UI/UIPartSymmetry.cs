@@ -8,8 +8,9 @@ using static LannoLix.UI.UIManufacturingConstraints;
 namespace LannoLix.UI
 {
     /// <summary>
-    /// Adds one planar symmetry to the current design space: a datum plane through a point with
-    /// the given normal, and its filter at the end of the filter order.
+    /// Adds one planar symmetry to the current design space, or to another body picked in the Body
+    /// row (the plane shown is no value of a body, so picking one applies nothing): a datum plane
+    /// through a point with the given normal, and its filter at the end of the filter order.
     /// </summary>
     public class UIPartSymmetry
     {
@@ -26,6 +27,7 @@ namespace LannoLix.UI
             this.app = app;
             form = Build(title, t =>
             {
+                BodyRow(t, app, () => true, () => { });
                 normalBox = Row(t, "Plane normal", VectorBox("normalBox", new FrVector(1, 0, 0)));
                 pointBox = Row(t, "Point through", VectorBox("pointBox", new FrVector(0, 0, 0)));
             }, Ok);
@@ -58,6 +60,12 @@ namespace LannoLix.UI
             catch (FormatException ex)
             {
                 Refuse(title, ex.Message);
+                return;
+            }
+            // As the callback refuses it for the body it opens on.
+            if (app.DesignSpace.symmetry.Count >= 3)
+            {
+                Refuse(title, "Can't add more than three symmetry planes.");
                 return;
             }
             // The plane's X axis is any direction square to the normal, its Z axis the normal.

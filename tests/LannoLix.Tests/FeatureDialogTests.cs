@@ -96,6 +96,32 @@ namespace LannoLix.Tests
         }
 
         [Fact]
+        public void LoadCaseOfThePickedBodyTakesAConstraintWithoutDirection()
+        {
+            // A scenery cylinder listed first, then two design blocks; the dialog opens on the last.
+            NXOpen.Part part = TestSupport.OpenDesigned("bodies.part.json", 2, 1, 1);
+            string feature = null;
+            TestSupport.Drive(() => TestSupport.Run("Apply_Load_Cases"), form =>
+            {
+                TestSupport.Control<ComboBox>(form, "bodyBox").SelectedItem = "BLOCK(2)";
+                feature = (string)TestSupport.Control<ComboBox>(form, "featureBox").SelectedItem;
+                Click(form, "addButton");
+                Assert.Equal(string.Empty, TestSupport.Control<TextBox>(form, "directionBox").Text);
+                TestSupport.Control<ComboBox>(form, "constraintBox").SelectedItem = "Pin";
+                TestSupport.Control<TextBox>(form, "pinAxisBox").Text = "0, 0, 1";
+                TestSupport.Control<TextBox>(form, "pinPointBox").Text = "1, 2, 3";
+                Click(form, "okButton");
+                Assert.Equal(DialogResult.OK, form.DialogResult);
+            });
+
+            FrApp saved = TestSupport.Stored(part);
+            FrFeature f = saved.bodyFeatures["BLOCK(2)"].featureMap[feature].feature;
+            Assert.Equal(FrConstraint.ConstraintType.Pin, f.eConstraintType);
+            Assert.Null(f.loadCases["Load Case 1"].force.unitVector);
+            Assert.All(saved.bodyFeatures["BLOCK(3)"].nodeList, n => Assert.Equal(FrConstraint.ConstraintType.None, n.feature.eConstraintType));
+        }
+
+        [Fact]
         public void LoadCaseWithoutNameIsRefusedAndNothingChanges()
         {
             NXOpen.Part part = TestSupport.OpenDesigned();

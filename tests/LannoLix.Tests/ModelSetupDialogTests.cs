@@ -90,6 +90,34 @@ namespace LannoLix.Tests
         }
 
         [Fact]
+        public void ManufacturingConstraintsEditTheBodyPickedInTheBodyRow()
+        {
+            // A scenery cylinder listed first, then two design blocks; the dialog opens on the last.
+            NXOpen.Part part = TestSupport.OpenDesigned("bodies.part.json", 2, 1, 1);
+            string printed = TestSupport.Drive(() => TestSupport.Run("Manage_Design_Constraints"), f =>
+            {
+                var body = TestSupport.Control<ComboBox>(f, "bodyBox");
+                Assert.Equal("BLOCK(3)", body.SelectedItem);
+                TestSupport.Control<CheckBox>(f, "extrudeBox").Checked = true;
+                Set(f, "extrudeVectorBox", "0, 0");
+                body.SelectedItem = "BLOCK(2)";
+                Assert.Equal("BLOCK(3)", body.SelectedItem);
+                Set(f, "extrudeVectorBox", "0, 0, 1");
+                body.SelectedItem = "BLOCK(2)";
+                Assert.False(TestSupport.Control<CheckBox>(f, "extrudeBox").Checked);
+                TestSupport.Control<CheckBox>(f, "voidFillBox").Checked = true;
+                Click(f, "okButton");
+            });
+
+            // Picking a body applied the shown values to the one before; OK applied to the picked one.
+            Assert.Contains("Manufacturing Constraints: Extrude direction is not valid.", printed);
+            FrApp stored = TestSupport.Stored(part);
+            Assert.Equal(new[] { false, true }, new[] { stored.bodyManufacturingConstraints["BLOCK(2)"].bExtrude, stored.bodyManufacturingConstraints["BLOCK(2)"].bEnableVoidFill });
+            Assert.Equal(new[] { true, false }, new[] { stored.bodyManufacturingConstraints["BLOCK(3)"].bExtrude, stored.bodyManufacturingConstraints["BLOCK(3)"].bEnableVoidFill });
+            Assert.False(stored.bodyManufacturingConstraints["CYLINDER(1)"].bEnableVoidFill);
+        }
+
+        [Fact]
         public void PartSymmetryAddsPlaneAndFilter()
         {
             NXOpen.Part part = TestSupport.OpenDesigned();

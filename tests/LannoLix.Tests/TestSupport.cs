@@ -26,14 +26,17 @@ namespace LannoLix.Tests
         }
 
         /// <summary>
-        /// Opens the sample part and makes its block the design body through the body dialog's callback.
+        /// Opens stubs/parts/NAME and gives its first bodies, in the body dialog's order, the roles
+        /// (1 design, 2 scenery) through that dialog's callback; by default the sample part's block
+        /// is the design body.
         /// </summary>
-        public static NXOpen.Part OpenDesigned()
+        public static NXOpen.Part OpenDesigned(string name = "sample.part.json", params int[] roles)
         {
-            NXOpen.Part part = OpenPart("sample.part.json");
+            NXOpen.Part part = OpenPart(name);
             Drive(() => Run("Select_Optimization_Bodies"), form =>
             {
-                Control<ComboBox>(form, "bodyBox0").SelectedIndex = 1;
+                for (int i = 0; i < Math.Max(1, roles.Length); i++)
+                    Control<ComboBox>(form, "bodyBox" + i).SelectedIndex = roles.Length > 0 ? roles[i] : 1;
                 Control<Button>(form, "okButton").PerformClick();
             });
             return part;
