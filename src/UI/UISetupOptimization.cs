@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
@@ -9,7 +10,7 @@ using static LannoLix.UI.UIManufacturingConstraints;
 namespace LannoLix.UI
 {
     /// <summary>
-    /// Setup Optimization dialog: edits the current body's optimization setup, shows the info job's
+    /// Setup Optimization dialog: edits the optimization setup of every body, shows the info job's
     /// figures and, on Run, solves the job and imports its result meshes into the work part.
     /// </summary>
     public class UISetupOptimization
@@ -39,6 +40,8 @@ namespace LannoLix.UI
             this.server = server;
             this.job = job;
             app.bRunOptimization = false;
+            // Every body takes the setup chosen here; it opens with the first design body's.
+            app.CurrentBody = app.Bodies.First(b => !b.bSceneryBody).designSpaceName;
             FrOptimizationSetup os = app.OptimizationSetup;
             info = os.preprocess(job);
 
@@ -120,14 +123,19 @@ namespace LannoLix.UI
                 Refuse(TITLE, ex.Message);
                 return;
             }
-            FrOptimizationSetup os = app.OptimizationSetup;
-            os.optimizationType = typeBox.SelectedIndex;
-            os.massReduction = massReduction;
-            os.materialSafetyFactor = safetyFactor;
-            os.minModalFrequency = modalFrequency;
-            os.resolution = resolution;
-            os.approxRunTime = runTime;
-            os.minFeatureSize = featureSize;
+            FrOptimizationSetup os = null;
+            foreach (FrDesignSpace body in app.Bodies)
+            {
+                app.CurrentBody = body.designSpaceName;
+                os = app.OptimizationSetup;
+                os.optimizationType = typeBox.SelectedIndex;
+                os.massReduction = massReduction;
+                os.materialSafetyFactor = safetyFactor;
+                os.minModalFrequency = modalFrequency;
+                os.resolution = resolution;
+                os.approxRunTime = runTime;
+                os.minFeatureSize = featureSize;
+            }
 
             // The solver input is written again with the chosen setup, as the callback writes it.
             if (app.isAssembly)
@@ -146,17 +154,11 @@ namespace LannoLix.UI
             }
             result.resultCount = 1;
 
-            // Each design body's estimated result volume: its design space volume times the kept
-            // volume fraction.
+            // The one result holds every design body: its estimated volume is their design space
+            // volume times the kept volume fraction, under the result's index.
+            result.dsList.Add("0");
             app.bodyIndexVolumeMap.Clear();
-            foreach (FrDesignSpace body in app.Bodies)
-            {
-                if (body.bSceneryBody)
-                    continue;
-                int index = app.globalBodyReverseIndex[body.designSpaceName];
-                result.dsList.Add(index.ToString());
-                app.bodyIndexVolumeMap[index] = info[index]["designSpaceVolumeMm3"] * massReduction;
-            }
+            app.bodyIndexVolumeMap[0] = app.Bodies.Where(b => !b.bSceneryBody).Sum(b => info[app.globalBodyReverseIndex[b.designSpaceName]]["designSpaceVolumeMm3"]) * massReduction;
             app.result = result;
             app.bRunOptimization = true;
             form.DialogResult = DialogResult.OK;

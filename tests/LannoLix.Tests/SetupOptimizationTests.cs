@@ -7,6 +7,7 @@ using System.Windows.Forms;
 using LannoLix.Core.Application;
 using LannoLix.Core.Data;
 using LannoLix.UI;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace LannoLix.Tests
@@ -31,9 +32,9 @@ namespace LannoLix.Tests
         [Fact]
         public void RunMakesResultBodiesThatTheResultCommandsShow()
         {
-            NXOpen.Part part;
+            NXOpen.Part part = TestSupport.OpenDesigned();
             FrJob job;
-            UISetupOptimization dlg = Prepare(out part, out job);
+            UISetupOptimization dlg = Prepare(part, out job);
             FrAppState state = Program.FrustumApp;
             int rc = TestSupport.Drive(() => dlg.Show(), form =>
             {
@@ -88,6 +89,42 @@ namespace LannoLix.Tests
         }
 
         [Fact]
+        public void RunWithASceneryBodyFirstAndTwoDesignBodiesGivesEveryBodyTheDesignBodysSetup()
+        {
+            // The scenery cylinder is listed first; the dialog opens with the first design block's setup.
+            NXOpen.Part part = TestSupport.OpenDesigned("bodies.part.json", 2, 1, 1);
+            FrAppState state = Program.FrustumApp;
+            FrApp app = state.Application;
+            app.bodyOptimizationSetup["BLOCK(2)"].massReduction = 0.8;
+            FrJob job;
+            UISetupOptimization dlg = Prepare(part, out job);
+            string shown = null;
+            TestSupport.Drive(() => dlg.Show(), form =>
+            {
+                shown = TestSupport.Control<TextBox>(form, "massReductionBox").Text;
+                TestSupport.Control<Button>(form, "runButton").PerformClick();
+            });
+            dlg.Dispose();
+            state.RetrieveResultsByTags(app.result, job);
+            state.HideAllResults();
+            state.ShowResult(FrOptimizationResult.FR_TOPOPT_RESULT);
+
+            // Both design bodies went to the solver with that fraction; the one result, named after
+            // body index 0, holds their kept volume, and the first design block's stress at that fraction.
+            Assert.Equal("0.8", shown);
+            JToken[] bodies = JObject.Parse(File.ReadAllText(job.INPUT_JSON_FILE))["bodies"].ToArray();
+            Assert.Null(bodies[0]["optimalityCriteria"]);
+            Assert.Equal(new[] { 0.8, 0.8 }, bodies.Skip(1).Select(b => (double)b["optimalityCriteria"]["fraction"]));
+            double f = (double)bodies[1]["optimalityCriteria"]["fraction"];
+            double stress = 500 * 100 / (100 * 60 * 20.0) * 1e6 / Math.Pow(f, 2.0 / 3);
+            Assert.Equal(new[] { "TO_CYLINDER(1)" }, Shown(part));
+            NXOpen.Facet.FacetedBody topo = part.FacetedBodies.ToArray().Single(b => b.Name == "TO_CYLINDER(1)");
+            AssertNear((100 * 60 * 20 + 120 * 80 * 40) * f, topo, "Volume");
+            AssertNear(app.bodies["BLOCK(2)"].material.MASS_DENSITY * (100 * 60 * 20 + 120 * 80 * 40) * f * 1e-9, topo, "Mass");
+            AssertNear(stress, topo, "Max Stress");
+        }
+
+        [Fact]
         public void HelpFileBesideTheAddInNamesEveryMenuButton()
         {
             string dir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
@@ -114,17 +151,20 @@ namespace LannoLix.Tests
             return part.FacetedBodies.ToArray().Where(b => !b.IsBlanked).Select(b => b.Name).ToArray();
         }
 
-        // The block made the design body through its callback with a 500 N load on its first feature;
-        // then SetupOptimizationCB's steps after the licence check, up to the dialog it opens.
-        private static UISetupOptimization Prepare(out NXOpen.Part part, out FrJob job)
+        // The part's design bodies, made through their callback, each with a 500 N load on its first
+        // feature; then SetupOptimizationCB's steps after the licence check, up to the dialog it opens.
+        private static UISetupOptimization Prepare(NXOpen.Part part, out FrJob job)
         {
-            part = TestSupport.OpenDesigned();
             FrAppState state = Program.FrustumApp;
             FrApp app = state.Application;
-            FrFeatureNode loaded = app.FeatureHierarchy.nodeList.First();
-            loaded.bInOptimization = true;
-            loaded.feature.loadCases.Add("Lift", new FrLoadCase { name = "Lift", force = new FrForce { magnitude = 500, unitVector = new FrVector(0, 0, -1) } });
-            app.LoadCases.Add("Lift");
+            foreach (FrDesignSpace body in app.Bodies.Where(b => !b.bSceneryBody))
+            {
+                app.CurrentBody = body.designSpaceName;
+                FrFeatureNode loaded = app.FeatureHierarchy.nodeList.First();
+                loaded.bInOptimization = true;
+                loaded.feature.loadCases.Add("Lift", new FrLoadCase { name = "Lift", force = new FrForce { magnitude = 500, unitVector = new FrVector(0, 0, -1) } });
+                app.LoadCases.Add("Lift");
+            }
 
             state.Sync(part);
             foreach (FrDesignSpace body in app.Bodies.Where(b => !b.bSceneryBody))
