@@ -11,8 +11,8 @@ namespace LannoLix.UI
 {
     /// <summary>
     /// Edits the manufacturing constraints of the current body (or of another body picked in its
-    /// Body row): the filters, their settings and the order in which the solver applies them. Also holds the small helpers the other dialogs
-    /// share.
+    /// Body row): the filters, their settings and the order in which the solver applies them. Also
+    /// holds the small helpers the other dialogs share.
     /// </summary>
     public class UIManufacturingConstraints
     {

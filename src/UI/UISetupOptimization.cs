@@ -123,19 +123,19 @@ namespace LannoLix.UI
                 Refuse(TITLE, ex.Message);
                 return;
             }
-            FrOptimizationSetup os = null;
             foreach (FrDesignSpace body in app.Bodies)
             {
                 app.CurrentBody = body.designSpaceName;
-                os = app.OptimizationSetup;
-                os.optimizationType = typeBox.SelectedIndex;
-                os.massReduction = massReduction;
-                os.materialSafetyFactor = safetyFactor;
-                os.minModalFrequency = modalFrequency;
-                os.resolution = resolution;
-                os.approxRunTime = runTime;
-                os.minFeatureSize = featureSize;
+                FrOptimizationSetup setup = app.OptimizationSetup;
+                setup.optimizationType = typeBox.SelectedIndex;
+                setup.massReduction = massReduction;
+                setup.materialSafetyFactor = safetyFactor;
+                setup.minModalFrequency = modalFrequency;
+                setup.resolution = resolution;
+                setup.approxRunTime = runTime;
+                setup.minFeatureSize = featureSize;
             }
+            FrOptimizationSetup os = app.OptimizationSetup;
 
             // The solver input is written again with the chosen setup, as the callback writes it.
             if (app.isAssembly)
