@@ -57,7 +57,12 @@ namespace LannoLix.UI
             this.app = app;
             form = Build(TITLE, t =>
             {
-                BodyRow(t, app, Apply, () => Load(string.Empty, string.Empty, objectMapper, true, null, null));
+                BodyRow(t, app, Apply, () =>
+                {
+                    // Each body has its own mapper; the picked one is synchronized as Sync does for the current body.
+                    Program.FrustumApp.ObjectMapper.Synchronize(app, NXOpen.Session.GetSession().Parts.Work);
+                    Load(string.Empty, string.Empty, Program.FrustumApp.ObjectMapper, true, null, null);
+                });
                 featureList = Row(t, "Features", new ListBox() { Name = "featureList", Height = 100 });
                 var upButton = new Button() { Name = "upButton", Text = "Up" };
                 var downButton = new Button() { Name = "downButton", Text = "Down" };

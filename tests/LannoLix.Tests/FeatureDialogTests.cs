@@ -49,6 +49,30 @@ namespace LannoLix.Tests
         }
 
         [Fact]
+        public void OptimizationFeaturesOfThePickedBodyOfferItsOwnInterfaceRegionsAfterReopening()
+        {
+            // A scenery cylinder listed first, then two design blocks; the reopened part has synchronized only the current body.
+            NXOpen.Part part = TestSupport.OpenDesigned("bodies.part.json", 2, 1, 1);
+            string copy = Path.Combine(Path.GetDirectoryName(part.FullPath), "reopened.part.json");
+            part.SaveStandInPart(copy);
+            NXOpen.Session.GetSession().Parts.OpenStandInPart(copy);
+            string opened = null, picked = null;
+            string[] regions = null;
+            TestSupport.Drive(() => TestSupport.Run("Manage_Optimization_Features"), form =>
+            {
+                var body = TestSupport.Control<ComboBox>(form, "bodyBox");
+                opened = (string)body.SelectedItem;
+                picked = opened == "BLOCK(2)" ? "BLOCK(3)" : "BLOCK(2)";
+                body.SelectedItem = picked;
+                regions = TestSupport.Control<CheckedListBox>(form, "regionList").Items.Cast<string>().ToArray();
+                Click(form, "cancelButton");
+            });
+
+            Assert.Contains(opened, regions);
+            Assert.DoesNotContain(picked, regions);
+        }
+
+        [Fact]
         public void LoadCaseDialogWritesLoadsThatReachTheSolverJson()
         {
             NXOpen.Part part = TestSupport.OpenDesigned();
