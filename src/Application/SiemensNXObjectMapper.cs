@@ -1020,8 +1020,10 @@ namespace LannoLix.Core.Application {
             vector.Normalize();
             NXOpen.VectorArithmetic.Vector3 worldZ = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
             // The basis is built as (Z cross axis, axis cross that, axis); if the axis is parallel
-            // to world Z the cross product is zero and normalizing it has no direction to keep.
+            // to world Z the cross product is zero and has no direction, so world X is taken.
             NXOpen.VectorArithmetic.Vector3 cross = worldZ.Cross(vector);             //Calculate a rotation matrix to rotate the calculated plates by
+            if (cross.LengthSqr() == 0)
+              cross = new NXOpen.VectorArithmetic.Vector3(1, 0, 0);
             cross.Normalize();                                                        // Get the orthonormal matrix of vector that can be used to rotate features to the desired direction
             NXOpen.VectorArithmetic.Vector3 cross2 = vector.Cross(cross);
 
@@ -1096,6 +1098,8 @@ namespace LannoLix.Core.Application {
               normal = -normal;
               NXOpen.VectorArithmetic.Vector3 worldZ = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
               NXOpen.VectorArithmetic.Vector3 cross = worldZ.Cross(normal);             //Calculate a rotation matrix to rotate the calculated plates by
+              if (cross.LengthSqr() == 0)
+                cross = new NXOpen.VectorArithmetic.Vector3(1, 0, 0);
               cross.Normalize();                                                        // Get the orthonormal matrix of vector that can be used to rotate features to the desired direction
               NXOpen.VectorArithmetic.Vector3 cross2 = normal.Cross(cross);
 
@@ -1150,6 +1154,8 @@ namespace LannoLix.Core.Application {
               normal = -normal;
               NXOpen.VectorArithmetic.Vector3 worldZ = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
               NXOpen.VectorArithmetic.Vector3 cross = worldZ.Cross(normal);             //Calculate a rotation matrix to rotate the calculated plates by
+              if (cross.LengthSqr() == 0)
+                cross = new NXOpen.VectorArithmetic.Vector3(1, 0, 0);
               cross.Normalize();                                                        // Get the orthonormal matrix of vector that can be used to rotate features to the desired direction
               NXOpen.VectorArithmetic.Vector3 cross2 = normal.Cross(cross);
 
@@ -1181,6 +1187,8 @@ namespace LannoLix.Core.Application {
 
         NXOpen.VectorArithmetic.Vector3 worldZ2 = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
         NXOpen.VectorArithmetic.Vector3 cross = worldZ2.Cross(normal);                    //Calculate a rotation matrix to rotate the calculated plates by
+        if (cross.LengthSqr() == 0)
+          cross = new NXOpen.VectorArithmetic.Vector3(1, 0, 0);
         cross.Normalize();                                                                // Get the orthonormal matrix of vector that can be used to rotate features to the desired direction
         NXOpen.VectorArithmetic.Vector3 cross2 = normal.Cross(cross);
         bar.rotation = FrMath.Matrix2Euler(cross.x, cross.y, cross.z, cross2.x, cross2.y, cross2.z, normal.x, normal.y, normal.z);

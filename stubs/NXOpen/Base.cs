@@ -190,12 +190,12 @@ namespace NXOpen.VectorArithmetic
         public double LengthSqr() => Dot(this);
 
         /// <summary>
-        /// Scales to unit length; a zero vector stays zero.
+        /// Scales to unit length by plain division; a zero vector has no direction and becomes NaN.
         /// </summary>
         public void Normalize()
         {
             double l = Math.Sqrt(LengthSqr());
-            if (l > 0) { x /= l; y /= l; z /= l; }
+            x /= l; y /= l; z /= l;
         }
 
         public static Vector3 operator +(Vector3 a, Vector3 b) => new Vector3(a.x + b.x, a.y + b.y, a.z + b.z);

@@ -61,9 +61,12 @@ namespace LannoLix.Tests
             Assert.All(map.Values, n => Assert.Equal(FrFeatureProperty.SpaceType.KEEP_OUT, n.feature.geometry.spaceType));
             Assert.DoesNotContain("BLOCK(1)", map.Keys);
 
-            // the hole's axis points down: its axis and angle turn Z onto -Z
+            // the hole's axis points down: its axis and angle turn Z onto -Z; the bar stands on Z
+            // and the counterbored bolt's head points up, so neither is turned
             var dict = map["SIMPLE HOLE(5)"].feature.ToDictionary(FrFeatureProperty.Units.MM);
             Assert.Equal(180.0, (double)dict["rotationAngle"], 6);
+            Assert.Equal(0.0, (double)map["CYLINDER(2)"].feature.ToDictionary(FrFeatureProperty.Units.MM)["rotationAngle"], 6);
+            Assert.Equal(0.0, (double)map["CBORE_HOLE(7)"].feature.ToDictionary(FrFeatureProperty.Units.MM)["rotationAngle"], 6);
 
             NXOpen.Session.GetSession().UpdateManager.AddToDeleteList(part.Features.FindObject("SPHERE(3)"));
             NXOpen.Session.GetSession().UpdateManager.DoUpdate(NXOpen.Session.GetSession().SetUndoMark(NXOpen.Session.MarkVisibility.Invisible, "Delete"));
