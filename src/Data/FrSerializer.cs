@@ -842,8 +842,10 @@ namespace LannoLix.Core.Data
                             }
                         }
                     }
-                    // The body index maps are filled with Add, so a duplicate body name throws.
-                    // The outer catch then turns that into a false return.
+                    // The body index maps are rebuilt from the bodies, as the export builds them,
+                    // so the stored map adds no duplicate index.
+                    FrApplication.globalBodyReverseIndex = new Dictionary<string, int>();
+                    FrApplication.globalBodyIndex = new Dictionary<int, string>();
                     int currentIndex = 0;
                     foreach (FrDesignSpace body in FrApplication.Bodies)
                     {

@@ -122,6 +122,12 @@ namespace LannoLix.Tests
             AssertNear((100 * 60 * 20 + 120 * 80 * 40) * f, topo, "Volume");
             AssertNear(app.bodies["BLOCK(2)"].material.MASS_DENSITY * (100 * 60 * 20 + 120 * 80 * 40) * f * 1e-9, topo, "Mass");
             AssertNear(stress, topo, "Max Stress");
+
+            // The saved state, read back, holds the same body indices as the run.
+            state.Save(part);
+            FrApp stored = TestSupport.Stored(part);
+            Assert.Equal(app.globalBodyIndex, stored.globalBodyIndex);
+            Assert.Equal(app.globalBodyReverseIndex, stored.globalBodyReverseIndex);
         }
 
         [Fact]
