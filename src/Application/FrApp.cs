@@ -258,7 +258,9 @@ namespace LannoLix.Core.Application
                         bodies.Add(value.designSpaceName, value);
                         bodyFeatures.Add(value.designSpaceName, new FrFeatureList());
                         bodyLoadCases.Add(value.designSpaceName, new List<string>());
-                        bodyOptimizationSetup.Add(value.designSpaceName, new FrOptimizationSetup());
+                        // Reading OptimizationSetup may have made this name's setup already; the
+                        // new body starts with a fresh one.
+                        bodyOptimizationSetup[value.designSpaceName] = new FrOptimizationSetup();
                         bodyManufacturingConstraints.Add(value.designSpaceName, new FrManufacturingConstraints());
                     }
                     curBody = value.designSpaceName;
