@@ -942,8 +942,7 @@ namespace LannoLix.Core.Application {
           posY = (min_posY + max_posY) / 2;
           posZ = (min_posZ + max_posZ) / 2;
 
-          // Size follows the builder order length, width, height; ExportJSON uses width, length,
-          // height.
+          // Size follows the builder order length, width, height, as in ExportJSON.
           box.size = new FrVector(b1.Length.Value, b1.Width.Value, b1.Height.Value);
           box.position = new FrVector(posX, posY, posZ);
 
@@ -1227,12 +1226,20 @@ namespace LannoLix.Core.Application {
 
               var fb = displayPart.Features.CreateBlockFeatureBuilder(f);
 
-              geometry.size = new FrVector(fb.Width.Value, fb.Length.Value, fb.Height.Value);
-              geometry.position = new FrVector(fb.Origin.X, fb.Origin.Y, fb.Origin.Z);
+              // Size and position as UpdateFeature gives them: length, width, height, and the
+              // centre, half of each along the block's own axes from its corner origin.
+              geometry.size = new FrVector(fb.Length.Value, fb.Width.Value, fb.Height.Value);
+              Vector3d xAxis, yAxis;
+              fb.GetOrientation(out xAxis, out yAxis);
+              NXOpen.VectorArithmetic.Vector3 x = new NXOpen.VectorArithmetic.Vector3(xAxis.X, xAxis.Y, xAxis.Z);
+              NXOpen.VectorArithmetic.Vector3 y = new NXOpen.VectorArithmetic.Vector3(yAxis.X, yAxis.Y, yAxis.Z);
+              NXOpen.VectorArithmetic.Vector3 centre = new NXOpen.VectorArithmetic.Vector3(fb.Origin.X, fb.Origin.Y, fb.Origin.Z) + 0.5 * (fb.Length.Value * x + fb.Width.Value * y + fb.Height.Value * x.Cross(y));
+              geometry.position = new FrVector(centre.x, centre.y, centre.z);
               fb.Destroy();
 
           }
-          else if (feature.GetType().FullName == "NXOpen.Features.BodyFeature") {// hole
+          // A connection node has no entry in the map, so its feature is null and is skipped.
+          else if (feature != null && feature.GetType().FullName == "NXOpen.Features.BodyFeature") {// hole
               var hr = p.feature.geometry as Core.Data.Features.FrHoleProperty;
               var f1 = feature as NXOpen.Features.BodyFeature;
               if (f1.FeatureType == "SIMPLE HOLE") {
