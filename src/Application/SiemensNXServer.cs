@@ -87,14 +87,13 @@ public class SiemensNXServer : IFrServer
                             int numFaces = bodyFeature.GetFaces().Length;
                             // A feature with no faces cannot be sent to the sheet writer, so the
                             // file is closed first and the whole export is redone through the STL
-                            // creator, which reopens the same filename. The triangle count it
-                            // returns is discarded, and the outer method counts the file again
-                            // afterwards.
+                            // creator, which reopens the same filename. It already rescales and
+                            // counts the file, so its count is returned as it is.
                             if (numFaces == 0)
                             {
                                 uFSession.Std.CloseStlFile(stl_file);
                                 bourke = true;
-                                ExportSTL2(filename, part, adjcTol, triangleTol);
+                                return ExportSTL2(filename, part, adjcTol, triangleTol);
                             }
                             else
                             {
@@ -163,14 +162,17 @@ public class SiemensNXServer : IFrServer
                         iterator, out numNormals, facetVertArray);
                     theUFSession1.Facet.AskNormalsOfFacet(bodyTag,
                         iterator, out numNormals, facetNormalsArray);
-                    // Every vertex is appended, but the writer groups the values in nines. This
-                    // stays correct only when every facet is a triangle. The normals that are read
-                    // are not written out.
-                    for (int i = 0; i < numVertices; i++)
+                    // The writer groups the values in nines, so a facet with more vertices is
+                    // split into a fan of triangles from its first vertex. The normals that are
+                    // read are not written out.
+                    for (int t = 1; t + 1 < numVertices; t++)
                     {
-                        stl_verts.Add(facetVertArray[i, 0]);
-                        stl_verts.Add(facetVertArray[i, 1]);
-                        stl_verts.Add(facetVertArray[i, 2]);
+                        foreach (int i in new int[] { 0, t, t + 1 })
+                        {
+                            stl_verts.Add(facetVertArray[i, 0]);
+                            stl_verts.Add(facetVertArray[i, 1]);
+                            stl_verts.Add(facetVertArray[i, 2]);
+                        }
                     }
                     theUFSession1.Facet.CycleFacets(bodyTag,
                         ref iterator);
@@ -345,7 +347,7 @@ public class SiemensNXServer : IFrServer
 
             int l = -1; //The last integer value of the progress percentage
 
-            binReader.ReadChars(80); //Discard the STL file header
+            binReader.ReadBytes(80); //Discard the STL file header
             int n = binReader.ReadInt32(); //Get the number of triangles from the binary file            
             int i = 0; //Counter variable
 
@@ -394,6 +396,11 @@ public class SiemensNXServer : IFrServer
         }
         catch (EndOfStreamException)
         {
+            // A file shorter than its triangle count keeps only the triangles read in full, each
+            // 50 bytes after the 84-byte header.
+            int read = (int)Math.Max(0, (fs.Position - 84) / 50);
+            Array.Resize(ref vertexCoords, read * 9);
+            Array.Resize(ref vertexIndices, read * 3);
             binReader.Close();
             fs.Close();
             return true;
@@ -485,10 +492,13 @@ public class SiemensNXServer : IFrServer
 
         }
 
-        // When nothing was imported, valStr is empty and Parse throws. The cast also throws if the
-        // first member is not a faceted body.
-        NXOpen.TaggedObject RetrieveObject = NXOpen.Utilities.NXObjectManager.GetObjectFromUInt(UInt32.Parse(valStr));
-        NXOpen.Facet.FacetedBody FaceBodyRetrieved = (NXOpen.Facet.FacetedBody)RetrieveObject;
+        // When nothing was imported, valStr stays empty and is returned as it is. The cast throws
+        // if the first member is not a faceted body.
+        if (valStr != string.Empty)
+        {
+            NXOpen.TaggedObject RetrieveObject = NXOpen.Utilities.NXObjectManager.GetObjectFromUInt(UInt32.Parse(valStr));
+            NXOpen.Facet.FacetedBody FaceBodyRetrieved = (NXOpen.Facet.FacetedBody)RetrieveObject;
+        }
 
         return valStr;
     }
@@ -673,6 +683,7 @@ public class SiemensNXServer : IFrServer
 
         NXOpen.NXObject nXObject1;
         nXObject1 = copyFaceBuilder1.Commit();
+        copyFaceBuilder1.Destroy();
 
         // The copy is looked up by journal identifier among the work part bodies. It is null if no
         // body has that identifier.
