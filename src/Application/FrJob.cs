@@ -92,8 +92,8 @@ namespace LannoLix.Core.Application
         {
             string value = string.Empty;
             // This is a substring match. The first match in insertion order wins, and an empty
-            // string means nothing matched.
-            foreach (string warn in warnings)
+            // string means nothing matched. The copy is taken under the lock, as the watcher adds.
+            foreach (string warn in getWarnings())
             {
                 if (warn.Contains(key))
                 {
@@ -290,10 +290,14 @@ namespace LannoLix.Core.Application
 
         public void killAll()
         {
-            // If killSolver throws, killMesher is skipped. Both exceptions are swallowed.
+            // Each kill is tried on its own, so a solver that has already exited still lets the
+            // mesher be killed. Both exceptions are swallowed.
             try
             {
                 killSolver();
+            } catch (Exception) {}
+            try
+            {
                 killMesher();
             } catch (Exception) {}
         }
