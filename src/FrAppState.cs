@@ -465,8 +465,8 @@ public class FrAppState
       foreach (NXOpen.Facet.FacetedBody body in results)
       {
         
-        // The id must already be a key in resultMap, or this throws KeyNotFoundException.
-        if (resultMap[id] == body.Name)
+        // An id that is not a key in resultMap finds no body.
+        if (resultMap.ContainsKey(id) && resultMap[id] == body.Name)
         {
           res = body;
           break;
@@ -603,7 +603,7 @@ public class FrAppState
     public void RetrieveResultsByTags(FrOptimizationResult result, FrJob job)
     {
       // The DAMPER optimization type gets only a topology body, annotated with frequency data.
-      // Every other type also gets displacement and stress bodies.
+      // Every other type also gets displacement and stress bodies; a null result gets nothing.
       if (result != null && frApp.OptimizationSetup.optimizationType != (int)FrOptimizationSetup.FrOptimizationType.DAMPER)
       {
         String[] topoIds = result.topoID.Split(',');
@@ -749,7 +749,7 @@ public class FrAppState
         }
       }
 
-      else
+      else if (result != null)
       {
         String[] topoIds = result.topoID.Split(',');
         int designSpaces = topoIds.Length - 1;
