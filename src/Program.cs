@@ -698,7 +698,7 @@ public class Program
     
     /// <summary>
     /// Sync runs outside the try block, so an exception from Sync reaches NX instead of being
-    /// swallowed here.
+    /// shown here.
     /// </summary>
     public static MenuBar.MenuBarManager.CallbackStatus ShowResultCB(MenuBar.MenuButtonEvent buttonEvent)
     {
@@ -709,6 +709,7 @@ public class Program
         }
         catch (Exception ex)
         {
+            theUI.NXMessageBox.Show("Block Styler", NXOpen.NXMessageBox.DialogType.Error, ex.ToString());
         }
         return MenuBar.MenuBarManager.CallbackStatus.Continue;
     }
@@ -728,8 +729,8 @@ public class Program
 
                 string resultType = FrustumApp.getCurrentResultType();
                 // The legend reads the value map by the current result type and assumes that key
-                // exists whenever the map has any entries. A missing key throws, and the empty
-                // catch hides it.
+                // exists whenever the map has any entries. A missing key throws, and the catch
+                // shows the error.
                 if (FrustumApp.getFEAValueMap().Count > 0)
                 {
                     mgrFeaLegend = new UIFEALegend(resultType, FrustumApp.getFEAValueMap()[resultType]);
@@ -738,6 +739,7 @@ public class Program
             }
             catch (Exception ex)
             {
+                theUI.NXMessageBox.Show("Block Styler", NXOpen.NXMessageBox.DialogType.Error, ex.ToString());
             }
             finally
             {
@@ -769,6 +771,7 @@ public class Program
             }
             catch (Exception ex)
             {
+                theUI.NXMessageBox.Show("Block Styler", NXOpen.NXMessageBox.DialogType.Error, ex.ToString());
             }
             finally
             {
@@ -802,6 +805,7 @@ public class Program
             }
             catch (Exception ex)
             {
+                theUI.NXMessageBox.Show("Block Styler", NXOpen.NXMessageBox.DialogType.Error, ex.ToString());
             }
             finally
             {
