@@ -1077,9 +1077,9 @@ namespace LannoLix.Core.Application {
               normal.Normalize();
               double clearance = 0;
               // With no edges at all the position falls back to the hole depth along the axis,
-              // read here from the countersink depth field.
+              // read here from the counterbore hole depth field.
               if (diff == null) {
-                var clearanceHeight = hb.GeneralCountersinkHoleDepth.Value;
+                var clearanceHeight = hb.GeneralCounterboreHoleDepth.Value;
                 diff = new NXOpen.VectorArithmetic.Vector3(normal.x * clearanceHeight + bf.Location.X, normal.y * clearanceHeight + bf.Location.Y, normal.z * clearanceHeight + bf.Location.Z);
                 bolt.position = new FrVector(diff.x, diff.y, diff.z);
                 clearance = clearanceHeight;

@@ -288,7 +288,7 @@ namespace NXOpen.Features
         internal HolePackageBuilder(HolePackage h)
         {
             DrillSizeHoleDiameter = GeneralCounterboreHoleDiameter = GeneralCountersinkHoleDiameter = new Expression(h.D("diameter"));
-            GeneralCountersinkHoleDepth = new Expression(h.D("depth"));
+            GeneralCountersinkHoleDepth = GeneralCounterboreHoleDepth = new Expression(h.D("depth"));
             GeneralCounterboreDiameter = new Expression(h.D("cboreDiameter"));
             GeneralCounterboreDepth = new Expression(h.D("cboreDepth"));
             GeneralCountersinkDiameter = new Expression(h.D("csinkDiameter"));
@@ -299,6 +299,7 @@ namespace NXOpen.Features
         public Expression GeneralCounterboreDiameter { get; }
         public Expression GeneralCounterboreHoleDiameter { get; }
         public Expression GeneralCounterboreDepth { get; }
+        public Expression GeneralCounterboreHoleDepth { get; }
         public Expression GeneralCountersinkAngle { get; }
         public Expression GeneralCountersinkDiameter { get; }
         public Expression GeneralCountersinkHoleDiameter { get; }
