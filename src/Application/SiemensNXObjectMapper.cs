@@ -109,19 +109,19 @@ namespace LannoLix.Core.Application {
                     if (!app.bUseGlobalTemp)
                         globalTemp = 20.0;
 
-                    NXOpen.Fields.Field YeildEqn = material.GetPropTable().GetScalarFieldWrapperPropertyValue("YoungsModulus").GetField();
-                    if (YeildEqn != null) {
-                        NXOpen.Fields.FieldTable YeildTable = YeildEqn as NXOpen.Fields.FieldTable;
-                        NXOpen.Fields.FieldEvaluator YieldEvaluator = YeildTable.GetFieldEvaluator();
-                        NXOpen.Fields.FieldVariable Yielddependent = YieldEvaluator.GetDependentVariables()[0];
-                        NXOpen.Fields.FieldVariable Yieldindependent = YieldEvaluator.GetIndependentVariables()[0];
+                    NXOpen.Fields.Field YoungsModulusEqn = material.GetPropTable().GetScalarFieldWrapperPropertyValue("YoungsModulus").GetField();
+                    if (YoungsModulusEqn != null) {
+                        NXOpen.Fields.FieldTable YoungsModulusTable = YoungsModulusEqn as NXOpen.Fields.FieldTable;
+                        NXOpen.Fields.FieldEvaluator YoungsModulusEvaluator = YoungsModulusTable.GetFieldEvaluator();
+                        NXOpen.Fields.FieldVariable YoungsModulusdependent = YoungsModulusEvaluator.GetDependentVariables()[0];
+                        NXOpen.Fields.FieldVariable YoungsModulusindependent = YoungsModulusEvaluator.GetIndependentVariables()[0];
                         // A table is used only when the temperature lies inside both defined
                         // bounds, otherwise the constant property value stays.
-                        if (Yieldindependent.VariableBounds.IsMinimumDefined && Yieldindependent.VariableBounds.IsMaximumDefined) {
-                            if (globalTemp >= Yieldindependent.VariableBounds.MinimumValue && globalTemp <= Yieldindependent.VariableBounds.MaximumValue) {
-                                var YieldValues = new List<Double>(YeildTable.GetData(Yielddependent));
-                                var TempValues = new List<Double>(YeildTable.GetData(Yieldindependent));
-                                YoungsModulus = Utils.FrMath.Interpolate(TempValues, YieldValues, globalTemp);
+                        if (YoungsModulusindependent.VariableBounds.IsMinimumDefined && YoungsModulusindependent.VariableBounds.IsMaximumDefined) {
+                            if (globalTemp >= YoungsModulusindependent.VariableBounds.MinimumValue && globalTemp <= YoungsModulusindependent.VariableBounds.MaximumValue) {
+                                var YoungsModulusValues = new List<Double>(YoungsModulusTable.GetData(YoungsModulusdependent));
+                                var TempValues = new List<Double>(YoungsModulusTable.GetData(YoungsModulusindependent));
+                                YoungsModulus = Utils.FrMath.Interpolate(TempValues, YoungsModulusValues, globalTemp);
                                 bTempdepend = true;
                             }
                         }
@@ -153,9 +153,9 @@ namespace LannoLix.Core.Application {
                         NXOpen.Fields.FieldVariable yieldStrengthindependent = yieldStrengthEvaluator.GetIndependentVariables()[0];
                         if (yieldStrengthindependent.VariableBounds.IsMinimumDefined && yieldStrengthindependent.VariableBounds.IsMaximumDefined) {
                             if (globalTemp >= yieldStrengthindependent.VariableBounds.MinimumValue && globalTemp <= yieldStrengthindependent.VariableBounds.MaximumValue) {
-                                var uTSValues = new List<Double>(yieldStrengthTable.GetData(yieldStrengthdependent));
+                                var yieldStrengthValues = new List<Double>(yieldStrengthTable.GetData(yieldStrengthdependent));
                                 var TempValues = new List<Double>(yieldStrengthTable.GetData(yieldStrengthindependent));
-                                Yield = Utils.FrMath.Interpolate(TempValues, uTSValues, globalTemp);
+                                Yield = Utils.FrMath.Interpolate(TempValues, yieldStrengthValues, globalTemp);
                                 bTempdepend = true;
                             }
                         }
@@ -163,10 +163,10 @@ namespace LannoLix.Core.Application {
 
                     // Values are converted from the part's base units to SI, kg per cubic metre
                     // and pascals, before building the material.
-                    double perkillogram = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Mass Density"), Session.GetSession().Parts.Work.UnitCollection.FindObject("KilogramPerCubicMeter"), MassDensity);
-                    double valuepascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), YoungsModulus);
-                    double valuepascal1 = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), Yield);
-                    rv = new FrMaterial(materialName, perkillogram, valuepascal, PoissonsRatio, valuepascal1, bTempdepend);
+                    double kilogramPerCubicMeter = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Mass Density"), Session.GetSession().Parts.Work.UnitCollection.FindObject("KilogramPerCubicMeter"), MassDensity);
+                    double YoungsModuluspascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), YoungsModulus);
+                    double Yieldpascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), Yield);
+                    rv = new FrMaterial(materialName, kilogramPerCubicMeter, YoungsModuluspascal, PoissonsRatio, Yieldpascal, bTempdepend);
 
                 } else if (material.GetMaterialType() == PhysicalMaterial.Type.Orthotropic) {
                     double MassDensity = material.GetPropTable().GetDoublePropertyValue("MassDensity");
@@ -189,7 +189,7 @@ namespace LannoLix.Core.Application {
                     double ShearModulus3 = material.GetPropTable().GetDoublePropertyValue("ShearModulus3");
 
 
-                    double perkillogram = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Mass Density"), Session.GetSession().Parts.Work.UnitCollection.FindObject("KilogramPerCubicMeter"), MassDensity);
+                    double kilogramPerCubicMeter = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Mass Density"), Session.GetSession().Parts.Work.UnitCollection.FindObject("KilogramPerCubicMeter"), MassDensity);
 
                     double YoungsModulus1pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), YoungsModulus);
                     double YoungsModulus2pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), YoungsModulus2);
@@ -199,11 +199,11 @@ namespace LannoLix.Core.Application {
                     double Yield2pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), Yield2);
                     double Yield3pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), Yield3);
 
-                    double ShearModuluspascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus1);
-                    double ShearModuluspascal1 = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus2);
-                    double ShearModuluspascal2 = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus3);
+                    double ShearModulus1pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus1);
+                    double ShearModulus2pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus2);
+                    double ShearModulus3pascal = Session.GetSession().Parts.Work.UnitCollection.Convert(Session.GetSession().Parts.Work.UnitCollection.GetBase("Pressure"), Session.GetSession().Parts.Work.UnitCollection.FindObject("Pascals"), ShearModulus3);
 
-                    rv = new FrMaterial(materialName, perkillogram, new FrVector(YoungsModulus1pascal, YoungsModulus2pascal, YoungsModulus3pascal), new FrVector(PoissonsRatio1, PoissonsRatio2, PoissonsRatio3), new FrVector(Yield1pascal, Yield2pascal, Yield3pascal), new FrVector(ShearModuluspascal, ShearModuluspascal1, ShearModuluspascal2));
+                    rv = new FrMaterial(materialName, kilogramPerCubicMeter, new FrVector(YoungsModulus1pascal, YoungsModulus2pascal, YoungsModulus3pascal), new FrVector(PoissonsRatio1, PoissonsRatio2, PoissonsRatio3), new FrVector(Yield1pascal, Yield2pascal, Yield3pascal), new FrVector(ShearModulus1pascal, ShearModulus2pascal, ShearModulus3pascal));
                     }
                 // Only the first material with a matching name is used.
                 break;
@@ -299,23 +299,23 @@ namespace LannoLix.Core.Application {
     static public void Highlight(string ds) {
       Body b = FindBody(ds);
       if (b != null) {
-        (b as DisplayableObject).Highlight();
+        b.Highlight();
         return;
       }
       FacetedBody fb = FindFacetedBody(ds);
       if (fb != null)
-        (fb as DisplayableObject).Highlight();
+        fb.Highlight();
     }
 
     static public void Unhighlight(string ds) {
       Body b = FindBody(ds);
       if (b != null) {
-        (b as DisplayableObject).Unhighlight();
+        b.Unhighlight();
         return;
       }
       FacetedBody fb = FindFacetedBody(ds);
       if (fb != null)
-        (fb as DisplayableObject).Unhighlight();
+        fb.Unhighlight();
     }
 
     static public FacetedBody FindFacetedBody(string id, bool component = false) {
@@ -506,28 +506,22 @@ namespace LannoLix.Core.Application {
           continue;
 
         if( o is NXOpen.Features.Cylinder ) {
-          var f1 = o as NXOpen.Features.Cylinder;
-          components.Add( f1.JournalIdentifier, f1 );
+          components.Add( o.JournalIdentifier, o );
         }
         else if (o is NXOpen.Features.Sphere) {
-          var f1 = o as NXOpen.Features.Sphere;
-          components.Add(f1.JournalIdentifier, f1);
+          components.Add(o.JournalIdentifier, o);
         }
         else if (o is NXOpen.Features.Block) {
-          var f1 = o as NXOpen.Features.Block;
-          components.Add(f1.JournalIdentifier, f1);
+          components.Add(o.JournalIdentifier, o);
         }
         else if (o.GetType().FullName == "NXOpen.Features.BodyFeature") {
-          var f1 = o as NXOpen.Features.BodyFeature;
-          components.Add(f1.JournalIdentifier, f1);
+          components.Add(o.JournalIdentifier, o);
         }
         else if (o is NXOpen.Features.HolePackage) {
-          var f1 = o as NXOpen.Features.HolePackage;
-          components.Add(f1.GetFeatureName(), f1);
+          components.Add(o.GetFeatureName(), o);
         }
         else if (o is NXOpen.Features.CopyFace) {
-          var f1 = o as NXOpen.Features.CopyFace;
-          components.Add(f1.JournalIdentifier, f1);
+          components.Add(o.JournalIdentifier, o);
         }
       }
       foreach (var b in part.Bodies) {
@@ -946,14 +940,14 @@ namespace LannoLix.Core.Application {
           box.size = new FrVector(b1.Length.Value, b1.Width.Value, b1.Height.Value);
           box.position = new FrVector(posX, posY, posZ);
 
-          Vector3d a, c;
-          b1.GetOrientation(out a, out c);
-          NXOpen.VectorArithmetic.Vector3 a21 = new NXOpen.VectorArithmetic.Vector3(a.X, a.Y, a.Z);
-          NXOpen.VectorArithmetic.Vector3 c21 = new NXOpen.VectorArithmetic.Vector3(c.X, c.Y, c.Z);
+          Vector3d xDirection, yDirection;
+          b1.GetOrientation(out xDirection, out yDirection);
+          NXOpen.VectorArithmetic.Vector3 xAxis = new NXOpen.VectorArithmetic.Vector3(xDirection.X, xDirection.Y, xDirection.Z);
+          NXOpen.VectorArithmetic.Vector3 yAxis = new NXOpen.VectorArithmetic.Vector3(yDirection.X, yDirection.Y, yDirection.Z);
           // The third axis is the cross of the two builder axes so the three columns form a
           // right-handed frame for the Euler conversion.
-          NXOpen.VectorArithmetic.Vector3 a22 = a21.Cross(c21);
-          var rot = FrMath.Matrix2Euler(a21.x, a21.y, a21.z, c21.x, c21.y, c21.z, a22.x, a22.y, a22.z);
+          NXOpen.VectorArithmetic.Vector3 zAxis = xAxis.Cross(yAxis);
+          var rot = FrMath.Matrix2Euler(xAxis.x, xAxis.y, xAxis.z, yAxis.x, yAxis.y, yAxis.z, zAxis.x, zAxis.y, zAxis.z);
           box.rotation = rot;
         }
 
@@ -983,14 +977,14 @@ namespace LannoLix.Core.Application {
         hole.position = new FrVector(holePoint.X, holePoint.Y, holePoint.Z);
 
         double depth = 0;
-        NXOpen.Edge[] nastyThings = holeFeature.GetEdges();
+        NXOpen.Edge[] edges = holeFeature.GetEdges();
         // A hole with fewer than two edges keeps its previous depth, position offset and rotation.
-        if (nastyThings.Length >= 2) {
+        if (edges.Length >= 2) {
           // Getting the whole depth is non trivial, so take the edge whose centre lies farthest from the hole location.
           int chosenEdgeIndex = -1;
-          for (int i = 0; i < nastyThings.Length; i++) {
+          for (int i = 0; i < edges.Length; i++) {
             NXOpen.Point3d[] points = new NXOpen.Point3d[2];    // Get the begining you end of the edge
-            nastyThings[i].GetVertices(out points[0], out points[1]);
+            edges[i].GetVertices(out points[0], out points[1]);
 
             double delX = hole.position.x - (0.5 * (points[0].X + points[1].X));    // Solve for the centre of the feature edge
             double delY = hole.position.y - (0.5 * (points[0].Y + points[1].Y));    // and subtract from the position vector
@@ -1012,10 +1006,10 @@ namespace LannoLix.Core.Application {
 
           hole.depth = depth;
 
-          NXOpen.Vector3d[] nastyNormals;
-          hp.GetDirections(out nastyNormals);
-          if (nastyNormals != null && nastyNormals.Length > 0) {
-            NXOpen.VectorArithmetic.Vector3 vector = new NXOpen.VectorArithmetic.Vector3(nastyNormals[0].X, nastyNormals[0].Y, nastyNormals[0].Z);
+          NXOpen.Vector3d[] directions;
+          hp.GetDirections(out directions);
+          if (directions != null && directions.Length > 0) {
+            NXOpen.VectorArithmetic.Vector3 vector = new NXOpen.VectorArithmetic.Vector3(directions[0].X, directions[0].Y, directions[0].Z);
             vector.Normalize();
             NXOpen.VectorArithmetic.Vector3 worldZ = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
             // The basis is built as (Z cross axis, axis cross that, axis); if the axis is parallel
@@ -1054,26 +1048,26 @@ namespace LannoLix.Core.Application {
             bolt.holeDiameter = hb.GeneralCounterboreHoleDiameter.Value;
             bolt.headClearance = hb.GeneralCounterboreDepth.Value;
 
-            NXOpen.Edge[] xtt = bf.GetEdges();
+            NXOpen.Edge[] edges = bf.GetEdges();
             NXOpen.VectorArithmetic.Vector3 diff = null;
             NXOpen.Point3d[] points = new NXOpen.Point3d[2];
             double distanceSq = -1;
-            for (int i = 0; i < xtt.Length; i++) {
-              xtt[i].GetVertices(out points[0], out points[1]);
+            for (int i = 0; i < edges.Length; i++) {
+              edges[i].GetVertices(out points[0], out points[1]);
               // Only the first vertex of each edge is measured, and the farthest one from the
               // feature location is kept as the far end of the hole.
-              NXOpen.VectorArithmetic.Vector3 a = new NXOpen.VectorArithmetic.Vector3(points[0].X, points[0].Y, points[0].Z) - new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z);
-              var b = a.LengthSqr();
-              if (b > distanceSq) {
-                diff = a;
-                distanceSq = b;
+              NXOpen.VectorArithmetic.Vector3 vertexOffset = new NXOpen.VectorArithmetic.Vector3(points[0].X, points[0].Y, points[0].Z) - new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z);
+              var vertexDistanceSq = vertexOffset.LengthSqr();
+              if (vertexDistanceSq > distanceSq) {
+                diff = vertexOffset;
+                distanceSq = vertexDistanceSq;
               }
             }
 
-            NXOpen.Vector3d[] nastyNormals;
-            hp.GetDirections(out nastyNormals);
-            if (nastyNormals != null && nastyNormals.Length > 0) {
-              var normal = new NXOpen.VectorArithmetic.Vector3(nastyNormals[0].X, nastyNormals[0].Y, nastyNormals[0].Z);
+            NXOpen.Vector3d[] directions;
+            hp.GetDirections(out directions);
+            if (directions != null && directions.Length > 0) {
+              var normal = new NXOpen.VectorArithmetic.Vector3(directions[0].X, directions[0].Y, directions[0].Z);
               normal.Normalize();
               double clearance = 0;
               // With no edges at all the position falls back to the hole depth along the axis,
@@ -1084,11 +1078,11 @@ namespace LannoLix.Core.Application {
                 bolt.position = new FrVector(diff.x, diff.y, diff.z);
                 clearance = clearanceHeight;
               } else {
-                var m = Math.Sqrt(diff.LengthSqr());
+                var distance = Math.Sqrt(diff.LengthSqr());
                 diff.Normalize();
                 // The farthest edge vertex is projected onto the hole axis, so only its axial
                 // distance counts and radial offset is dropped.
-                clearance = m * diff.Dot(normal);
+                clearance = distance * diff.Dot(normal);
                 var offset = new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z) + normal * clearance;
                 bolt.position = new FrVector(offset.x, offset.y, offset.z);
               }
@@ -1118,24 +1112,24 @@ namespace LannoLix.Core.Application {
             bolt.holeDiameter = hb.GeneralCountersinkHoleDiameter.Value;
             bolt.headClearance = 0;
 
-            NXOpen.Edge[] xtt = bf.GetEdges();
+            NXOpen.Edge[] edges = bf.GetEdges();
             NXOpen.VectorArithmetic.Vector3 diff = null;
             NXOpen.Point3d[] points = new NXOpen.Point3d[2];
             double distanceSq = -1;
-            for (int i = 0; i < xtt.Length; i++) {
-              xtt[i].GetVertices(out points[0], out points[1]);
-              NXOpen.VectorArithmetic.Vector3 a = new NXOpen.VectorArithmetic.Vector3(points[0].X, points[0].Y, points[0].Z) - new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z);
-              var b = a.LengthSqr();
-              if (b > distanceSq) {
-                diff = a;
-                distanceSq = b;
+            for (int i = 0; i < edges.Length; i++) {
+              edges[i].GetVertices(out points[0], out points[1]);
+              NXOpen.VectorArithmetic.Vector3 vertexOffset = new NXOpen.VectorArithmetic.Vector3(points[0].X, points[0].Y, points[0].Z) - new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z);
+              var vertexDistanceSq = vertexOffset.LengthSqr();
+              if (vertexDistanceSq > distanceSq) {
+                diff = vertexOffset;
+                distanceSq = vertexDistanceSq;
               }
             }
 
-            NXOpen.Vector3d[] nastyNormals;
-            hp.GetDirections(out nastyNormals);
-            if (nastyNormals != null && nastyNormals.Length > 0) {
-              var normal = new NXOpen.VectorArithmetic.Vector3(nastyNormals[0].X, nastyNormals[0].Y, nastyNormals[0].Z);
+            NXOpen.Vector3d[] directions;
+            hp.GetDirections(out directions);
+            if (directions != null && directions.Length > 0) {
+              var normal = new NXOpen.VectorArithmetic.Vector3(directions[0].X, directions[0].Y, directions[0].Z);
               normal.Normalize();
               double clearance = 0;
               if (diff == null) {
@@ -1144,9 +1138,9 @@ namespace LannoLix.Core.Application {
                 bolt.position = new FrVector(diff.x, diff.y, diff.z);
                 clearance = clearanceHeight;
               } else {
-                var m = Math.Sqrt(diff.LengthSqr());
+                var distance = Math.Sqrt(diff.LengthSqr());
                 diff.Normalize();
-                clearance = m * diff.Dot(normal);
+                clearance = distance * diff.Dot(normal);
                 var offset = new NXOpen.VectorArithmetic.Vector3(bf.Location.X, bf.Location.Y, bf.Location.Z) + normal * clearance;
                 bolt.position = new FrVector(offset.x, offset.y, offset.z);
               }
@@ -1184,8 +1178,8 @@ namespace LannoLix.Core.Application {
         bar.diameter = b1.Diameter.Value;
         bar.length = b1.Height.Value;
 
-        NXOpen.VectorArithmetic.Vector3 worldZ2 = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
-        NXOpen.VectorArithmetic.Vector3 cross = worldZ2.Cross(normal);                    //Calculate a rotation matrix to rotate the calculated plates by
+        NXOpen.VectorArithmetic.Vector3 worldZ = new NXOpen.VectorArithmetic.Vector3(0, 0, 1);
+        NXOpen.VectorArithmetic.Vector3 cross = worldZ.Cross(normal);                    //Calculate a rotation matrix to rotate the calculated plates by
         if (cross.LengthSqr() == 0)
           cross = new NXOpen.VectorArithmetic.Vector3(1, 0, 0);
         cross.Normalize();                                                                // Get the orthonormal matrix of vector that can be used to rotate features to the desired direction
@@ -1251,13 +1245,13 @@ namespace LannoLix.Core.Application {
                 hr.rotation = new FrVector(1.0, 0.0, 0.0);
 
                 double depth = 0;
-                NXOpen.Edge[] xtt = h1.GetEdges();            // Search for coincident edges. This is very heuristic based so I was just testing cases.
-                if (xtt.Length >= 2) {
+                NXOpen.Edge[] edges = h1.GetEdges();            // Search for coincident edges. This is very heuristic based so I was just testing cases.
+                if (edges.Length >= 2) {
                   // The depth is the distance between the first vertices of the first two edges;
                   // with fewer than two edges it is zero.
                   NXOpen.Point3d[] points = new NXOpen.Point3d[4];    //1 edge could be touching the boundary, but if there are more
-                  xtt[0].GetVertices(out points[0], out points[1]);   //found it means we can use 2 joints to find the volal distance.
-                  xtt[1].GetVertices(out points[2], out points[3]);   // of the hole.
+                  edges[0].GetVertices(out points[0], out points[1]);   //found it means we can use 2 joints to find the volal distance.
+                  edges[1].GetVertices(out points[2], out points[3]);   // of the hole.
                   var x = points[0].X - points[2].X;
                   var y = points[0].Y - points[2].Y;
                   var z = points[0].Z - points[2].Z;
