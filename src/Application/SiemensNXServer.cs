@@ -28,7 +28,7 @@ public class SiemensNXServer : IFrServer
         double[] bounds = new double[6];
         // The bounding box array holds the minimum corner in entries 0 to 2 and the maximum corner
         // in entries 3 to 5, so each extent is the difference three places apart.
-        NXOpen.UF.UFSession.GetUFSession().Modl.AskBoundingBox(((NXOpen.TaggedObject)((NXOpen.NXObject)part)).Tag, bounds);
+        NXOpen.UF.UFSession.GetUFSession().Modl.AskBoundingBox(((NXOpen.TaggedObject)part).Tag, bounds);
         dimensions[0] = Math.Abs(bounds[3] - bounds[0]);
         dimensions[1] = Math.Abs(bounds[4] - bounds[1]);
         dimensions[2] = Math.Abs(bounds[5] - bounds[2]);
@@ -66,10 +66,10 @@ public class SiemensNXServer : IFrServer
                 stl_header = "Header: " + stlFileName;
                 NXOpen.UF.UFSession uFSession = NXOpen.UF.UFSession.GetUFSession();
                 uFSession.Std.OpenBinaryStlFile(filename, false, stl_header, out stl_file);
-                uFSession.Obj.AskTypeAndSubtype(((NXOpen.TaggedObject)body).Tag, out object_type, out object_subtype);
+                uFSession.Obj.AskTypeAndSubtype(body.Tag, out object_type, out object_subtype);
                 // Set when the empty-feature path has already closed the STL file and handed off
                 // to ExportSTL2, so the file is not closed a second time below.
-                bool bourke = false;
+                bool bStlFileClosed = false;
                 // Only these two object types are tessellated here. Any other type leaves an STL
                 // file holding only its header, which is then rescaled and counted.
                 if (object_type == 70 || object_type == 205)
@@ -78,7 +78,7 @@ public class SiemensNXServer : IFrServer
                     // Solid bodies go straight to the solid writer. Sheet bodies, and objects that
                     // are not Body at all, are written face by face.
                     if (theBody != null && theBody.IsSheetBody == false)
-                        uFSession.Std.PutSolidInStlFile(stl_file, Tag.Null, ((NXOpen.TaggedObject)body).Tag, 0, 0, triangleTol, out num_of_triangles, out errorCodes);
+                        uFSession.Std.PutSolidInStlFile(stl_file, Tag.Null, body.Tag, 0, 0, triangleTol, out num_of_triangles, out errorCodes);
                     else
                     {
                         NXOpen.Features.BodyFeature bodyFeature = SiemensNXObjectMapper.FindFeature(body.JournalIdentifier, false) as NXOpen.Features.BodyFeature;
@@ -92,7 +92,7 @@ public class SiemensNXServer : IFrServer
                             if (numFaces == 0)
                             {
                                 uFSession.Std.CloseStlFile(stl_file);
-                                bourke = true;
+                                bStlFileClosed = true;
                                 return ExportSTL2(filename, part, adjcTol, triangleTol);
                             }
                             else
@@ -106,7 +106,7 @@ public class SiemensNXServer : IFrServer
                                 foreach (NXOpen.Face face in bodyFeature.GetFaces())
                                 {
                                     object sheet = CreateSheetBodyFromFace(face, body);
-                                    tags[k] = ((NXOpen.TaggedObject)(NXOpen.NXObject)sheet).Tag;
+                                    tags[k] = ((NXOpen.TaggedObject)sheet).Tag;
                                     k++;
                                     lsObj.Add(sheet);
                                 }
@@ -118,7 +118,7 @@ public class SiemensNXServer : IFrServer
                                 // undo mark.
                                 foreach (object o in lsObj)
                                 {
-                                    NXOpen.Session.GetSession().UpdateManager.AddToDeleteList((NXOpen.TaggedObject)(NXOpen.NXObject)o);
+                                    NXOpen.Session.GetSession().UpdateManager.AddToDeleteList((NXOpen.TaggedObject)o);
                                 }
                                 NXOpen.Session.GetSession().UpdateManager.DoUpdate(session_undo);
                             }
@@ -126,7 +126,7 @@ public class SiemensNXServer : IFrServer
                         }
                     }
                 }
-                if (!bourke)
+                if (!bStlFileClosed)
                     uFSession.Std.CloseStlFile(stl_file);
             }
 			else if (part is NXOpen.Facet.FacetedBody)
@@ -345,7 +345,7 @@ public class SiemensNXServer : IFrServer
             fs = new System.IO.FileStream(Filename, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             binReader = new System.IO.BinaryReader(fs);
 
-            int l = -1; //The last integer value of the progress percentage
+            int lastPercent = -1; //The last integer value of the progress percentage
 
             binReader.ReadBytes(80); //Discard the STL file header
             int n = binReader.ReadInt32(); //Get the number of triangles from the binary file            
@@ -359,10 +359,10 @@ public class SiemensNXServer : IFrServer
             for (i = 1; i <= n; i++)
             {
                 // The progress percentage is tracked but never reported.
-                int p = Convert.ToInt32(((double)fs.Position / (double)fs.Length) * 100);
-                if (p != l)
+                int percent = Convert.ToInt32(((double)fs.Position / (double)fs.Length) * 100);
+                if (percent != lastPercent)
                 {
-                    l = p;
+                    lastPercent = percent;
                 }
 
                 //Extract the vertex coordinates from the file one at a time
@@ -382,9 +382,9 @@ public class SiemensNXServer : IFrServer
                 vertexCoords[((i - 1) * 9) + 5] = Convert.ToDouble(binReader.ReadSingle());
                 vertexIndices[((i - 1) * 3) + 1] = ((i - 1) * 3) + 2;
 
-                vertexCoords[((i - 1) * 9) + 6] = Convert.ToDouble(Convert.ToDouble(binReader.ReadSingle()));
-                vertexCoords[((i - 1) * 9) + 7] = Convert.ToDouble(Convert.ToDouble(binReader.ReadSingle()));
-                vertexCoords[((i - 1) * 9) + 8] = Convert.ToDouble(Convert.ToDouble(binReader.ReadSingle()));
+                vertexCoords[((i - 1) * 9) + 6] = Convert.ToDouble(binReader.ReadSingle());
+                vertexCoords[((i - 1) * 9) + 7] = Convert.ToDouble(binReader.ReadSingle());
+                vertexCoords[((i - 1) * 9) + 8] = Convert.ToDouble(binReader.ReadSingle());
                 vertexIndices[((i - 1) * 3) + 2] = ((i - 1) * 3) + 3;
 
                 binReader.ReadByte();
