@@ -361,18 +361,18 @@ namespace LannoLix.Core.Data
                 // ExportSolverJson.
                 if (application.bUseAcceleration && application.acceleration.unitVector != null)
                 {
-                    List<HybridDictionary> loadCasesList1 = new List<HybridDictionary>();
+                    List<HybridDictionary> accelerationLoadCases = new List<HybridDictionary>();
                     for (int lc = 0; lc < FrApplication.LoadCases.Count; lc++)
                     {
-                        HybridDictionary loadCaseList2 = new HybridDictionary();
-                        loadCaseList2.Add("acceleration", new double[] {
+                        HybridDictionary accelerationLoadCase = new HybridDictionary();
+                        accelerationLoadCase.Add("acceleration", new double[] {
                     FrMath.RoundSignificant(application.acceleration.magnitude * application.acceleration.unitVector.x,12),
                     FrMath.RoundSignificant(application.acceleration.magnitude * application.acceleration.unitVector.y,12),
                     FrMath.RoundSignificant(application.acceleration.magnitude * application.acceleration.unitVector.z,12)
                 });
-                        loadCasesList1.Add(loadCaseList2);
+                        accelerationLoadCases.Add(accelerationLoadCase);
                     }
-                    shapes["loadCases"] = loadCasesList1;
+                    shapes["loadCases"] = accelerationLoadCases;
                 }
                 shapes["children"] = childrenFeatures;
                 body_dict.Add("shapes", shapes);
@@ -568,9 +568,9 @@ namespace LannoLix.Core.Data
             shapes["type"] = "group";
             if (FrApplication.bUseAcceleration && FrApplication.acceleration != null && Math.Abs(FrApplication.acceleration.magnitude) > 0 && FrApplication.acceleration.unitVector != null)
             {
-                List<HybridDictionary> loadCasesList1 = new List<HybridDictionary>();
+                List<HybridDictionary> accelerationLoadCases = new List<HybridDictionary>();
 
-                HybridDictionary loadCaseList2 = new HybridDictionary();
+                HybridDictionary accelerationLoadCase = new HybridDictionary();
 
                 // The magnitude's sign is dropped, so the direction comes only from the unit
                 // vector. For inch units the magnitude is multiplied by 0.3048: 32.174 becomes
@@ -580,12 +580,12 @@ namespace LannoLix.Core.Data
                 {
                     accel *= 0.3048; //ft/sec
                 }
-                loadCaseList2["acceleration"] = new double[] {accel * FrApplication.acceleration.unitVector.x,
+                accelerationLoadCase["acceleration"] = new double[] {accel * FrApplication.acceleration.unitVector.x,
                                                                accel * FrApplication.acceleration.unitVector.y,
                                                                accel * FrApplication.acceleration.unitVector.z};
-                loadCasesList1.Add(loadCaseList2);
+                accelerationLoadCases.Add(accelerationLoadCase);
 
-                shapes["loadCases"] = loadCasesList1;
+                shapes["loadCases"] = accelerationLoadCases;
             }
 
             shapes["children"] = shape_features;
@@ -661,7 +661,7 @@ namespace LannoLix.Core.Data
         }
         public static HybridDictionary DeSerializeGenericJson(string json)
         {
-            return (JsonConvert.DeserializeObject(json, new HybridDictionary().GetType()) as HybridDictionary);
+            return (JsonConvert.DeserializeObject(json, typeof(HybridDictionary)) as HybridDictionary);
         }
         public bool DeSerialize(string appState)
         {
@@ -669,69 +669,69 @@ namespace LannoLix.Core.Data
             {
                 if (appState != null && appState.Length > 0)
                 {
-                    var loadGCApp = JsonConvert.DeserializeObject(appState, FrApplication.GetType(), new FrFeaturePropertyConverter()) as FrApp;
+                    var loadedApp = JsonConvert.DeserializeObject(appState, FrApplication.GetType(), new FrFeaturePropertyConverter()) as FrApp;
                     // On load, the current body is the first key of bodyFeatures for an assembly;
                     // for a single-body state it is empty until the state is converted to one body
                     // further down.
-                    loadGCApp.CurrentBody = loadGCApp.isAssembly ? loadGCApp.bodyFeatures.Keys.ToArray()[0] : string.Empty;
-                    if (!loadGCApp.isAssembly)
+                    loadedApp.CurrentBody = loadedApp.isAssembly ? loadedApp.bodyFeatures.Keys.ToArray()[0] : string.Empty;
+                    if (!loadedApp.isAssembly)
                     {
-                        loadGCApp.FeatureHierarchy.featureMap = new Dictionary<string, FrFeatureNode>();
-                        foreach (FrFeatureNode node in loadGCApp.FeatureHierarchy.nodeList)
+                        loadedApp.FeatureHierarchy.featureMap = new Dictionary<string, FrFeatureNode>();
+                        foreach (FrFeatureNode node in loadedApp.FeatureHierarchy.nodeList)
                         {
-                            loadGCApp.FeatureHierarchy.featureMap.Add(node.name, node);
+                            loadedApp.FeatureHierarchy.featureMap.Add(node.name, node);
                         }
                     }
                     else
                     {
-                        foreach (KeyValuePair<string, FrFeatureList> kvp in loadGCApp.bodyFeatures)
+                        foreach (KeyValuePair<string, FrFeatureList> kvp in loadedApp.bodyFeatures)
                         {
-                            loadGCApp.CurrentBody = kvp.Key;
-                            loadGCApp.FeatureHierarchy.featureMap = new Dictionary<string, FrFeatureNode>();
-                            foreach (FrFeatureNode node in loadGCApp.FeatureHierarchy.nodeList)
+                            loadedApp.CurrentBody = kvp.Key;
+                            loadedApp.FeatureHierarchy.featureMap = new Dictionary<string, FrFeatureNode>();
+                            foreach (FrFeatureNode node in loadedApp.FeatureHierarchy.nodeList)
                             {
-                                loadGCApp.FeatureHierarchy.featureMap.Add(node.name, node);
+                                loadedApp.FeatureHierarchy.featureMap.Add(node.name, node);
                             }
                         }
                     }
                     // A single-body state is converted into a one-body assembly keyed by the
                     // design space name, so everything after this point can use the per-body
                     // dictionaries.
-                    if (!loadGCApp.isAssembly)
+                    if (!loadedApp.isAssembly)
                     {
-                        loadGCApp.bodies = new Dictionary<string, FrDesignSpace>();
-                        loadGCApp.bodyFeatures = new Dictionary<string, FrFeatureList>();
-                        loadGCApp.bodyLoadCases = new Dictionary<string, List<string>>();
-                        loadGCApp.bodyOptimizationSetup = new Dictionary<string, FrOptimizationSetup>();
-                        loadGCApp.bodyManufacturingConstraints = new Dictionary<string, FrManufacturingConstraints>();
-                        loadGCApp.bodies.Add(loadGCApp.designSpace.designSpaceName, loadGCApp.designSpace);
-                        loadGCApp.bodyFeatures.Add(loadGCApp.designSpace.designSpaceName, loadGCApp.featureHierarchy);
-                        loadGCApp.bodyLoadCases.Add(loadGCApp.designSpace.designSpaceName, loadGCApp.loadCases);
-                        loadGCApp.bodyOptimizationSetup.Add(loadGCApp.designSpace.designSpaceName, loadGCApp.optimizationSetup);
-                        loadGCApp.bodyManufacturingConstraints.Add(loadGCApp.designSpace.designSpaceName, loadGCApp.manufacturingConstraints);
-                        loadGCApp.isAssembly = true;
+                        loadedApp.bodies = new Dictionary<string, FrDesignSpace>();
+                        loadedApp.bodyFeatures = new Dictionary<string, FrFeatureList>();
+                        loadedApp.bodyLoadCases = new Dictionary<string, List<string>>();
+                        loadedApp.bodyOptimizationSetup = new Dictionary<string, FrOptimizationSetup>();
+                        loadedApp.bodyManufacturingConstraints = new Dictionary<string, FrManufacturingConstraints>();
+                        loadedApp.bodies.Add(loadedApp.designSpace.designSpaceName, loadedApp.designSpace);
+                        loadedApp.bodyFeatures.Add(loadedApp.designSpace.designSpaceName, loadedApp.featureHierarchy);
+                        loadedApp.bodyLoadCases.Add(loadedApp.designSpace.designSpaceName, loadedApp.loadCases);
+                        loadedApp.bodyOptimizationSetup.Add(loadedApp.designSpace.designSpaceName, loadedApp.optimizationSetup);
+                        loadedApp.bodyManufacturingConstraints.Add(loadedApp.designSpace.designSpaceName, loadedApp.manufacturingConstraints);
+                        loadedApp.isAssembly = true;
                     }
                     // Only the listed fields are copied from the loaded object into the live
                     // application; any other field keeps its current value.
-                    FrApplication.bodies = loadGCApp.bodies;
-                    FrApplication.bodyFeatures = loadGCApp.bodyFeatures;
-                    FrApplication.bodyManufacturingConstraints = loadGCApp.bodyManufacturingConstraints;
-                    FrApplication.bodyOptimizationSetup = loadGCApp.bodyOptimizationSetup;
-                    FrApplication.connectionList = loadGCApp.connectionList;
-                    FrApplication.bodyLoadCases = loadGCApp.bodyLoadCases;
-                    FrApplication.globalBodyIndex = loadGCApp.globalBodyIndex;
+                    FrApplication.bodies = loadedApp.bodies;
+                    FrApplication.bodyFeatures = loadedApp.bodyFeatures;
+                    FrApplication.bodyManufacturingConstraints = loadedApp.bodyManufacturingConstraints;
+                    FrApplication.bodyOptimizationSetup = loadedApp.bodyOptimizationSetup;
+                    FrApplication.connectionList = loadedApp.connectionList;
+                    FrApplication.bodyLoadCases = loadedApp.bodyLoadCases;
+                    FrApplication.globalBodyIndex = loadedApp.globalBodyIndex;
 
-                    FrApplication.featureHierarchy = loadGCApp.featureHierarchy;
-                    FrApplication.loadCases = loadGCApp.loadCases;
-                    FrApplication.designSpace = loadGCApp.designSpace;
-                    FrApplication.optimizationSetup = loadGCApp.optimizationSetup;
-                    FrApplication.manufacturingConstraints = loadGCApp.manufacturingConstraints;
-                    FrApplication.result = loadGCApp.result;
-                    FrApplication.isAssembly = loadGCApp.isAssembly;
-                    FrApplication.bUseAcceleration = loadGCApp.bUseAcceleration;
-                    FrApplication.bUseGlobalTemp = loadGCApp.bUseGlobalTemp;
-                    FrApplication.acceleration = loadGCApp.acceleration;
-                    FrApplication.temperature = loadGCApp.temperature;
+                    FrApplication.featureHierarchy = loadedApp.featureHierarchy;
+                    FrApplication.loadCases = loadedApp.loadCases;
+                    FrApplication.designSpace = loadedApp.designSpace;
+                    FrApplication.optimizationSetup = loadedApp.optimizationSetup;
+                    FrApplication.manufacturingConstraints = loadedApp.manufacturingConstraints;
+                    FrApplication.result = loadedApp.result;
+                    FrApplication.isAssembly = loadedApp.isAssembly;
+                    FrApplication.bUseAcceleration = loadedApp.bUseAcceleration;
+                    FrApplication.bUseGlobalTemp = loadedApp.bUseGlobalTemp;
+                    FrApplication.acceleration = loadedApp.acceleration;
+                    FrApplication.temperature = loadedApp.temperature;
 
                     // numLoadCases is the largest load case count over all bodies. CurrentBody is
                     // changed on every pass because the LoadCases and FeatureHierarchy accessors
