@@ -11,12 +11,6 @@ using NXOpen.Features;
 using NXOpen.Utilities;
 using NXOpenUI;
 using Newtonsoft.Json;
-using System.Collections.Generic;
-using LannoLix.Core.Application;
-using NXOpen;
-using NXOpen.Utilities;
-using LannoLix.Core.Data;
-using LannoLix.Core.Utils;
 using System.Text;
 using Facet = NXOpen.Facet;
 
@@ -163,8 +157,7 @@ public class FrAppState
         {
           // Empty JSON clears the existing slot to a single null string instead of deleting the
           // UDO.
-          String[] foo = new string[1];
-          work[0].SetStrings(foo);
+          work[0].SetStrings(new string[1]);
         }
       }
     }
@@ -624,18 +617,18 @@ public class FrAppState
                             .OrderBy(f => f.CreationTime)
                             .ToList();
 
-        int fracN = 0;
+        int fileIndex = 0;
         foreach (FileInfo file in sortedFileList)
         {
           var jsonString = System.IO.File.ReadAllText(file.FullName);
-          var A = FrSerializer.DeSerializeGenericJson(jsonString);
-          var B = FrSerializer.DeSerializeGenericJson(A["maximum"].ToString());
+          var results = FrSerializer.DeSerializeGenericJson(jsonString);
+          var maximum = FrSerializer.DeSerializeGenericJson(results["maximum"].ToString());
 
           // Each results file holds a nested "maximum" object that carries displacementUpper and
           // stressUpper.
-          arrayOfMaxDisplacements[fracN] = (double)B["displacementUpper"];
-          arrayOfMaxStresses[fracN] = (double)B["stressUpper"];
-          fracN++;
+          arrayOfMaxDisplacements[fileIndex] = (double)maximum["displacementUpper"];
+          arrayOfMaxStresses[fileIndex] = (double)maximum["stressUpper"];
+          fileIndex++;
         }
 
         for (int ci = 0; ci < designSpaces; ++ci)
