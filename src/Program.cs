@@ -135,9 +135,9 @@ public class Program
 
                 // Clears the colour on every body first, so that a body dropped from the selection
                 // loses its highlight.
-                foreach (FrDesignSpace vBodies in FrustumApp.Application.Bodies)
+                foreach (FrDesignSpace body in FrustumApp.Application.Bodies)
                 {
-                    FrustumApp.Application.CurrentBody = vBodies.designSpaceName;
+                    FrustumApp.Application.CurrentBody = body.designSpaceName;
                     FrustumApp.ClearDesignSpaceColor();
                 }
 
@@ -186,7 +186,7 @@ public class Program
     /// </summary>
     public static MenuBar.MenuBarManager.CallbackStatus SetupOptimizationCB(MenuBar.MenuButtonEvent buttonEvent)
     {
-        var mgrSetupOpt = (UISetupOptimization)null;
+        UISetupOptimization mgrSetupOpt = null;
 
         // oldInvMat starts as an all-zero matrix, and the finally block uses that to tell whether
         // the coordinate system was ever reoriented.
@@ -233,12 +233,12 @@ public class Program
                 // Scenery bodies need no load case. A design body that has none gets a default
                 // "Load Case 1", which is added to every feature node and to both of the
                 // application's load case lists.
-                foreach (FrDesignSpace body2 in FrustumApp.Application.Bodies)
+                foreach (FrDesignSpace body in FrustumApp.Application.Bodies)
                 {
-                    if(body2.bSceneryBody)
+                    if(body.bSceneryBody)
                         continue;
 
-                    FrustumApp.Application.CurrentBody = body2.designSpaceName;
+                    FrustumApp.Application.CurrentBody = body.designSpaceName;
                     FrustumApp.SetDesignSpaceColor(false);
                     FrustumApp.ObjectMapper.Synchronize(FrustumApp.Application, theSession.Parts.Work);
                     if (FrustumApp.Application.LoadCases.Count > 0)
@@ -272,9 +272,9 @@ public class Program
                 // Every body, scenery bodies included, must have a mass density above zero. The
                 // first body without one stops the check.
                 bMaterialFound = true;
-                foreach (FrDesignSpace body3 in FrustumApp.Application.Bodies)
+                foreach (FrDesignSpace body in FrustumApp.Application.Bodies)
                 {
-                    FrustumApp.Application.CurrentBody = body3.designSpaceName;
+                    FrustumApp.Application.CurrentBody = body.designSpaceName;
                     if (FrustumApp.Application.DesignSpace.material.MASS_DENSITY <= 0)
                     {
                         bMaterialFound = false;
@@ -335,9 +335,9 @@ public class Program
                 // model-0 and model-1. It does not count facets.
                 int nFacets = 0;
                 //export all design spaces to stl and save the mesh paths
-                foreach (FrDesignSpace bodies in FrustumApp.Application.Bodies)
+                foreach (FrDesignSpace body in FrustumApp.Application.Bodies)
                 {
-                    FrustumApp.Application.CurrentBody = bodies.designSpaceName;
+                    FrustumApp.Application.CurrentBody = body.designSpaceName;
                     FrustumApp.Application.DesignSpace.meshPath = FrDesignSpace.DEFAULT_MODEL_NAME.Replace("model", "model-" + nFacets++);
                     
                     int totalFacets = -1;
@@ -376,9 +376,7 @@ public class Program
                     if (totalFacets > 10000 || totalFacets < 0)
                     {
                         string message = "large number of facets found. Performance may be slow.\n  -Consider defeaturing the model or otherwise reducing triangle count.\n\n                                        Continue?";
-                        String x = "Triangle mesh with " + message;
-
-                        int result = theUI.NXMessageBox.Show("Design Space", NXOpen.NXMessageBox.DialogType.Question, x);
+                        int result = theUI.NXMessageBox.Show("Design Space", NXOpen.NXMessageBox.DialogType.Question, "Triangle mesh with " + message);
                         if (result == 2)
                         {
                             // Clearing the job is best effort. A failure here must not stop the
@@ -718,9 +716,9 @@ public class Program
     public static MenuBar.MenuBarManager.CallbackStatus ShowMaxDispCB(MenuBar.MenuButtonEvent buttonEvent)
     { 
         FrustumApp.Sync(theSession.Parts.Work);
-        // Optimization type 2 has no displacement or stress results, so these result and legend
-        // commands do nothing for it.
-        if (FrustumApp.Application.OptimizationSetup.optimizationType != 2) {
+        // The DAMPER optimization type has no displacement or stress results, so these result and
+        // legend commands do nothing for it.
+        if (FrustumApp.Application.OptimizationSetup.optimizationType != (int)FrOptimizationSetup.FrOptimizationType.DAMPER) {
             UIFEALegend mgrFeaLegend = null;
             try
             {
@@ -757,7 +755,7 @@ public class Program
     public static MenuBar.MenuBarManager.CallbackStatus ShowMaxStressCB(MenuBar.MenuButtonEvent buttonEvent)
     {
         FrustumApp.Sync(theSession.Parts.Work); 
-        if (FrustumApp.Application.OptimizationSetup.optimizationType != 2) {
+        if (FrustumApp.Application.OptimizationSetup.optimizationType != (int)FrOptimizationSetup.FrOptimizationType.DAMPER) {
             UIFEALegend mgrFeaLegend = null;
             try
             {
@@ -789,7 +787,7 @@ public class Program
     public static MenuBar.MenuBarManager.CallbackStatus ShowMaxStrainCB(MenuBar.MenuButtonEvent buttonEvent)
     {
         FrustumApp.Sync(theSession.Parts.Work); 
-        if (FrustumApp.Application.OptimizationSetup.optimizationType != 2) { 
+        if (FrustumApp.Application.OptimizationSetup.optimizationType != (int)FrOptimizationSetup.FrOptimizationType.DAMPER) { 
             UIFEALegend mgrFeaLegend = null;
             try
             {
@@ -823,7 +821,7 @@ public class Program
     {
         UIFEALegend mgrFeaLegend = null;
         FrustumApp.Sync(theSession.Parts.Work); 
-        if (FrustumApp.Application.OptimizationSetup.optimizationType != 2) { 
+        if (FrustumApp.Application.OptimizationSetup.optimizationType != (int)FrOptimizationSetup.FrOptimizationType.DAMPER) { 
             try
             {
                 // The topology result has no legend. Legends are shown only for stress and
