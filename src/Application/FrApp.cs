@@ -82,7 +82,7 @@ namespace LannoLix.Core.Application
                 {
                     // Throws KeyNotFoundException when curBody is empty or names no added body,
                     // unlike LoadCases and DesignSpace, which return null.
-                    return bodyFeatures[curBody]; ;
+                    return bodyFeatures[curBody];
                 }
             }
         }

@@ -143,8 +143,7 @@ namespace LannoLix.Core.Application
             string path = Path.GetRandomFileName();
             // GetRandomFileName returns a random 8.3 name. Dropping the extension leaves the
             // 8-character base, which becomes both JOB_ID and the job folder name.
-            string jid = Path.GetFileNameWithoutExtension(path);
-            JOB_ID = jid;
+            JOB_ID = Path.GetFileNameWithoutExtension(path);
             // The job folder is built by plain concatenation, so a jobFolder passed to the
             // constructor must end with a backslash. A folder that already has this name is
             // reused, not replaced.

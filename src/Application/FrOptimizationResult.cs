@@ -90,9 +90,9 @@ namespace LannoLix.Core.Application
 			{
 				// The newest solution is picked by creation time among files whose names contain
 				// ".aspc.aes". If there are none, every path stays empty.
-				List<FileInfo> d = new DirectoryInfo(job.OUTPUT_FOLDER).GetFiles().Where(s => s.FullName.Contains(".aspc.aes")).OrderByDescending(f => f.CreationTime).ToList();
-				if (d.Count < 1) return;
-				string solution = d[0].FullName;
+				List<FileInfo> solutions = new DirectoryInfo(job.OUTPUT_FOLDER).GetFiles().Where(s => s.FullName.Contains(".aspc.aes")).OrderByDescending(f => f.CreationTime).ToList();
+				if (solutions.Count < 1) return;
+				string solution = solutions[0].FullName;
 				string stlFile = solution + ".jt";
 				if (SaveTopOptMesh(solution, stlFile,bOnlyTopology))
 				{
