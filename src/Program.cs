@@ -413,10 +413,10 @@ public class Program
                         if (draftBody != null)
                         {
                             String bodyEntityFileName = draftBody.Tag.ToString() + ".stl";
-                            string meshPath2 = job.INPUT_FOLDER + bodyEntityFileName;
+                            string draftMeshPath = job.INPUT_FOLDER + bodyEntityFileName;
                             // The draft, connection and secondary meshes reuse the deviation
                             // computed for the current design body.
-                            server.ExportSTL(meshPath2, draftBody, adjcTol, deviation);
+                            server.ExportSTL(draftMeshPath, draftBody, adjcTol, deviation);
                             FrustumApp.Application.ManufacturingConstraints.draftFaceFeatureFilePath = bodyEntityFileName;
                         }
                         else
@@ -425,8 +425,8 @@ public class Program
                             if (draftFace != null)
                             {
                                 String faceEntityFileName = draftFace.Tag.ToString() + ".stl";
-                                string meshPath2 = job.INPUT_FOLDER + faceEntityFileName;
-                                server.ExportSTL2(meshPath2, draftFace, adjcTol, deviation);
+                                string draftMeshPath = job.INPUT_FOLDER + faceEntityFileName;
+                                server.ExportSTLWithCreator(draftMeshPath, draftFace, adjcTol, deviation);
                                 FrustumApp.Application.ManufacturingConstraints.draftFaceFeatureFilePath = faceEntityFileName;
                             }
                         }

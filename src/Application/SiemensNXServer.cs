@@ -68,7 +68,7 @@ public class SiemensNXServer : IFrServer
                 uFSession.Std.OpenBinaryStlFile(filename, false, stl_header, out stl_file);
                 uFSession.Obj.AskTypeAndSubtype(body.Tag, out object_type, out object_subtype);
                 // Set when the empty-feature path has already closed the STL file and handed off
-                // to ExportSTL2, so the file is not closed a second time below.
+                // to ExportSTLWithCreator, so the file is not closed a second time below.
                 bool bStlFileClosed = false;
                 // Only these two object types are tessellated here. Any other type leaves an STL
                 // file holding only its header, which is then rescaled and counted.
@@ -93,7 +93,7 @@ public class SiemensNXServer : IFrServer
                             {
                                 uFSession.Std.CloseStlFile(stl_file);
                                 bStlFileClosed = true;
-                                return ExportSTL2(filename, part, adjcTol, triangleTol);
+                                return ExportSTLWithCreator(filename, part, adjcTol, triangleTol);
                             }
                             else
                             {
@@ -195,7 +195,7 @@ public class SiemensNXServer : IFrServer
     /// Exports through the interactive STL creator instead of the low-level writers. triangleTol is
     /// accepted but never applied, and only the adjacency tolerance is set.
     /// </summary>
-    public int ExportSTL2(string filename, Object part, double adjcTol, double triangleTol)
+    public int ExportSTLWithCreator(string filename, Object part, double adjcTol, double triangleTol)
     {
         NXOpen.Session theSession = NXOpen.Session.GetSession();
         NXOpen.Part workPart = theSession.Parts.Work;
